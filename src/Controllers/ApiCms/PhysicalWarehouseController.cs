@@ -1,0 +1,63 @@
+using ALSAVAN.Ocr.Api.Entities;
+using ALSAVAN.Ocr.Api.Models.Data;
+using ALSAVAN.Ocr.Api.Services.Implements;
+using ALSAVAN.Ocr.Api.Services.Interfaces;
+using ALSAVAN.Shared.Common.Bases;
+using ALSAVAN.Shared.Common.Bases.Exceptions;
+using ALSAVAN.Shared.Common.ViewModels.Common;
+using ALSAVAN.Shared.Common.ViewModels.Dto;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+
+namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
+{
+    [Authorize]
+    [Route("api/cms/[controller]")]
+    [ApiController]
+    public class PhysicalWarehouseController : BaseController
+    {
+        private readonly IPhysicalWarehouseService _entityService;
+        private static string functionCode = "KVL";
+        public PhysicalWarehouseController(IPhysicalWarehouseService entityService)
+        {
+            _entityService = entityService;
+        }
+
+        [HttpGet("GetByPage")]
+        public async Task<IActionResult> GetByPage([FromQuery] FilteredPagination paging)
+        {
+            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var result = await _entityService.GetByPage(userClaims, paging);
+            return Ok(result);
+        }
+
+        [HttpGet("{id}")]
+        public async Task<IActionResult> GetData(int id)
+        {
+            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var result = await _entityService.GetById(userClaims, id);
+            return Ok(result);
+        }
+
+        [HttpPost]
+        public async Task<IActionResult> SaveData(PhysicalWarehouseRequest data)
+        {
+            var userClaims = GetUserClaims(functionCode, 1).data as UserClaims;
+            if (!ModelState.IsValid)
+            {
+                throw new CommonException("Không hợp lệ!", 400);
+            }
+            var result = await _entityService.SaveData(userClaims, data);
+            return Ok(result);
+        }
+
+        [HttpDelete("{id}")]
+        public async Task<IActionResult> DeleteData(int id)
+        {
+            var userClaims = GetUserClaims(functionCode, 3).data as UserClaims;
+            var result = await _entityService.DeleteData(userClaims, id);
+            return Ok(result);
+        }
+
+    }
+}

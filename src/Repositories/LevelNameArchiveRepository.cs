@@ -1,0 +1,16 @@
+using ALSAVAN.Ocr.Api.Entities;
+using ALSAVAN.Ocr.Api.Persistence;
+using ALSAVAN.Ocr.Api.Repositories.Interfaces;
+using ALSAVAN.Shared.Common.Bases.Repositories;
+
+namespace ALSAVAN.Ocr.Api.Repositories
+{
+    public class LevelNameArchiveRepository : AsyncGenericRepository<LevelNameArchive, Guid>, ILevelNameArchiveRepository
+    {
+        private readonly ALSAVANDbContext _context;
+        public LevelNameArchiveRepository(ALSAVANDbContext context) : base(context)
+        {
+            _context = context;
+        }
+    }
+}

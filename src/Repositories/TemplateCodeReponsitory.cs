@@ -1,0 +1,15 @@
+using ALSAVAN.Ocr.Api.Entities;
+using ALSAVAN.Ocr.Api.Persistence;
+using ALSAVAN.Ocr.Api.Repositories.Interfaces;
+using ALSAVAN.Shared.Common.Bases.Repositories;
+
+namespace ALSAVAN.Ocr.Api.Repositories;
+
+public class TemplateCodeReponsitory : AsyncGenericRepository<TemplateCode, int>, ITemplateCodeRepository
+{
+    private readonly ALSAVANDbContext _context;
+    public TemplateCodeReponsitory(ALSAVANDbContext context) : base(context)
+    {
+        _context = context;
+    }
+}

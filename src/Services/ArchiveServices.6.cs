@@ -1,0 +1,717 @@
+using Amazon.Runtime;
+using Amazon.S3;
+using Amazon.S3.Model;
+using ALSAVAN.Ocr.Api.Entities;
+using ALSAVAN.Ocr.Api.Models.Data;
+using ALSAVAN.Ocr.Api.Persistence;
+using ALSAVAN.Ocr.Api.Repositories.Interfaces;
+using ALSAVAN.Ocr.Api.Services.Interfaces;
+using ALSAVAN.Shared.Common.Bases.Exceptions;
+using ALSAVAN.Shared.Common.Constants;
+using ALSAVAN.Shared.Common.Enums;
+using ALSAVAN.Shared.Common.Interfaces.Repository;
+using ALSAVAN.Shared.Common.ViewModels.Common;
+using ALSAVAN.Shared.Common.ViewModels.Dto;
+using Microsoft.EntityFrameworkCore;
+using Minio;
+using Minio.DataModel;
+using Minio.DataModel.Args;
+using Npgsql;
+using NPOI.HSSF.Record;
+using NPOI.SS.UserModel;
+using Org.BouncyCastle.Utilities;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Net;
+using System.Threading.Tasks;
+using static ALSAVAN.Shared.Common.Enums.ApiEnums;
+using JsonConvert = Newtonsoft.Json.JsonConvert;
+namespace ALSAVAN.Ocr.Api.Services
+{
+    public partial class ArchiveServices : IArchiveService
+    {
+        private ArchiveRespone GetSubFoldersV2(int id, UserClaims userClaims)
+        {
+            var out1 = new ArchiveRespone();
+            string connectionString = _configuration["ConnectionStrings:DefaultConnection"];
+            using (var connection = new NpgsqlConnection(connectionString))
+            {
+                connection.Open();
+                using (var command = new NpgsqlCommand("select * from get_folders_v2(@p1, @p2, @p3)", connection))
+                {
+                    command.Parameters.AddWithValue("p1", id);
+                    command.Parameters.AddWithValue("p2", userClaims.companyId);
+                    command.Parameters.AddWithValue("p3", userClaims.userId);
+                    using (var reader = command.ExecuteReader(CommandBehavior.Default))
+                    {
+                        if (reader.Read())
+                        {
+                            string resultJson = reader.GetString(0);
+                            out1 = JsonConvert.DeserializeObject<ArchiveRespone>(resultJson);
+                        }
+                        return out1;
+                    }
+                }
+            }
+        }
+
+        private string GetSortKey(string input)
+        {
+            if (string.IsNullOrWhiteSpace(input)) return "1_";
+            var c = input.Trim().ToLowerInvariant();
+            if (char.IsDigit(c[0])) return "0_" + c;       // 2. Nếu là số -> Lên đầu
+            return "1_" + c;   // 3. Nếu là chữ thường -> Xuống cuối
+        }
+
+        private bool HasDocumentsInThisOrChild(int archiveId)
+        {
+            // Kiểm tra document tồn tại trực tiếp
+            bool anyDoc = _documentRepository.All(true).Any(d => d.FolderId == archiveId);
+            if (anyDoc)
+                return true;
+
+            // Kiểm tra các thư mục con (đệ quy)
+            var children = _archivesRepository.All(true)
+                .Where(a => a.ParentId == archiveId)
+                .ToList();
+
+            foreach (var child in children)
+            {
+                if (HasDocumentsInThisOrChild(child.Id))
+                    return true;
+            }
+            return false;
+        }
+
+        private void DeleteSubFoldersRecursively(int parentId, long userId, string fullName)
+        {
+            var subFolders = _archivesRepository.All(true).Where(e => e.ParentId == parentId).ToList();
+            if (subFolders != null)
+            {
+                foreach (var folder in subFolders)
+                {
+                    var documents = _documentRepository.All(true).Where(x => x.FolderId == folder.Id).FirstOrDefault();
+                    DeleteSubFoldersRecursively(folder.Id, userId, fullName);
+                    folder.Status = EntityStatus.DELETED;
+                    folder.UpdatedAt = DateTime.Now;
+                    folder.UpdatedById = userId;
+                    folder.UpdatedBy = fullName;
+                    _archivesRepository.Update(folder);
+                }
+            }
+        }
+
+        private async Task SetPermissionForParentFolder(UserClaims userClaims, int ArchiveId)
+        {
+            Archive parentFolders = _archivesRepository.All(true).AsNoTracking().Where(e => e.Id == ArchiveId).FirstOrDefault();
+            if (parentFolders != null)
+            {
+                List<Archive> listChilds = _archivesRepository.All(true).AsNoTracking().Where(e => e.ParentId == ArchiveId).ToList();
+                var listMain = new List<long>()
+                {
+                    userClaims.userId
+                };
+                foreach (var item in listChilds)
+                {
+                    if (item.PermissionUserId != null)
+                    {
+                        listMain = listMain.Union(item.PermissionUserId).ToList();
+                    }
+                }
+                parentFolders.PermissionUserId = listMain;
+
+                _context.ChangeTracker.Entries<Archive>().Where(e => e.Entity.Id == parentFolders.Id).ToList().ForEach(e => e.State = EntityState.Detached);
+                _context.Entry(parentFolders).State = EntityState.Modified;
+                await _context.SaveChangesAsync();
+
+                if (parentFolders.ParentId != null && parentFolders.ParentId != 0)
+                {
+                    await SetPermissionForParentFolder(userClaims, parentFolders.ParentId ?? -1);
+                }
+            }
+
+        }
+
+        private async Task SetPermissionForSubFolder(ArchiveRequest entity, UserClaims userClaims, int ArchiveId, List<long> listPermissions)
+        {
+            var subFolders = _archivesRepository.All(true).AsNoTracking().Where(e => e.ParentId == ArchiveId).ToList();
+
+            foreach (var folder in subFolders)
+            {
+                var permissionUserId = await SetArchivePermissionUpdate(userClaims, entity, folder.Id);
+
+                folder.PermissionUserId = listPermissions;
+
+                _context.ChangeTracker.Entries<Archive>().Where(e => e.Entity.Id == folder.Id).ToList().ForEach(e => e.State = EntityState.Detached);
+                _context.Entry(folder).State = EntityState.Modified;
+                await _context.SaveChangesAsync();
+
+                await SetPermissionForSubFolder(entity, userClaims, folder.Id, listPermissions);
+            }
+        }
+
+        public async Task<DefaultResponse> DropDown(UserClaims userClaims)
+        {
+            DefaultResponse def = new DefaultResponse();
+            try
+            {
+                List<Archive> list = await _archivesRepository.All(true).Where(p => (userClaims.roleLevel == 1 || p.CompanyId == userClaims.companyId)).ToListAsync();
+                def.data = list;
+                def.meta = new(200, "Thành công!");
+            }
+            catch (Exception)
+            {
+                def.meta = new(500, ApiConstants.MessageResource.ERROR_500_MESSAGE);
+            }
+            return def;
+        }
+
+        private string BuildFullPathForExistingArchive(Archive archive, Dictionary<int, Archive> allArchivesMap)
+        {
+            Stack<string> pathStack = new Stack<string>();
+            var current = archive;
+
+            while (current != null)
+            {
+                pathStack.Push(current.Name);
+                if (current.ParentId.HasValue && allArchivesMap.TryGetValue(current.ParentId.Value, out var parent))
+                {
+                    current = parent;
+                }
+                else
+                {
+                    current = null;
+                }
+            }
+
+            // Join the stack elements with '/' to form the full path, ensuring it ends with '/'.
+            return string.Join("/", pathStack) + "/";
+        }
+
+        public async Task<DefaultResponse> SynchronizeDataFromS3(UserClaims userClaims, byte type)
+        {
+
+            DefaultResponse def = new DefaultResponse();
+            try
+            {
+                var configS3 = GetS3Config(userClaims, type);
+                var bucketName = configS3.BucketName;
+                var accessKey = configS3.AccessKey;
+                var secretKey = configS3.SecretKey;
+                var endpoint = configS3.EndPoint;
+                var config = new AmazonS3Config
+                {
+                    ServiceURL = endpoint,
+                    ForcePathStyle = true,
+                    MaxErrorRetry = 3,
+                    Timeout = TimeSpan.FromMinutes(30),
+                    ReadWriteTimeout = TimeSpan.FromMinutes(30)
+                };
+                var client = new Amazon.S3.AmazonS3Client(configS3.AccessKey, configS3.SecretKey, config);
+
+                List<Archive> lstArchive = await _archivesRepository.All(true).AsNoTracking().Where(p => p.Type == type && (userClaims.roleLevel == 1 || p.CompanyId == userClaims.companyId)).ToListAsync();
+                HashSet<int> lstArchiveId = lstArchive.Select(e => e.Id).ToHashSet();
+
+                List<Document> lstDocument = await _documentRepository.All(true).AsNoTracking().Where(p => p.FolderId.HasValue && lstArchiveId.Contains(p.FolderId.Value)
+                && (userClaims.roleLevel == 1 || p.CompanyId == userClaims.companyId)).ToListAsync();
+
+
+                // 1️⃣ Khởi tạo các structure tạm cho tree FS↔DB
+                // 2. Khởi tạo structure tạm
+                var archiveLookup = new ConcurrentDictionary<string, TempArchiveEntry>();
+                
+                var allArchivesMap = lstArchive.ToDictionary(a => a.Id);
+                
+
+                foreach (var a in lstArchive)
+                {
+                    // Callthe function to get the full path for the current archive.
+                    string fullPathKey = BuildFullPathForExistingArchive(a, allArchivesMap);
+
+                    TempArchiveEntry temp = new()
+                    {
+                        TempId = Guid.NewGuid(),
+                        LookupKey = fullPathKey,
+                        Archive = a,
+                        IsExisting = true
+                    };
+                    // Use the full path as the unique key to avoid collisions.
+                    archiveLookup.TryAdd(fullPathKey, temp);
+                }
+
+                var documentLookup = new ConcurrentDictionary<string, Document>();
+                foreach (var d in lstDocument)
+                {
+                    string key = $"{d.FileName}|{d.FolderId}|{d.CompanyId}";
+                    documentLookup.TryAdd(key, d);
+                }
+
+                var tempArchivesToInsert = new ConcurrentBag<TempArchiveEntry>();
+                var tempDocumentsToInsert = new ConcurrentBag<TempDocumentEntry>();
+                var tempArchivePermissionsToInsert = new ConcurrentBag<PermissionArchivePair>();
+                var archivesToUpdate = new ConcurrentBag<Archive>();
+
+                // 3. Duyệt Minio
+                await BuildTreeFromS3(client, bucketName, "", null, userClaims, type,
+                    archiveLookup, documentLookup, tempArchivesToInsert, tempDocumentsToInsert,
+                    tempArchivePermissionsToInsert, archivesToUpdate
+                );
+
+                await PersistAndResolveAsync(
+                    tempArchivesToInsert, tempArchivePermissionsToInsert, tempDocumentsToInsert,
+                    archiveLookup, archivesToUpdate, userClaims, type
+                );
+
+                _context.SyncHistories.Add(new SyncHistory
+                {
+                    SyncDate = DateTime.Now,
+                    SyncByUser = userClaims.fullName,
+                    SyncByUserId = userClaims.userId,
+                    CompanyId = userClaims.companyId,
+                    Type = type
+                });
+                await _context.SaveChangesAsync();
+
+                def.meta = new(200, "Đồng bộ hoàn tất.");
+            }
+
+            catch (Exception ex)
+            {
+                def.meta = new(500, "Có lỗi xảy ra: " + ex.Message);
+                _logger.LogError(ex, "Error in SynchronizeDataFromS3");
+
+            }
+            LogAction(userClaims.userId, userClaims.fullName, userClaims.companyId, "Đồng bộ dữ liệu", ApiEnums.Action.UPDATE, def.meta.error_code);
+            return def;
+        }
+        private async Task BuildTreeFromS3(
+    Amazon.S3.AmazonS3Client client,
+    string bucketName,
+    string prefix,
+    Guid? parentTempId,
+    UserClaims userClaims,
+    byte type,
+    ConcurrentDictionary<string, TempArchiveEntry> archiveLookup,
+    ConcurrentDictionary<string, Document> documentLookup,
+    ConcurrentBag<TempArchiveEntry> tempArchivesToInsert,
+    ConcurrentBag<TempDocumentEntry> tempDocumentsToInsert,
+    ConcurrentBag<PermissionArchivePair> tempArchivePermissionsToInsert,
+    ConcurrentBag<Archive> archivesToUpdate
+)
+        {
+            // Liệt kê folder/file ở prefix hiện tại
+            var request = new ListObjectsV2Request
+            {
+                BucketName = bucketName,
+                Prefix = prefix,
+                Delimiter = "/"
+            };
+            var response = await client.ListObjectsV2Async(request);
+
+            // 1) Xử lý thư mục con
+            foreach (var subFolder in response.CommonPrefixes)
+            {
+                string folderName = subFolder.TrimEnd('/').Split('/').Last();
+                // 1.1) Nếu folderName là GUID => bỏ qua, không tạo thư mục
+                if (Guid.TryParse(folderName, out _))
+                {
+                    continue;
+                }
+                string fullPath = subFolder.TrimEnd('/') + "/";
+
+                // Check trong dictionary
+                if (archiveLookup.TryGetValue(fullPath, out var foundEntry))
+                {
+                    if (foundEntry.IsExisting)
+                    {
+                        var existingArchive = foundEntry.Archive;
+                        bool changed = false;
+                        if (existingArchive.Name != folderName)
+                        {
+                            existingArchive.Name = folderName;
+                            changed = true;
+                        }
+                        if (changed)
+                        {
+                            archivesToUpdate.Add(existingArchive);
+                        }
+                    }
+                    else
+                    {
+                        var archiveNew = foundEntry.Archive;
+                        if (archiveNew != null)
+                        {
+                            archiveNew.Name = folderName;
+                        }
+                    }
+                }
+                else
+                {
+                    Dictionary<long, List<long>> userPermission = new Dictionary<long, List<long>>();
+                    var permissionArchive = CreateArchivePermission(null, userClaims, [userClaims.userId]);
+                    var userGroup = await _context.UserGroups.Where(e => e.UserIds.Contains(userClaims.userId)).FirstOrDefaultAsync();
+                    userPermission.Add(userClaims.userId, new List<long>()
+                    {
+                        userClaims.userId
+                    });
+                    if (userGroup != null)
+                    {
+                        // Add quyền cho thư mục cho nhóm
+
+                        foreach (var groupUserId in userGroup.UserIds)
+                        {
+                            if (groupUserId != userClaims.userId)
+                            {
+                                var permissionPersonGroup = CreateArchivePermission(null, userClaims, [groupUserId]);
+                                tempArchivePermissionsToInsert.Add(new PermissionArchivePair { PermissionModel = permissionPersonGroup, userId = groupUserId });
+                                userPermission.Add(groupUserId, new List<long>() { groupUserId });
+                            }
+                        }
+                        var userWhiteListFolder = await _context.UserGroupWhitelistFolder
+                            .Where(e => e.Status == EntityStatus.ACTIVE && e.GroupId == userGroup.Id && e.Type == type && e.IsAll == false).Select(e => e.ArchiveId).FirstOrDefaultAsync();
+                        if (userWhiteListFolder != null)
+                        {
+                            if (userWhiteListFolder.Contains(fullPath))
+                            {
+                                // Add quyền cho thư mục cho nhóm
+                                foreach (var groupUserId in userGroup.UserIds)
+                                {
+                                    if (groupUserId != userClaims.userId)
+                                    {
+                                        var permissionPersonGroup = CreateArchivePermission(null, userClaims, [groupUserId]);
+                                        tempArchivePermissionsToInsert.Add(new PermissionArchivePair { PermissionModel = permissionPersonGroup, userId = groupUserId });
+                                        userPermission.Add(groupUserId, new List<long>() { groupUserId });
+                                    }
+                                }
+                                userPermission[userClaims.userId].AddRange(userGroup.UserIds);
+                            }
+                        }
+                        userPermission[userClaims.userId] = userPermission[userClaims.userId].GroupBy(e => e).Select(e => e.Key).ToList();
+                    }
+
+
+                    // Tạo entry mới
+                    var newTempArchive = new TempArchiveEntry
+                    {
+                        TempId = Guid.NewGuid(),
+                        LookupKey = fullPath,
+                        Archive = new Archive
+                        {
+                            Name = folderName,
+                            CompanyId = userClaims.companyId,
+                            Code = folderName,
+
+                            // parent => nếu có parentTempId, chúng ta sẽ tìm entry cha
+                            ParentId = null, // Tạm để null, hoặc sẽ thiết lập tạm
+                            Type = type,
+                            Status = EntityStatus.ACTIVE,
+                            Password = "Abc@1234",
+                            CreatedById = userClaims.userId,
+                            CreatedBy = userClaims.fullName,
+                            CreatedAt = DateTime.Now,
+                            UpdatedById = userClaims.userId,
+                            UpdatedBy = userClaims.fullName,
+                            UpdatedAt = DateTime.Now,
+                            ArchivePermissionId = permissionArchive.Id,
+                        },
+                        IsExisting = false,
+                        TempParentTempId = parentTempId,  // Gán luôn TempParentTempId
+                        UserPermissions = userPermission
+                    };
+
+                    // Gán Level
+                    if (parentTempId == null)
+                    {
+                        newTempArchive.Archive.Level = 1;
+                    }
+                    else
+                    {
+                        // tìm trong lookup
+                        var parentEntry = archiveLookup.Values.FirstOrDefault(e => e.TempId == parentTempId);
+                        if (parentEntry != null)
+                        {
+                            newTempArchive.Archive.Level = (parentEntry.Archive.Level ?? 0) + 1;
+                        }
+                    }
+
+                    if (!archiveLookup.TryAdd(fullPath, newTempArchive))
+                    {
+                        if (archiveLookup.TryGetValue(fullPath, out var existingEntry))
+                        {
+                            _logger.LogError($"[SyncData] Duplicate or hash collision with path: {fullPath}");
+                            Console.WriteLine("Duplicate or hash issue with key: " + fullPath);
+                        }
+                        continue;
+                    }
+                    tempArchivesToInsert.Add(newTempArchive);
+
+
+                    // Xây luôn quan hệ parent (liên kết DB) bằng TempId
+                    // Vì lần sau (khi insert DB), EF sẽ sort sao cho parent có ID trước child,
+                    // nên set parentEntry.Archive.Id là ok
+                    if (parentTempId != null)
+                    {
+                        // Tìm parentEntry
+                        var parentEntry = archiveLookup.Values.FirstOrDefault(e => e.TempId == parentTempId);
+                        if (parentEntry != null)
+                        {
+                            // parentEntry có thể chưa Save => Id=0 => nhưng EF sẽ fix-tool
+                            // Tạm gán 1 cái property Child => EF Navigation
+                            parentEntry.Archive.Children.Add(newTempArchive.Archive);
+                        }
+                    }
+                }
+
+                // 1.2) Đệ quy scanning sub-prefix
+                await BuildTreeFromS3(
+                    client,
+                    bucketName,
+                    subFolder, // sub prefix
+                    archiveLookup[fullPath].TempId, // parentTempId
+                    userClaims,
+                    type,
+                    archiveLookup,
+                    documentLookup,
+                    tempArchivesToInsert,
+                    tempDocumentsToInsert,
+                    tempArchivePermissionsToInsert,
+                    archivesToUpdate
+                );
+            }
+
+            // 2) Xử lý file ở prefix hiện tại
+            var lstFile = response.S3Objects
+                .Where(e => !e.Key.EndsWith("/"))
+                .Select(e => e.Key.Split("/").Last())
+                .ToList();
+
+            foreach (var fileName in lstFile)
+            {
+                // Bỏ qua file .meta
+                if (fileName.Contains(".meta"))
+                {
+                    continue;
+                }
+
+                string key = $"{fileName}|{archiveLookup[prefix].TempId}|{userClaims.companyId}";
+                if (!documentLookup.ContainsKey(key))
+                {
+                    // Tạo TempDocumentEntry -> push vào ConcurrentBag
+                    var newTempDoc = new TempDocumentEntry
+                    {
+                        Document = new Document
+                        {
+                            FileName = fileName,
+                            FileUrl = "",
+                            CompanyId = userClaims.companyId,
+                            FolderId = null,       // Tạm null, sẽ gán ID khi persist
+                            TempFolderId = parentTempId, // parentTempId chính là archiveLookup[prefix].TempId
+                            Source = Source.SYSTEM,
+                            Status = DocumentStatus.UPLOAD,
+                            Version = 1,
+                            CreatedById = userClaims.userId,
+                            CreatedBy = userClaims.fullName,
+                            CreatedAt = DateTime.Now,
+                            UpdatedById = userClaims.userId,
+                            UpdatedBy = userClaims.fullName,
+                            UpdatedAt = DateTime.Now,
+                            BoxId = default
+                        }
+                    };
+
+                    tempDocumentsToInsert.Add(newTempDoc);
+                    // Lưu key tạm để tránh insert lặp (nếu cần)
+                    documentLookup.TryAdd(key, newTempDoc.Document);
+                }
+            }
+        }
+
+
+        private ArchivesPermission CreateArchivePermission(Archive archive, UserClaims userClaims, List<long> permissionTypeId)
+        {
+            if (archive == null) throw new ArgumentNullException(nameof(archive));
+            var archivePermission = new ArchivesPermission
+            {
+                Id = Guid.NewGuid(),
+                ArchivePermission = "111110000",
+                DocumentPermissionsInArchive = "11011",
+                PermissionType = ApiEnums.PermissionType.USER,
+                DocumentUserType = ApiEnums.DocumentUserType.CREATED_BY_ME,
+                PermissionUserId = permissionTypeId?.ToList(),
+                PermissionTypeId = permissionTypeId?.ToList(),
+                CompanyId = userClaims.companyId,
+                CreatedAt = DateTime.Now,
+                UpdatedAt = DateTime.Now,
+                CreatedById = userClaims.userId,
+                UpdatedById = userClaims.userId,
+                CreatedBy = userClaims.fullName,
+                UpdatedBy = userClaims.fullName,
+                Status = EntityStatus.ACTIVE,
+            };
+            return archivePermission;
+        }
+
+        private async Task PersistAndResolveAsync(
+            ConcurrentBag<TempArchiveEntry> tempArchivesToInsert,
+            ConcurrentBag<PermissionArchivePair> tempArchivePermissionsToInsert,
+            ConcurrentBag<TempDocumentEntry> tempDocumentsToInsert,
+            ConcurrentDictionary<string, TempArchiveEntry> archiveLookup,
+            ConcurrentBag<Archive> archivesToUpdate,
+            UserClaims userClaims,
+            byte type
+        )
+        {
+            var strategy = _context.Database.CreateExecutionStrategy();
+
+            await strategy.ExecuteAsync(async () =>
+            {
+                using (var transaction = await _context.Database.BeginTransactionAsync())
+                {
+                    try
+                    {
+                        // === 1) Thêm các Archive mới ===
+                        if (tempArchivesToInsert.Any())
+                        {
+                            foreach (var tempAr in tempArchivesToInsert)
+                            {
+                                // Gán quan hệ hiện có nếu cần
+                                if (tempAr.TempParentTempId.HasValue)
+                                {
+                                    var parentEntry = archiveLookup.Values
+                                        .FirstOrDefault(e => e.TempId == tempAr.TempParentTempId.Value);
+                                    if (parentEntry != null)
+                                        tempAr.Archive.Parent = parentEntry.Archive;
+                                }
+                                _context.Archives.Add(tempAr.Archive);
+                            }
+                            await _context.SaveChangesAsync();
+
+                            foreach (var pair in tempArchivePermissionsToInsert)
+                            {
+                                _context.ArchivePermissions.Add(pair.PermissionModel);
+                            }
+                            await _context.SaveChangesAsync();
+
+                            foreach (var tempAr in tempArchivesToInsert)
+                            {
+                                int? parentDbId = null;
+                                // 1. Kiểm tra parent
+                                if (tempAr.TempParentTempId.HasValue)
+                                {
+                                    var parantT = archiveLookup.Values.FirstOrDefault(p => p.TempId == tempAr.TempParentTempId);
+                                    if (parantT == null)
+                                    {
+                                        Console.WriteLine("Warning: parant null");
+                                    }
+                                    parentDbId = parantT?.Archive?.Id;
+                                }
+                                else
+                                {
+                                    parentDbId = null;
+                                }
+                                // 2. Kiểm tra tempAr.Archive
+                                if (tempAr.Archive == null)
+                                {
+                                    Console.WriteLine("Warning: tempAr.Archive null");
+                                    continue; // bỏ qua bước updates
+                                }
+                                var dbArchive = await _context.Archives.FindAsync(tempAr.Archive.Id);
+                                if (dbArchive != null)
+                                {
+                                    dbArchive.ParentId = parentDbId;
+                                }
+                            }
+                            await _context.SaveChangesAsync();
+                        }
+                        // === 2) Update các archives cũ ===
+                        if (archivesToUpdate.Any())
+                        {
+                            var uniqueArchives = archivesToUpdate
+                                .GroupBy(a => a.Id)
+                                .Select(g => g.First())
+                                .ToList();
+                            _context.Archives.UpdateRange(uniqueArchives);
+                            await _context.SaveChangesAsync();
+                        }
+
+                        // === 3) Thêm Document mới ===
+                        if (tempDocumentsToInsert.Any())
+                        {
+                            HashSet<int?> idCompany = (await _context.Companies.AsNoTracking().ToListAsync()).Select(e => (int?)e.Id).ToHashSet();
+                            foreach (var tempDoc in tempDocumentsToInsert)
+                            {
+                                // Tìm parentId từ archiveLookup nếu cần
+                                if (tempDoc.Document.FolderId == null &&
+                                    archiveLookup.TryGetValue(tempDoc.Document.TempFolderId.ToString(), out var parentEntry))
+                                {
+                                    tempDoc.Document.FolderId = parentEntry.Archive.Id;
+                                }
+                                tempDoc.Document.CompanyId = idCompany.Contains(tempDoc.Document.CompanyId) ? tempDoc.Document.CompanyId : null;
+                                _context.Documents.Add(tempDoc.Document);
+                            }
+                            await _context.SaveChangesAsync();
+                        }
+
+                        // === 4) Commit ===
+                        await transaction.CommitAsync();
+                    }
+                    catch
+                    {
+                        await transaction.RollbackAsync();
+                        throw;
+                    }
+                }
+            });
+        }
+
+        public async Task<DefaultResponse> SetPassWord(UserClaims userClaims, SetPassWordArchiveRequest request)
+        {
+            DefaultResponse def = new DefaultResponse();
+            try
+            {
+                def.meta = new(200, "Thành công!");
+                var Cur = await _archivesRepository.GetByKeyAsync(request.Id, true);
+                if (Cur == null)
+                {
+                    throw new CommonException(ApiConstants.MessageResource.NOT_FOUND_UPDATE_MESSAGE, 404);
+                }
+                if (Cur.Password != request.OldPassword && request.OldPassword != null)
+                {
+                    throw new CommonException("Mật khẩu cũ không chính xác!", 400);
+                }
+                Cur.Password = request.Password;
+                Cur.UpdatedBy = userClaims.fullName;
+                Cur.UpdatedById = userClaims.userId;
+                Cur.UpdatedAt = DateTime.Now;
+                _archivesRepository.Update(Cur);
+
+                if (request.SetPasswordForSub == true)
+                {
+                    SetPassWordForSub(request.Id, userClaims.userId, userClaims.fullName, request.Password);
+                }
+                _unitOfWork.CommitChanges();
+            }
+            catch (Exception)
+            {
+                def.meta = new(500, ApiConstants.MessageResource.ERROR_500_MESSAGE);
+            }
+            LogAction(userClaims.userId, userClaims.fullName, userClaims.companyId, "Tạo mật khẩu thư mục", ApiEnums.Action.CREATE, def.meta.error_code);
+            return def;
+        }
+
+        private void SetPassWordForSub(int parentId, long userId, string fullName, string password)
+        {
+            var subFolders = _archivesRepository.All(true).Where(e => e.ParentId == parentId).ToList();
+            foreach (var folder in subFolders)
+            {
+                SetPassWordForSub(folder.Id, userId, fullName, password);
+                folder.Password = password;
+                folder.UpdatedAt = DateTime.Now;
+                folder.UpdatedById = userId;
+                folder.UpdatedBy = fullName;
+                _archivesRepository.Update(folder);
+            }
+        }
+    }
+}
