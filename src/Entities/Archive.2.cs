@@ -6,7 +6,7 @@ namespace ALSAVAN.Ocr.Api.Entities
     /// <summary>
     /// ParentId is nullable, so an archive may have no parent.
     /// </summary>
-    public class Archive : AbstractEntity<int>
+    public partial class Archive : AbstractEntity<int>
     {
         public string Name { get; set; }
         public int? ParentId { get; set; }
@@ -15,7 +15,6 @@ namespace ALSAVAN.Ocr.Api.Entities
 
         public ApiEnums.DateStoredOn? DataStoredOn { get; set; }
         public string Password { get; set; }
-        public int Level { get; set; }
         public int? NumberFile { get; set; }
         public int? NumberFileOcr { get; set; }
         public int? NumberFileCheck { get; set; }

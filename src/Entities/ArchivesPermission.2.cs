@@ -4,7 +4,7 @@ using static ALSAVAN.Shared.Common.Enums.ApiEnums;
 
 namespace ALSAVAN.Ocr.Api.Entities
 {
-    public class ArchivesPermission : AbstractEntity<Guid>
+    public partial class ArchivesPermission : AbstractEntity<Guid>
     {
         /// <summary>
         /// An int, to match Archive's int key.

@@ -3,7 +3,7 @@ using ALSAVAN.Shared.Common.Enums;
 
 namespace ALSAVAN.Ocr.Api.Entities
 {
-    public class Document : AbstractEntity
+    public partial class Document : AbstractEntity
     {
         public int? FolderId { get; set; }
         public string FileName { get; set; }

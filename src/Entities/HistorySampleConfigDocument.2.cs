@@ -5,7 +5,7 @@ namespace ALSAVAN.Ocr.Api.Entities
     /// <summary>
     /// Stores ConfigJson against SampleConfigDocument's int key. Several rows may share one key.
     /// </summary>
-    public class HistorySampleConfigDocument : AbstractEntity<Guid>
+    public partial class HistorySampleConfigDocument : AbstractEntity<Guid>
     {
         public int SampleConfigDocumentId { get; set; }
 

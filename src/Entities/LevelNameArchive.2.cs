@@ -5,7 +5,7 @@ namespace ALSAVAN.Ocr.Api.Entities;
 /// <summary>
 /// Level is an int, matching the type of Archive.Level.
 /// </summary>
-public class LevelNameArchive : AbstractEntity<Guid>
+public partial class LevelNameArchive : AbstractEntity<Guid>
 {
     public string Code { get; set; }
     public string HeaderName { get; set; }

@@ -5,7 +5,7 @@ namespace ALSAVAN.Ocr.Api.Entities
     /// <summary>
     /// Int key, matching Archive.PhysicalWareHouseId and PhysicalWarehouseItem.PhysicalWarehouseId.
     /// </summary>
-    public class PhysicalWarehouse : AbstractEntity<int>
+    public partial class PhysicalWarehouse : AbstractEntity<int>
     {
         public string Code { get; set; }
 

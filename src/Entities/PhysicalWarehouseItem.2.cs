@@ -3,7 +3,7 @@ using ALSAVAN.Shared.Common.Enums;
 
 namespace ALSAVAN.Ocr.Api.Entities
 {
-    public class PhysicalWarehouseItem : AbstractEntity<Guid>
+    public partial class PhysicalWarehouseItem : AbstractEntity<Guid>
     {
         public int? PhysicalWarehouseId { get; set; }
 

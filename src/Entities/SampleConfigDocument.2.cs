@@ -3,7 +3,7 @@ using ALSAVAN.Shared.Common.Enums;
 
 namespace ALSAVAN.Ocr.Api.Entities;
 
-public class SampleConfigDocument : AbstractEntity<int>
+public partial class SampleConfigDocument : AbstractEntity<int>
 {
     public string Name { get; set; }
 

@@ -3,7 +3,7 @@ using ALSAVAN.Shared.Common.Enums;
 
 namespace ALSAVAN.Ocr.Api.Entities
 {
-    public class SampleConfigItemDocument : AbstractEntity<Guid>
+    public partial class SampleConfigItemDocument : AbstractEntity<Guid>
     {
         public int? SampleConfigDocumentId { get; set; }
 
@@ -18,7 +18,6 @@ namespace ALSAVAN.Ocr.Api.Entities
         public string Note { get; set; }
 
         public Guid? GroupId { get; set; }
-
 
         /// <summary>
         /// Required and IsSearch default to true, so new fields are mandatory and searchable unless

@@ -83,7 +83,13 @@ public class ALSAVANDbContext : DbContext
             entity.SetTableName(entity.GetTableName().ToLower());
 
             foreach (var property in entity.GetProperties())
+            {
                 property.SetColumnName(property.GetColumnName().ToLower());
+                // The code writes local times (DateTime.Now), which Npgsql takes only for
+                // timestamp without time zone.
+                if (property.ClrType == typeof(DateTime) || property.ClrType == typeof(DateTime?))
+                    property.SetColumnType("timestamp without time zone");
+            }
 
             // Primary keys, foreign key constraints and indexes are renamed as well as tables and
             // columns. Migrations therefore create every object under a lowercase name.

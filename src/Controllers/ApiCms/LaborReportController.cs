@@ -1,5 +1,4 @@
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Services.Implements;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases;
 using ALSAVAN.Shared.Common.Bases.Exceptions;

@@ -1,6 +1,5 @@
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Services.Implements;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases;
 using ALSAVAN.Shared.Common.Bases.Exceptions;

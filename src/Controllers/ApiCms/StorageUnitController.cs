@@ -1,9 +1,7 @@
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
-using ALSAVAN.Shared.Common.Utils;
 using ALSAVAN.Shared.Common.ViewModels.Common;
-using ALSAVAN.Shared.Common.ViewModels.Request;
 
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;

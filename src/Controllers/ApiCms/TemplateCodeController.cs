@@ -1,8 +1,6 @@
-using ALSAVAN.Ocr.Api.Model;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
-using ALSAVAN.Shared.Common.Utils;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 
 using Microsoft.AspNetCore.Authorization;
@@ -11,7 +9,6 @@ using Microsoft.Extensions.Options;
 
 using Serilog;
 
-using static ALSAVAN.Shared.Common.ViewModels.Enum.RequestEnum;
 
 namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
 {

@@ -1,4 +1,3 @@
-using DevExpress.Data.Async.Helpers;
 
 namespace ALSAVAN.Ocr.Api.Models.Data;
 

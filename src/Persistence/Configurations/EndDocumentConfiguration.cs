@@ -1,5 +1,6 @@
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Shared.Common.Bases.Configurations;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
 namespace ALSAVAN.Ocr.Api.Persistence.Configurations;

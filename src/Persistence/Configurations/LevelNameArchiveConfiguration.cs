@@ -1,5 +1,6 @@
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Shared.Common.Bases.Configurations;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
 namespace ALSAVAN.Ocr.Api.Persistence.Configurations;
@@ -10,10 +11,10 @@ namespace ALSAVAN.Ocr.Api.Persistence.Configurations;
 /// </summary>
 public class LevelNameArchiveConfiguration: EntityBaseConfiguration<LevelNameArchive, Guid>
 {
-    public virtual void Configure(EntityTypeBuilder<LevelNameArchive> builder)
+    public override void Configure(EntityTypeBuilder<LevelNameArchive> builder)
     {
         base.Configure(builder);
-        builder.ToTable("LevelNameArchive");
+        builder.ToTable("LevelNamesArchives");
         
         builder.Property(e => e.HeaderName)
             .HasMaxLength(250).IsRequired();

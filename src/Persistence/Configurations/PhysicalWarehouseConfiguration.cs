@@ -1,5 +1,6 @@
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Shared.Common.Bases.Configurations;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
 namespace ALSAVAN.Ocr.Api.Persistence.Configurations;
@@ -9,7 +10,7 @@ namespace ALSAVAN.Ocr.Api.Persistence.Configurations;
 /// </summary>
 public class PhysicalWarehouseConfiguration: EntityBaseConfiguration<PhysicalWarehouse, int>
 {
-    public virtual void Configure(EntityTypeBuilder<PhysicalWarehouse> builder)
+    public override void Configure(EntityTypeBuilder<PhysicalWarehouse> builder)
     {
         base.Configure(builder);
         builder.ToTable("PhysicalWarehouses");

@@ -1,5 +1,6 @@
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Shared.Common.Bases.Configurations;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
 namespace ALSAVAN.Ocr.Api.Persistence.Configurations;
@@ -10,7 +11,7 @@ namespace ALSAVAN.Ocr.Api.Persistence.Configurations;
 /// </summary>
 public class PhysicalWarehouseItemConfiguration: EntityBaseConfiguration<PhysicalWarehouseItem, Guid>
 {
-    public virtual void Configure(EntityTypeBuilder<PhysicalWarehouseItem> builder)
+    public override void Configure(EntityTypeBuilder<PhysicalWarehouseItem> builder)
     {
         base.Configure(builder);
         builder.ToTable("PhysicalWarehouseItems");

@@ -3,7 +3,6 @@ using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
 using Microsoft.AspNetCore.Http;
-using static ALSAVAN.Ocr.Api.Services.ArchiveService;
 
 namespace ALSAVAN.Ocr.Api.Services.Interfaces
 {

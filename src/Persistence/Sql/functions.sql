@@ -1,0 +1,1 @@
+-- PostgreSQL functions that the services call by name.

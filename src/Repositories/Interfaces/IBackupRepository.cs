@@ -1,0 +1,8 @@
+using ALSAVAN.Ocr.Api.Entities;
+using ALSAVAN.Shared.Common.Interfaces.Repository;
+
+namespace ALSAVAN.Ocr.Api.Repositories.Interfaces;
+
+public interface IBackupRepository : IAsyncGenericRepository<Backup, int>
+{
+}

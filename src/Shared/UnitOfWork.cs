@@ -1,0 +1,41 @@
+using System.Data;
+using ALSAVAN.Shared.Common.Interfaces.Repository;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+
+namespace ALSAVAN.Shared.Common.Bases.Repositories;
+
+/// <summary>Saves what the repositories of one request track, in one DbContext.</summary>
+public class UnitOfWork : IUnitOfWork
+{
+    private readonly DbContext _dbContext;
+    private IDbContextTransaction _transaction;
+
+    public UnitOfWork(DbContext dbContext)
+    {
+        _dbContext = dbContext;
+    }
+
+    public Task<int> CommitChangesAsync() => _dbContext.SaveChangesAsync();
+
+    public int CommitChanges() => _dbContext.SaveChanges();
+
+    public void BeginTransaction(IsolationLevel isolationLevel)
+    {
+        _transaction = _dbContext.Database.BeginTransaction(isolationLevel);
+    }
+
+    public void CommitTransaction()
+    {
+        _transaction?.Commit();
+        _transaction?.Dispose();
+        _transaction = null;
+    }
+
+    public void RollbackTransaction()
+    {
+        _transaction?.Rollback();
+        _transaction?.Dispose();
+        _transaction = null;
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for the outside HTTP services of the OCR API; README "Stand-ins" names each endpoint.
+using Stubs.Services;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Services.AddHttpClient();
+var app = builder.Build();
+
+SignIn.Map(app);
+
+app.Run();
+
+public partial class Program
+{
+}
