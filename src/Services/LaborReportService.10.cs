@@ -61,7 +61,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 // Status 99 marks deleted entries; they are excluded from items, headers and unit
                 // prices alike.
-                attendanceItemsQuery = attendanceItemsQuery.Where(p => p.Status != 99);
+                attendanceItemsQuery = attendanceItemsQuery.Where(p => (int)p.Status != 99);
 
                 // Lọc theo khoảng thời gian
                 documentsInMonth = documentsInMonth.Where(p =>
@@ -104,7 +104,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 // STEP 2: Lấy dữ liệu chấm công từ AttendanceItem
                 var validAttendanceIds = _attendanceRepo.All(true)
                     .Where(a => a.CompanyId == userClaims.companyId)
-                    .Where(att => att.Status != 99 &&
+                    .Where(att => (int)att.Status != 99 &&
                                   att.Type == (request.Type ?? 1) &&
                                   att.WorkDate >= request.StartDate &&
                                   att.WorkDate <= request.EndDate)
@@ -145,7 +145,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     // Loaded as a list and searched per row; a deleted or missing unit price
                     // leaves the row with zero price, empty shift and zero amount.
                     var unitPriceDict = _unitPriceItemRepo.All(true)
-                        .Where(upi => unitPriceItemIds.Contains(upi.Id) && upi.Status != 99)
+                        .Where(upi => unitPriceItemIds.Contains(upi.Id) && (int)upi.Status != 99)
                         .Select(upi => new
                         {
                             upi.Id,

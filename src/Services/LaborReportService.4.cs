@@ -36,8 +36,8 @@ namespace ALSAVAN.Ocr.Api.Services
                     .Where(join => join.a.Type == (request.Type ?? 1))
                     .Select(join => join.d)
                     .Where(d =>
-                        d.Status != 99
-                        && d.OcrStatus == (int)ApiEnums.StatusOcr.SUCCESS
+                        (int)d.Status != 99
+                        && d.OcrStatus == ApiEnums.StatusOcr.SUCCESS
                     )
                     .Where(d => d.UpdatedAt.Date >= request.StartDate && d.UpdatedAt.Date <= request.EndDate);
 
@@ -80,10 +80,10 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 // B2. Lấy dữ liệu chấm công trong khoảng thời gian
                 var attendanceItems = await _attendanceItemRepo.All()
-                    .Where(ai => ai.Status != 99 && ai.CompanyId == userClaims.companyId)
+                    .Where(ai => (int)ai.Status != 99 && ai.CompanyId == userClaims.companyId)
                     .Where(ai => request.UserId.HasValue ? ai.UserId == request.UserId.Value : true)
                     .Join(_attendanceRepo.All()
-                    .Where(a => a.Status != 99 && a.WorkDate.Date >= request.StartDate && a.WorkDate.Date <= request.EndDate),
+                    .Where(a => (int)a.Status != 99 && a.WorkDate.Date >= request.StartDate && a.WorkDate.Date <= request.EndDate),
                           ai => ai.AttendanceId,
                           a => a.Id,
                           (ai, a) => new
@@ -110,7 +110,7 @@ namespace ALSAVAN.Ocr.Api.Services
                         UserId = g.Key,
                         TotalHours = g.Sum(x =>
                             x.HourStart.HasValue && x.HourEnd.HasValue
-                            ? ((x.HourEnd.Value.TotalHours - x.HourStart.Value.TotalHours) - (x.LunchBreak ?? 0)) * 2
+                            ? ((x.HourEnd.Value.TotalHours - x.HourStart.Value.TotalHours) - (x.LunchBreak ?? 0))
                             : 0)
                     })
                     .ToList();

@@ -1,13 +1,10 @@
 using AutoMapper;
-using ALSAVAN.Ocr.Api.Controllers.Commons;
-using ALSAVAN.Ocr.Api.DataAccess.Interfaces;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Models;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Enums;
-using ALSAVAN.Shared.Common.Helpers;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
 using Microsoft.AspNetCore.Http;
@@ -77,7 +74,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     .Where(d => 
                         d.UpdatedBy != null &&
                         d.UpdatedById != null &&
-                        d.CheckStatus == (int)ApiEnums.StatusCheck.Approved &&
+                        d.CheckStatus == ApiEnums.StatusCheck.Approved &&
                         d.UpdatedAt >= fromDate &&
                         d.UpdatedAt <= toDate)
                     .ToList()

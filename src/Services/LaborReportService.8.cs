@@ -1,22 +1,16 @@
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
-using ALSAVAN.Shared.Common.Attributes;
 using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
 using Microsoft.EntityFrameworkCore;
-using ALSAVAN.Shared.Queues.Configs;
 using MassTransit;
 using Microsoft.Extensions.Logging;
 using System.Reflection.Metadata;
-using ALSAVAN.Ocr.Api.Subscribers.Consumers;
 using AutoMapper;
-using ALSAVAN.Shared.Common.Extensions;
-using ALSAVAN.Shared.Queues.Messages.Ocr;
 using Microsoft.AspNetCore.StaticFiles;
 using Org.BouncyCastle.Bcpg;
-using ALSAVAN.Shared.Common.Configurations;
 using RabbitMQ.Client;
 using Microsoft.AspNetCore.Connections;
 

@@ -6,6 +6,7 @@ builder.Services.AddHttpClient();
 var app = builder.Build();
 
 SignIn.Map(app);
+Backup.Map(app);
 
 app.Run();
 

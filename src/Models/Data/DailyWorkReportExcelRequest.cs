@@ -1,12 +1,12 @@
 using ALSAVAN.Ocr.Api.Entities;
 namespace ALSAVAN.Ocr.Api.Models.Data;
 /// <summary>
-/// Ids and ListUser are public fields, not properties, and they start out as empty lists.
+/// Ids and ListUser start out as empty lists.
 /// </summary>
 public class DailyWorkReportExcelRequest
 {
-    public List<int> Ids = new List<int>();
-    public List<DailyWorkReportIdNameUser> ListUser = new List<DailyWorkReportIdNameUser>();
+    public List<int> Ids { get; set; } = new List<int>();
+    public List<DailyWorkReportIdNameUser> ListUser { get; set; } = new List<DailyWorkReportIdNameUser>();
 }
 public class DailyWorkReportIdNameUser
 {
