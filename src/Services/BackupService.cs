@@ -308,11 +308,13 @@ namespace ALSAVAN.Ocr.Api.Services
                     else
                     {
                         _logger.LogWarning("Backup record not found for ID: {BackupId}", req.Id);
+                        def.meta = new Meta(404, ALSAVAN.Shared.Common.Constants.ApiConstants.MessageResource.NOT_FOUND_UPDATE_MESSAGE);
                     }
                 }
                 else
                 {
                     _logger.LogWarning("Backup record not found for ID: {BackupId}", req.Id);
+                    def.meta = new Meta(404, ALSAVAN.Shared.Common.Constants.ApiConstants.MessageResource.NOT_FOUND_UPDATE_MESSAGE);
                 }
             }
             catch (Exception ex)

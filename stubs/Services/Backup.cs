@@ -48,17 +48,18 @@ public static class Backup
     {
         var settings = app.Configuration.GetSection("Backup");
         var group = app.MapGroup("/api/backup-service");
+        var logger = app.Logger;
         group.MapPost("/backup", (BackupRequest request, IHttpClientFactory http) =>
-            Accept(request, http, "Backup database", () => DumpDatabase(settings, request)));
+            Accept(request, http, logger, "Backup database", () => DumpDatabase(settings, request)));
         group.MapPost("/clear-minio", (BackupRequest request, IHttpClientFactory http) =>
-            Accept(request, http, "Clear MinIO", () => ClearBucket(settings, request)));
+            Accept(request, http, logger, "Clear MinIO", () => ClearBucket(settings, request)));
         group.MapPost("/clear-postgres-selective", (BackupRequest request, IHttpClientFactory http) =>
-            Accept(request, http, "Clear PostgreSQL", () => ClearRows(settings, request)));
+            Accept(request, http, logger, "Clear PostgreSQL", () => ClearRows(settings, request)));
     }
 
     /// <summary>The API files the status under BackupStatus or ClearStatus by the word "Backup" or
     /// "Clear" in the message.</summary>
-    private static IResult Accept(BackupRequest request, IHttpClientFactory http, string job, Func<Task<object>> work)
+    private static IResult Accept(BackupRequest request, IHttpClientFactory http, ILogger logger, string job, Func<Task<object>> work)
     {
         _ = Task.Run(async () =>
         {
@@ -72,6 +73,7 @@ public static class Backup
             {
                 status = "failed";
                 data = e.Message;
+                logger.LogError(e, "{Job} of run {Id} failed", job, request.id);
             }
             var result = new { Id = request.id, Status = status, Message = $"{job} {status}", Timestamp = DateTime.Now.ToString("o"), Data = data };
             await http.CreateClient().PostAsJsonAsync(request.webhook_url, result);
@@ -106,6 +108,7 @@ public static class Backup
         else
             await body.WriteAsync(dump.ToArray());
         body.Position = 0;
+        var size = body.Length;
 
         var location = (request.location ?? "backup").Trim('/');
         var bucket = location.Split('/')[0];
@@ -114,7 +117,7 @@ public static class Backup
         using var s3 = Client(settings);
         try { await s3.PutBucketAsync(bucket); } catch (AmazonS3Exception) { /* already there */ }
         await s3.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, InputStream = body });
-        return new { bucket, key, size = body.Length };
+        return new { bucket, key, size };
     }
 
     private static async Task<object> ClearBucket(IConfiguration settings, BackupRequest request)
