@@ -6,6 +6,7 @@ using ALSAVAN.Ocr.Api.Models.Settings;
 using ALSAVAN.Ocr.Api.Persistence;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.Bases.Repositories;
+using ALSAVAN.Shared.Common.Interfaces.Helpers;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using MassTransit;
@@ -35,6 +36,7 @@ foreach (var type in typeof(Program).Assembly.GetTypes().Where(t => t.IsClass &&
 
 builder.Services.AddAutoMapper(cfg => { }, typeof(ArchiveMapping).Assembly);
 builder.Services.AddHttpClient();
+builder.Services.AddHttpClient<IApiClientService, ApiClientService>();
 builder.Services.AddHttpContextAccessor();
 
 var rabbit = configuration.GetSection("RabbitMQSettings").Get<RabbitMQSettings>() ?? new RabbitMQSettings();

@@ -15,4 +15,5 @@ public partial class Archive
     // ai check
 
     // OCR
+    public ALSAVAN.Shared.Common.Enums.ApiEnums.StatusOcr? OcrStatus { get; set; }
 }

@@ -1,20 +1,12 @@
-using ALSAVAN.Ocr.Api.Constant;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.Helper;
-using ALSAVAN.Ocr.Api.Helper.Services.Interfaces;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Models.Input;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.Helper.Extentions;
-using ALSAVAN.Shared.Common.Helper.StoreProcedures;
 using ALSAVAN.Shared.Common.Services;
-using ALSAVAN.Shared.Common.Services.Interfaces;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Common.ViewModels.Request;
-using ALSAVAN.Shared.Queues.Events;
 using MassTransit;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.EntityFrameworkCore;
@@ -27,12 +19,12 @@ namespace ALSAVAN.Ocr.Api.Services;
 
 public partial class DocumentService : IDocumentService
 {
-    public async Task<byte[]> ExportDocumentLogExcel(UserClaims userClaims, BasePaginationWithDate paging)
+    public async Task<byte[]> ExportDocumentLog(UserClaims userClaims, FilteredPaginationWithDate paging)
     {
         try
         {
             string templateFileName = "NhatKyTaiLieu.xlsx";
-            var query = _entityRepo.All(true).Where(d => d.Status != EStatus.Deleted);
+            var query = _entityRepo.All(true).Where(d => d.Status != ALSAVAN.Shared.Common.Enums.ApiEnums.EntityStatus.Deleted);
 
             // ✅ Lọc theo CompanyId nếu roleLevel khác 1
             if (userClaims.roleLevel != 1)
@@ -166,8 +158,8 @@ public partial class DocumentService : IDocumentService
 
             var exportData = queryResult.Select(new Func<dynamic, int, DocumentLogExport>((d, index) => new DocumentLogExport
             {
-                STT = (index + 1).ToString(),
-                FileName = d?.FileName ?? "-",
+                STT = index + 1,
+                File = d?.FileName ?? "-",
                 Scan = $"{((string)(d.UserScan ?? "-")).ToTitleCase()}|{(d.ScanAt?.ToString("dd/MM/yyyy") ?? "-")}",
                 NhapLieu = !string.IsNullOrEmpty(d.UserOcrBy)
                     ? $"{((string)d.UserOcrBy).ToTitleCase() ?? "-"}|{d.OcrAt?.ToString("dd/MM/yyyy") ?? "-"}"

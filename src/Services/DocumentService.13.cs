@@ -25,7 +25,7 @@ namespace ALSAVAN.Ocr.Api.Services
         /// writes one row per leaf returned by get_leaf_nodes_v2, and fills the template with those
         /// rows.
         /// </summary>
-        public async Task<MemoryStream> ExportExcelCheckDocs(int id, int idt, UserClaims userClaims)
+        public async Task<MemoryStream> ExportExcelCheckDocsAll(UserClaims userClaims, int id, int idt)
         {
             string xlxFileName = "", xlxPathTemplate= "";
             MemoryStream memoryStream = new MemoryStream();
@@ -56,11 +56,11 @@ namespace ALSAVAN.Ocr.Api.Services
                 // The folder's digitized fields come from its first SOHOA document in the caller's
                 // company. They become the leading columns, and their values are shared by every
                 // row.
-                Document document = _entityRepo.All(true).Where(p => p.FolderId == id && p.Type == (int)ApiEnums.TypeDocument.SOHOA && p.CompanyId == userClaims.companyId).FirstOrDefault();
+                Document document = _entityRepo.All(true).Where(p => p.FolderId == id && p.Type == ApiEnums.TypeDocument.SOHOA && p.CompanyId == userClaims.companyId).FirstOrDefault();
                 Dictionary<string, object> rowAttr = new Dictionary<string, object>();
                 if (!string.IsNullOrEmpty(document.JsonContent))
                 {
-                    var data = JsonConvert.DeserializeObject<List<JsonField>>(document.JsonContent);
+                    var data = JsonConvert.DeserializeObject<List<GeneralData>>(document.JsonContent);
 
                     foreach (var f in data)
                     {

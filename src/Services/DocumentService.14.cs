@@ -5,23 +5,18 @@ using AutoMapper;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.Constants;
-using ALSAVAN.Shared.Common.LSCategories;
-using ALSAVAN.Shared.Queues.QueuesIts;
 using Newtonsoft.Json;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Shared.Common.Enums;
-using ALSAVAN.Shared.Common.Utils;
-using ALSAVAN.Ocr.Api.ViewModels;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.DBContext;
 using ALSAVAN.Shared.Common;
 
 namespace ALSAVAN.Ocr.Api.Services
 {
     public partial class DocumentService : IDocumentService
     {
-        public async Task<DefaultResponse> GetDataDocArc(ArchivesRequest comp, int id, int idt)
+        public async Task<DefaultResponse> GetDataDocArc(ArchiveRequest comp, int id, int idt)
         {
             var response = new DefaultResponse();
             try
@@ -88,12 +83,14 @@ namespace ALSAVAN.Ocr.Api.Services
                 return response;
         }
 
+        public Task<DefaultResponse> GetDocumentStatistics(ALSAVAN.Shared.Common.ViewModels.Dto.UserClaims userClaims) => GetStatistical(userClaims);
+
         /// <summary>
         /// Lấy thống kê tài liệu từ cơ sở dữ liệu
         /// </summary>
         public async Task<DefaultResponse> GetStatistical(ALSAVAN.Shared.Common.ViewModels.Dto.UserClaims userClaims)
         {
-            var query = _entityRepo.All(true).Where(d => d.Status != 99 && d.CompanyId == userClaims.companyId);
+            var query = _entityRepo.All(true).Where(d => (int)d.Status != 99 && d.CompanyId == userClaims.companyId);
             var response = new DefaultResponse();
 
             try

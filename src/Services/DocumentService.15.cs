@@ -2,28 +2,18 @@ using System.Linq.Expressions;
 using System.Text.Json;
 using DevExpress.XtraPrinting;
 using ALSAVAN.Ocr.Api.Controllers;
-using ALSAVAN.Ocr.Api.Dtos.Common.Document;
-using ALSAVAN.Ocr.Api.Dtos.Requests;
-using ALSAVAN.Ocr.Api.Dtos.Requests.External;
-using ALSAVAN.Ocr.Api.Dtos.Responses;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases;
 using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Helpers;
-using ALSAVAN.Shared.Common.ViewModels.Base.V1;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.RabbitMq;
-using ALSAVAN.Shared.RabbitMq.Requests;
-using ALSAVAN.Shared.Services.Interfaces;
 using MassTransit;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Spire.Doc.Documents;
-using Spire.Doc.Fields.OleObjects;
 using Document = ALSAVAN.Ocr.Api.Entities.Document;
-using ALSAVAN.Ocr.Api.Commons.Enum;
 using System.Text.Unicode;
 using System.Threading.Tasks;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
@@ -38,7 +28,7 @@ public partial class DocumentService :  IDocumentService
     /// CreatedBy and the three JSON snapshots). An id with no history yields an empty list with
     /// status 200, not an error.
     /// </summary>
-    public async Task<DefaultResponse> GetDocumentHistories(int id)
+    public async Task<DefaultResponse> GetHistory(int id)
     {
         DefaultResponse response = new();
         try

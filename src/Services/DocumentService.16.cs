@@ -1,7 +1,5 @@
 using System.Web;
 using AutoMapper;
-using ALSAVAN.Ocr.Api.Configurations.RequestExtensions;
-using ALSAVAN.Ocr.Api.Configurations.Constants;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
@@ -18,7 +16,7 @@ namespace ALSAVAN.Ocr.Api.Services
 {
     public partial class DocumentService : IDocumentService
     {
-        public async Task<DefaultResponse> ListLog(UserClaims userClaims, BasePagination paging)
+        public async Task<DefaultResponse> GetListDocumentLog(UserClaims userClaims, FilteredPaginationWithDate paging)
         {
             DefaultResponse result = new();
             try

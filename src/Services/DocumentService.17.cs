@@ -7,10 +7,8 @@ using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common;
 using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.Helpers;
-using ALSAVAN.Shared.Common.Shared;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Queues.Queue.Models;
 using MassTransit;
 using Microsoft.EntityFrameworkCore;
 
@@ -32,7 +30,7 @@ public partial class DocumentService : IDocumentService
             // All(true) is used as a read-only source here. A document with no Size adds zero, and
             // an empty set sums to 0, which reports 0 GB.
             var totalBytes = await _entityRepo.All(true)
-                .Where(d => d.CompanyId == userClaims.companyId && (int)d.Status != (int)StatusDocument.Deleted)
+                .Where(d => d.CompanyId == userClaims.companyId && (int)d.Status != (int)ApiEnums.EntityStatus.Deleted)
                 .SumAsync(d => d.Size ?? 0m);
 
             // Trả về giá trị chỉ số, làm tròn 2 chữ số sau dấu phẩy
@@ -62,7 +60,7 @@ public partial class DocumentService : IDocumentService
 
         try
         {
-            var query = _entityRepo.All(true).Where(d => (int)d.Status != (int)StatusDocument.Deleted);
+            var query = _entityRepo.All(true).Where(d => (int)d.Status != (int)ApiEnums.EntityStatus.Deleted);
 
             // Either bound may be missing; with neither, every non-deleted document is summed.
             if (dateStart.HasValue)

@@ -1,13 +1,9 @@
 using AutoMapper;
 using DevExpress.XtraRichEdit;
 using DevExpress.XtraRichEdit.API.Native;
-using ALSAVAN.Ocr.Api.Constants;
-using ALSAVAN.Ocr.Api.Interfaces;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Models.Upload;
 using ALSAVAN.Ocr.Api.Persistence.Helpers;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
-using ALSAVAN.ScanApp.Api.Persistence.Storage;
 using ALSAVAN.Shared.Common.Bases;
 using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Enums;
@@ -20,7 +16,6 @@ using Minio.DataModel.Args;
 using Newtonsoft.Json;
 using System.Text;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.ScanApp.Api.Persistence.Storage.Constants;
 using NPOI.SS.Formula.Functions;
 using NPOI.Util;
 using NPOI.XSSF.UserModel;
@@ -28,6 +23,7 @@ using Spire.Doc;
 using Spire.Doc.Documents;
 using Spire.Doc.Fields;
 using Document = ALSAVAN.Ocr.Api.Entities.Document;
+using StatusOcr = ALSAVAN.Shared.Common.Enums.ApiEnums.StatusOcr;
 
 namespace ALSAVAN.Ocr.Api.Services
 {
@@ -39,7 +35,7 @@ namespace ALSAVAN.Ocr.Api.Services
         /// recorded, it queues a notification. If no document has this id, nothing is saved and the
         /// returned response keeps whatever meta a new DefaultResponse carries.
         /// </summary>
-        public async Task<DefaultResponse> UpdateAsync(int id, DtoUploadJsonContent req)
+        public async Task<DefaultResponse> UpdateAsync(int id, ResponseApi req)
         {
             _logger.LogInformation($"Nhận được dữ liệu ocr SH; id={id}; thời gian cập nhật: {DateTime.Now}");
             _logger.LogInformation("Dữ liệu: " + JsonConvert.SerializeObject(req));
@@ -405,15 +401,12 @@ namespace ALSAVAN.Ocr.Api.Services
                                 Message = $"Nhận dạng file {document.FileName} {(req.meta.error_code == 200 ? "thành công" : "thất bại")}!",
                                 DocumentId = document.Id
                             };
-                            // The publishes run without being awaited, before the commit below. A
+                            // The send runs without being awaited, before the commit below. A
                             // failure inside the task is not caught by the surrounding try. The
                             // notification can go out even if saving then fails.
                             _ = Task.Run(async () =>
                             {
-                                // The same message is published through both the mail service and
-                                // the notification service.
-                                await _sendMailService.PublishAsync(new NotificationFileBoxQueue(messageMail));
-                                await _notificationService.PublishAsync(new NotificationFileBoxQueue(messageMail));
+                                await _producer.SendDocumentNotification(messageMail);
                             });
                         }
                     }

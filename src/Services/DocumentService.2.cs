@@ -6,13 +6,9 @@ using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Configuration;
-using ALSAVAN.Shared.Common.Interfaces.Logging;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
-using ALSAVAN.Shared.Common.Interfaces.Mongodb;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Common.ViewModels.ViewModels;
-using ALSAVAN.Shared.Common.ViewModels.Query;
 using ALSAVAN.Shared.Common.Bases;
 using ALSAVAN.Shared.Common.Enums;
 using Microsoft.EntityFrameworkCore;
@@ -752,7 +748,7 @@ namespace ALSAVAN.Ocr.Api.Services
                             {
                                 _logger.LogInformation("Có dữ liệu map document");
 
-                                var dataMapping = EncryptHelper.DecryptObject<MappingUpdateForDocumentQuery>(mapData.data);
+                                MappingUpdateForDocumentQuery dataMapping = EncryptHelper.DecryptObject<MappingUpdateForDocumentQuery>(mapData.data);
 
                                 _logger.LogInformation("DataMapping : " + JsonConvert.SerializeObject(dataMapping));
 
@@ -1055,6 +1051,46 @@ namespace ALSAVAN.Ocr.Api.Services
             return def;
         }
 
+        // The recognition callback's helpers (documents.md §2c). The result and data files are
+        // read from the bucket of storage type 1 (…Cl: type 2), and the mapping service has no
+        // address yet: these are written with the callback job.
+        private Task<string> DownLoadFileOcrResultProcess(int id) => throw new NotImplementedException();
+        private Task<string> DownLoadFileOCRDataProcess(int id) => throw new NotImplementedException();
+        private Task<string> DownLoadFileOcrResultProcessCl(int id) => throw new NotImplementedException();
+        private Task<string> DownLoadFileOCRDataProcessCl(int id) => throw new NotImplementedException();
+        private Task<DefaultResponse> MapDataToMapping(string s3Path, string resultOcr, string resultData, long templateId) => throw new NotImplementedException();
+
+        /// <summary>A copy of the document, of type Review, holding the OCR result for checking.</summary>
+        private async Task<Document> CreateReviewForDocument(Document document, string resultOcr, string resultData)
+        {
+            var review = new Document
+            {
+                FolderId = document.FolderId,
+                FileName = document.FileName,
+                Path = document.Path,
+                SampleConfigDocumentId = document.SampleConfigDocumentId,
+                Size = document.Size,
+                ConfigParamId = document.ConfigParamId,
+                NumberPage = document.NumberPage,
+                OrderNumber = document.OrderNumber,
+                Type = TypeDocument.Review,
+                Status = EntityStatus.ACTIVE,
+                OcrStatus = StatusOcr.SUCCESS,
+                CheckStatus = StatusCheck.NOTCHECK,
+                JsonGeneralData = resultOcr,
+                JsonContent = resultData,
+                UserOcr = document.UserOcr,
+                UserOcrBy = document.UserOcrBy,
+                OcrAt = document.OcrAt,
+                CompanyId = document.CompanyId,
+                CreatedAt = DateTime.Now,
+                CreatedBy = "SYSTEM"
+            };
+            await _entityRepo.AddAsync(review);
+            return review;
+        }
+
+        private Task GetFieldByDataJson(string s3Path, int documentId, int type) => Task.CompletedTask;
     }
 
 }

@@ -5,26 +5,21 @@ using System.Linq;
 using System.Threading.Tasks;
 using AutoMapper;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.Helpers.FileHelpers;
-using ALSAVAN.Ocr.Api.Helpers.StringHelpers;
-using ALSAVAN.Ocr.Api.Models.Config;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Persistence.Helpers;
-using ALSAVAN.Ocr.Api.Persistence.Repositories.Bases;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Queues.DtoQueues;
-using ALSAVAN.Shared.Queues.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System.Text;
 using System.Text.Json;
-using ALSAVAN.Ocr.Api.Persistence.UnitOfWorks.Interface;
 using MassTransit;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
+using StatusOcr = ALSAVAN.Shared.Common.Enums.ApiEnums.StatusOcr;
 
 namespace ALSAVAN.Ocr.Api.Services;
 
@@ -36,7 +31,7 @@ public partial class DocumentService : IDocumentService
     /// and the returned response keeps its default meta. Any exception escaping the inner blocks
     /// becomes a 500 meta with the exception message, and no commit happens.
     /// </summary>
-    public async Task<DefaultResponse> UpdateDocumentMetadataByClID(ResponseItemCLModel req, int id)
+    public async Task<DefaultResponse> UpdateDocumentMetadataByClID(ResponseApi req, int id)
     {
         _logger.LogInformation($"Nhận được dữ liệu ocr CL; id={id}; thời gian cập nhật: {DateTime.Now}");
         var response = new DefaultResponse();
@@ -432,7 +427,7 @@ public partial class DocumentService : IDocumentService
                         // only covers building the message.
                         Task.Run(async () =>
                         {
-                            await QueueHelper.SendNotificationDocumentQueueMessage(messageMail);
+                            await _producer.SendDocumentNotification(messageMail);
                         });
                     }
                 }
@@ -461,6 +456,12 @@ public partial class DocumentService : IDocumentService
         }
 
         return response;
+    }
+
+    /// <summary>The scan time the recognition service sends (any invariant date form); null when it does not parse.</summary>
+    private static DateTime? ParseCreatedAt(string createdAt)
+    {
+        return DateTime.TryParse(createdAt, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var value) ? value : null;
     }
 
     #endregion

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using AutoMapper;
 using Microsoft.Extensions.Configuration;
 using System.Net.Http.Headers;
-using Microsoft.OpenApi.Extensions;
 using Minio.DataModel.Args;
 using Microsoft.Extensions.Logging;
 using System.IO;
@@ -24,7 +23,18 @@ namespace ALSAVAN.Ocr.Api.Services
 {
     public partial class DocumentService : IDocumentService
     {
-        public async Task<DefaultResponse> IdentificationDataDocumentsInAFolder(UserClaims userClaims, List<int> ids, int type, int typeF, int idt)
+        /// <summary>
+        /// Every child folder of type typeF in the company: V2 over all of their parents; id is the
+        /// template.
+        /// </summary>
+        public async Task<DefaultResponse> IdentificationAllData(UserClaims userClaims, int id, int type, int typeF)
+        {
+            var parentIds = await _archivesRepository.All(true).Where(e => (int?)e.Type == typeF && e.CompanyId == userClaims.companyId)
+                .Select(e => e.ParentId ?? 0).Distinct().ToListAsync();
+            return await IdentificationAllDataV2(userClaims, parentIds, type, typeF, id);
+        }
+
+        public async Task<DefaultResponse> IdentificationAllDataV2(UserClaims userClaims, List<int> ids, int type, int typeF, int idt)
         {
             var response = new DefaultResponse();
             try
@@ -40,7 +50,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     // With NoRecognize, documents whose OCR status is already done are skipped.
                     // Any other type recognizes them again.
-                    query = query.Where(e => e.OcrStatus != (int)ApiEnums.StatusOcr.done);
+                    query = query.Where(e => e.OcrStatus != ApiEnums.StatusOcr.done);
                 }
                 var data = await query.ToListAsync();
                 var result = await IdentificationData(userClaims, data, idt, typeF);
@@ -59,62 +69,6 @@ namespace ALSAVAN.Ocr.Api.Services
             // successes.
             LogAction(userClaims.userId, userClaims.fullName, userClaims.companyId,
                 "Nhận dạng toàn bộ tài liệu", ApiEnums.Action.Push, response.meta.error_code);
-            return response;
-        }
-        public async Task<DefaultResponse> IdentificationDataDocumentsFolderType(int idf, int idt, UserClaims userClaims, int type)
-        {
-            var response = new DefaultResponse();
-            try
-            {
-
-                var _query = _entityRepo.All(true)
-                    .Where(e => e.CompanyId == userClaims.companyId);
-                if (type == (int)ApiEnums.OcrStatusType.NoRecognize)
-                {
-                    _query = _query.Where(e => e.OcrStatus != (int)ApiEnums.StatusOcr.done);
-                }
-                // The status filter is applied before loading, so the in-memory filtering below
-                // sees only documents that still qualify.
-                var rootFolders = await _query.ToListAsync();
-                // idf is seeded first so files directly inside the folder count alongside those in
-                // its subfolders.
-                List<int> allFolderIds = new List<int> { idf };
-                var rootFolder = rootFolders
-                    .Where(folder => folder.ArticleType == (int)EFolderType.Folder
-                     && folder.Id == idf).FirstOrDefault();
-                List<Document> folders;
-                if (rootFolder != null)
-                {
-                    folders = rootFolders.Where(folder => folder.ArticleType == (int)EFolderType.File).ToList();
-                }
-                else
-                {
-                    // Subfolders are looked up only when idf does not match a loaded Folder row.
-                    var childFolderIds = await GetAllSubFolderIds(idf, userClaims.companyId);
-                    allFolderIds.AddRange(childFolderIds);
-                    folders = rootFolders.Where(folder => folder.ArticleType == (int)EFolderType.File
-                                        && folder.FolderId != null
-                                        && allFolderIds.Contains(folder.FolderId.Value)).ToList();
-                }
-                // An empty selection returns 404 without calling recognition, but the action is
-                // still logged below.
-                if (folders.Count == 0)
-                {
-                    response.meta = new Meta(404, "Không tìm thấy tài liệu cần nhận dạng");
-                    return response;
-                }
-                response = await IdentificationData(userClaims, folders, idt, type);
-                _logger.LogInformation("Successfully identified {DocumentCount} documents", folders.Count);
-            }
-            catch (Exception e)
-            {
-                _logger.LogError(e, $"Error identifying documents in folder {idf}", idf);
-                response.meta = new Meta(500, "Có lỗi xảy ra: " + e.Message);
-            }
-            // If userClaims is null, the log falls back to 0 and an empty name so writing the log
-            // entry cannot throw.
-            LogAction(userClaims?.userId ?? 0, userClaims?.fullName ?? "", userClaims?.companyId ?? 0,
-                "Nhận dạng 1 thư mục", ApiEnums.Action.Update, response.meta.error_code);
             return response;
         }
     }

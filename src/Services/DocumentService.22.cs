@@ -1,12 +1,9 @@
 using AutoMapper;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.Helpers;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
-using ALSAVAN.Shared.Common.Consts;
-using ALSAVAN.Shared.Common.Permissions;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
 using Newtonsoft.Json;
@@ -34,7 +31,7 @@ public partial class DocumentService : IDocumentService
             // the candidate set.
             if (type == (int)ALSAVAN.Shared.Common.Enums.ApiEnums.StatusOcr.Cancel)
             {
-                query = query.Where(e => e.OcrStatus != (int)ALSAVAN.Shared.Common.Enums.ApiEnums.StatusOcr.Cancel);
+                query = query.Where(e => e.OcrStatus != ALSAVAN.Shared.Common.Enums.ApiEnums.StatusOcr.Cancel);
             }
 
             // Loads every document of the company into memory once, so the per-id matching below
@@ -51,12 +48,12 @@ public partial class DocumentService : IDocumentService
                 }
                 else
                 {
-                    // Only documents whose ArchiveId is in the returned list are picked up.
+                    // Only documents whose FolderId is in the returned list are picked up.
                     // Whether the folder id itself is in that list depends on GetAllSubFolderIds.
                     var allSubFolderIds = await GetAllSubFolderIds(idf, userClaims.companyId);
                     allIdfs.AddRange(allSubFolderIds);
 
-                    docs.AddRange(docsFull.Where(d => allSubFolderIds.Any(id => id == d.ArchiveId)).ToList());
+                    docs.AddRange(docsFull.Where(d => allSubFolderIds.Any(id => id == d.FolderId)).ToList());
                 }
             }
 

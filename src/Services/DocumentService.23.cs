@@ -2,8 +2,6 @@ using Amazon.S3;
 using Amazon.S3.Transfer;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Models.Requests;
-using ALSAVAN.Ocr.Api.Services.Bases;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.Constants;
@@ -11,7 +9,6 @@ using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.Helpers;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Queues.ViewModels;
 using MassTransit;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;
@@ -32,7 +29,7 @@ namespace ALSAVAN.Ocr.Api.Services
 {
     public partial class DocumentService : IDocumentService
     {
-        public async Task<DefaultResponse> UploadDocumnet(UserClaims userClaims, IFormFileCollection formFiles, int id)
+        public async Task<DefaultResponse> UploadArchiveDocument(UserClaims userClaims, IFormFileCollection formFiles, int id)
         {
             var result = new DefaultResponse();
             try

@@ -1,9 +1,6 @@
 using Amazon.S3;
 using Amazon.S3.Transfer;
-using ALSAVAN.Ocr.Api.Entities.Data;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Repo.Abstracts;
-using ALSAVAN.Ocr.Api.Repo.Data;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.ViewModels.Common;
@@ -17,7 +14,7 @@ namespace ALSAVAN.Ocr.Api.Services;
 
 public partial class DocumentService : IDocumentService
 {
-    public async Task<DefaultResponse> UploadFile(Shared.Common.ViewModels.Dto.UserClaims userClaims, IFormFileCollection formFiles, int id)
+    public async Task<DefaultResponse> UploadDocumentSoHoa(Shared.Common.ViewModels.Dto.UserClaims userClaims, IFormFileCollection formFiles, int id)
     {
         var result = new DefaultResponse();
         var s3Config = GetS3Config(userClaims, 1);

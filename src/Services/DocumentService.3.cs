@@ -1,6 +1,5 @@
 using AutoMapper;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.Extensions;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Repositories;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
@@ -8,7 +7,6 @@ using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.Constants;
-using ALSAVAN.Shared.Common.Constants.ApiConstants;
 using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.Interfaces.Helpers;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
@@ -17,28 +15,20 @@ using ALSAVAN.Shared.Common.ViewModels.Dto;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using NPOI.XWPF.UserModel;
-using ALSAVAN.Ocr.Api.Models.DataOcr;
-using DevExpress.Export.Xl;
 using System.Linq;
-using ALSAVAN.Ocr.Api.Models.Common;
 using static ALSAVAN.Shared.Common.Enums.ApiEnums;
 using LinqKit;
-using DevExpress.Pdf.Compatibility.System.IO;
 using System.IO.Compression;
-using DevExpress.Utils.Crypto;
 using System.Security.Cryptography;
-using DevExpress.Charts.Native;
 using NPOI.SS.Formula.Functions;
 using NPOI.OpenXmlFormats.Dml.Chart;
 using System.Runtime.CompilerServices;
 using NPOI.POIFS.FileSystem;
 using NPOI.HSSF.UserModel;
-using DevExpress.Pdf.Native;
 using Amazon.S3.Model;
 using Amazon.S3;
 using Microsoft.AspNetCore.Mvc;
 using NPOI.SS.Formula;
-using DevExpress.Charts.Model;
 using System.Diagnostics.Metrics;
 using System.Text;
 using Newtonsoft.Json;
@@ -472,8 +462,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
         public async Task<DefaultResponse> GetDocumentArc(int id,int idt)
         {
-            DefaultResponse def = new DefaultResponse();
-            return def;
+            return await GetDataDocArc(null, id, idt);
         }
 
         public async Task MoveFileInS3Async(UserClaims userClaims, string oldKey, string newKey)

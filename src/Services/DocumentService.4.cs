@@ -367,7 +367,7 @@ public partial class DocumentService : IDocumentService
 
             // Lấy danh sách tài liệu trong thư mục
             var documents = await _entityRepo.All(true)
-                .Where(x => x.FolderId == folderId && x.Status != StatusPublish.Delete)
+                .Where(x => x.FolderId == folderId && x.Status != EntityStatus.Delete)
                 .ToListAsync();
 
             // Tìm mục lục với Type = 3

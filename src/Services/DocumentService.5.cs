@@ -9,13 +9,8 @@ using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Extensions;
 using ALSAVAN.Shared.Common.Interfaces.Helpers;
-using ALSAVAN.Shared.Common.Proto.DataProtocol;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Queue.Entities;
-using ALSAVAN.Shared.Queue.Events.IndexEvents;
-using ALSAVAN.Shared.Queue.MQ.Publish;
-using ALSAVAN.Shared.Queue.MQ.Requests.ActionLogs;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -36,15 +31,10 @@ using NPOI.HPSF;
 using NPOI.SS.UserModel;
 using NPOI.HSSF.UserModel;
 using Microsoft.AspNetCore.Http.Features;
-using Spire.Doc.Fields.Shapes;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Primitives;
 using NPOI.Util;
 using Microsoft.IdentityModel.Tokens;
-using ALSAVAN.Shared.Queue.Events.ActionTypesEvents;
-using ALSAVAN.Shared.Queue.Entities.ActionTypes;
-using ALSAVAN.Ocr.Api.Models.Request.Documents;
-using DevExpress.XtraRichEdit.Model;
 
 
 namespace ALSAVAN.Ocr.Api.Services

@@ -18,8 +18,6 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using AutoMapper;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.Helpers;
-using ALSAVAN.Ocr.Api.Message;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Persistence;
 using ALSAVAN.Ocr.Api.Persistence.Helpers;
@@ -32,7 +30,6 @@ using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Common.ViewModels.Search;
 using ALSAVAN.Shared.Queues.DtoQueues;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -186,6 +183,26 @@ namespace ALSAVAN.Ocr.Api.Services
                 // rethrown as a generic 500 carrying the template path.
                 _logger.LogInformation("Path Template: {0}", path);
                 _logger.LogError("Error in ExportExcelCheckDocsAllV2: {0}", ex.Message);
+                throw new CommonException(ApiConstants.MessageResource.ERROR_500_MESSAGE, StatusCodes.Status500InternalServerError);
+            }
+        }
+
+        /// <summary>
+        /// Writes the caller's grid (GetHeader/GetValue) into the export template, without the
+        /// columns not marked for export.
+        /// </summary>
+        public async Task<MemoryStream> ExportExcelCheckDocs(DynamicTableResponse request, int id, int idt)
+        {
+            var path = Path.Combine(_hostingEnvironment.WebRootPath + _configuration["AppSettings:templates"], "DocsRenderingExport.xlsx");
+            try
+            {
+                request.Columns = (request.Columns ?? new List<ColumnDefinition>()).Where(c => c.IsExport).ToList();
+                request.Rows ??= new List<Dictionary<string, object>>();
+                return DoExportExcelCheckDocs(path, 0, 1, request);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("Error in ExportExcelCheckDocs: {0}", ex.Message);
                 throw new CommonException(ApiConstants.MessageResource.ERROR_500_MESSAGE, StatusCodes.Status500InternalServerError);
             }
         }

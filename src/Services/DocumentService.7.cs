@@ -1,8 +1,6 @@
 using AutoMapper;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Models.Request;
-using ALSAVAN.Ocr.Api.Queues;
 using ALSAVAN.Ocr.Api.Repositories;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
@@ -239,6 +237,38 @@ namespace ALSAVAN.Ocr.Api.Services
 
             return def;
         }
+        public async Task<DefaultResponse> CallOcrService(OcrCCCDRequest ocrRequest)
+        {
+            DefaultResponse def = new();
+            try
+            {
+                using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+                var content = new StringContent(JsonConvert.SerializeObject(ocrRequest), Encoding.UTF8, "application/json");
+                var ocrResponse = await client.PostAsync(_configuration["AppSettings:UrlOcrCCCD"], content);
+                var result = await ocrResponse.Content.ReadAsStringAsync();
+                if (ocrResponse.IsSuccessStatusCode)
+                {
+                    def.meta = new(200, "Nhận dạng CCCD thành công!");
+                    def.data = new
+                    {
+                        status = "success",
+                        response = result
+                    };
+                }
+                else
+                {
+                    _logger.LogError("OCR CCCD service error: " + result);
+                    def.meta = new(500, "OCR service trả về lỗi: " + result);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("Lỗi khi gửi ảnh CCCD: " + ex.Message);
+                def.meta = new(500, "Có lỗi xảy ra: " + ex.Message);
+            }
+            return def;
+        }
+
         /// <summary>
         /// The caller owns the returned response. The HttpClient is disposed once this returns, but
         /// the response content has already been buffered by PostAsync, so it can still be read
@@ -334,126 +364,6 @@ namespace ALSAVAN.Ocr.Api.Services
             return s3Config;
         }
 
-        public async Task<DefaultResponse> GetDocumentStatistics(UserClaims userClaims)
-        {
-            DefaultResponse def = new();
-
-            try
-            {
-                // Lấy toàn bộ danh sách hồ sơ theo quyền của người dùng
-                var documents = _entityRepo.All(true)
-                    .Where(d => d.CompanyId == userClaims.companyId && d.Status != (int)ApiEnums.Status.DELETE)
-                    .AsEnumerable();  // Chuyển sang client-side để dùng IsUnassigned
-
-                // Tính toán các chỉ số thống kê
-                var totalDocuments = documents.Count();
-                var documentsUnassigned = documents.Count(d => d.IsUnassigned);
-                // Errored documents still count as waiting while they have failed one or two
-                // times; from the third failure on they are no longer counted.
-                var documentsWaitingForOcr = documents.Count(d =>
-                    d.OcrStatus == (int)ApiEnums.StatusOcr.WAITING ||
-                    (d.ErrorOcrCount > 0 && d.ErrorOcrCount < 3 && d.OcrStatus == (int)ApiEnums.StatusOcr.ERROR));
-                var documentsWaitingForSignature = documents.Count(d =>
-                    d.Stage == (int)ApiEnums.StageDocument.SIGNATURE ||
-                    d.Stage == (int)ApiEnums.StageDocument.PARAPH);
-                var documentsSigned = documents.Count(d => d.IsSigned == true);
-                var documentsEncrypted = documents.Count(d => d.IsEncrypted == true);
-                var documentsArchived = documents.Count(d => d.IsArchived == true);
-
-                // Tạo đối tượng kết quả
-                var result = new
-                {
-                    TotalDocuments = totalDocuments,
-                    DocumentsWaitingForOcr = documentsWaitingForOcr,
-                    DocumentsUnassigned = documentsUnassigned,
-                    DocumentsWaitingForSignature = documentsWaitingForSignature,
-                    DocumentsSigned = documentsSigned,
-                    DocumentsEncrypted = documentsEncrypted,
-                    DocumentsArchived = documentsArchived
-                };
-
-                def.data = result;
-                def.meta = new Meta(200, "Thành công!");
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError($"Lỗi khi lấy thống kê hồ sơ: {ex.Message}");
-                def.meta = new Meta(500, $"Có lỗi xảy ra: {ex.Message}");
-            }
-
-            return def;
-        }
-
-        public async Task<DefaultResponse> GetStorageStatistics(UserClaims userClaims)
-        {
-            DefaultResponse def = new();
-
-            try
-            {
-                // Lấy tất cả hồ sơ (bao gồm IsUnassigned = false) để tính mlDocument và mlOriginal
-                var allDocuments = _entityRepo.All(true)
-                    .Where(d => d.CompanyId == userClaims.companyId &&
-                               d.Status != (int)ApiEnums.Status.DELETE &&
-                            d.IsArchived == true)
-                    .AsEnumerable();  // Chuyển sang client-side
-
-                // Lấy hồ sơ đã được gán OCR
-                var archiveOcrDocuments = allDocuments
-                    .Where(d => (d.OcrStatus == (int)ApiEnums.StatusOcr.COMPLETED || d.OcrStatus == (int)ApiEnums.StatusOcr.THROUGH)
-                                && d.IsUnassigned == false
-                                && d.Status != (int)ApiEnums.Status.DELETE)
-                    .ToList();
-
-                // Tính toán mlDocument (Tổng dung lượng OCR/eOffice/ePublic, kích thước trước khi ký lưu trữ)
-                var mlDocumentSize = archiveOcrDocuments.Sum(d => d.Size ?? 0);
-                // Bytes to MB rounded to two places: 5,242,880 bytes gives 5.0.
-                var mlDocumentSizeInMB = Math.Round((double)mlDocumentSize / (1024 * 1024), 2);
-
-                // Unlike the other queries here, this one has no company filter, so it sums over
-                // every company. A null size is skipped by Sum, and an empty set gives 0.
-                var mlDocumentNoOCR = _entityRepo.All(false).Where(
-                    x => x.Status != (int)ApiEnums.Status.DELETE
-                    && x.IsArchived == true
-                    && x.ArchiveType == (int)ApiEnums.ArchiveType.NoOcr
-                    && x.IsUnassigned == true).Sum(d => d.Size);
-                var mlDocumentNoOCRInMB = Math.Round((double)mlDocumentNoOCR / (1024 * 1024), 2);
-                // Tính toán mlOriginal (Tổng dung lượng gốc, kích thước ban đầu)
-                var mlOriginalSize = archiveOcrDocuments.Sum(d => d.Size ?? 0);
-                var mlOriginalSizeInMB = Math.Round((double)mlOriginalSize / (1024 * 1024), 2);
-                var sizeNoOCR = _entityRepo.All(false).Where(
-                    x => x.Status != (int)ApiEnums.Status.DELETE
-                    && x.IsArchived == true
-                    && x.ArchiveType == (int)ApiEnums.ArchiveType.NoOcr
-                    && x.IsUnassigned == true).Sum(d => d.Size);
-                var sizeNoOCRInMB = Math.Round((double)sizeNoOCR / (1024 * 1024), 2);
-                // Demo data cho eOffice và ePublic
-                var mlEOfficeSize = 0.0; // GB
-                var mlPublicSize = 0.0;  // GB
-
-                // Tạo đối tượng kết quả theo format yêu cầu
-                var result = new
-                {
-                    mlDocumentNoOCR = mlDocumentNoOCRInMB,
-                    mlDocument = mlDocumentSizeInMB,
-                    mlEOffice = mlEOfficeSize,
-                    mlPublic = mlPublicSize,
-                    mlOriginal = mlOriginalSizeInMB,
-                    sizeNoOCR,
-                    sizeOCR = mlOriginalSizeInMB
-                };
-
-                def.data = result;
-                def.meta = new Meta(200, "Thành công!");
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError($"Lỗi khi lấy thống kê dung lượng: {ex.Message}");
-                def.meta = new Meta(500, $"Có lỗi xảy ra: {ex.Message}");
-            }
-
-            return def;
-        }
-
         /// <summary>
         /// Always returns twelve entries, one per month, with 0 for months that have no completed
         /// OCR. For example, month 3 of 2024 is labelled "03/2024".
@@ -475,8 +385,8 @@ namespace ALSAVAN.Ocr.Api.Services
                 // Thực hiện group by ở database level - chỉ tính những hồ sơ đã hoàn thành OCR
                 var monthlyData = _entityRepo.All(true)
                     .Where(d => d.CompanyId == userClaims.companyId
-                               && d.Status != (int)ApiEnums.Status.DELETE
-                               && d.OcrStatus == (int)ApiEnums.StatusOcr.COMPLETED
+                               && (int)d.Status != (int)ApiEnums.Status.DELETE
+                               && d.OcrStatus == ApiEnums.StatusOcr.COMPLETED
                                && d.OcrAt.HasValue
                                && d.OcrAt >= startOfYear
                                && d.OcrAt <= endOfYear)

@@ -1,20 +1,15 @@
 using AutoMapper;
-using ALSAVAN.Ocr.Api.Common.Constants;
-using ALSAVAN.Ocr.Api.Common.Utils;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Common.ViewModels.RequestModel;
-using ALSAVAN.Shared.Common.ViewModels.ResponseModel;
 using ALSAVAN.Shared.Queues;
 using MassTransit;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Serilog;
-using ALSAVAN.Shared.Common.Options;
 using Microsoft.Extensions.Options;
 using ALSAVAN.Shared.Common.Enums;
 using System.Collections.Generic;
@@ -103,7 +98,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 // the monthly methods, days with no documents are absent rather than reported as
                 // zero.
                 var query = _entityRepo.All(true)
-                    .Where(d => d.Status != StatusDocument.Deleted && d.CreatedAt >= startDate && d.CreatedAt <= endDate)
+                    .Where(d => d.Status != EntityStatus.Deleted && d.CreatedAt >= startDate && d.CreatedAt <= endDate)
                     .GroupBy(d => d.CreatedAt.Date)
                     .Select(g => new
                     {

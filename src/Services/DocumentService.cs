@@ -1,6 +1,7 @@
 using AutoMapper;
 using Amazon.S3;
 using Amazon.S3.Model;
+using Amazon.S3.Transfer;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Minio;
@@ -19,7 +20,6 @@ using ALSAVAN.Shared.Common.Interfaces.Helpers;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using File = ALSAVAN.Ocr.Api.Entities.File;
 using Document = ALSAVAN.Ocr.Api.Entities.Document;
 using Action = ALSAVAN.Shared.Common.Enums.ApiEnums.Action;
 using static ALSAVAN.Shared.Common.Enums.ApiEnums;
@@ -130,7 +130,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 if (archives.Type == 1)
                 {
                     // Kiểm tra nếu là dạng file
-                    var comparer = new NaturalStringComparer();
+                    var comparer = new ArchiveServices.NaturalStringComparer();
                     dataList = dataList.OrderBy(x => x.FileName, comparer).ToList();
                 }
                 else if (archives.Type == 2)
@@ -197,6 +197,100 @@ namespace ALSAVAN.Ocr.Api.Services
             }
 
             return updatedFiles;
+        }
+
+        public async Task<DefaultResponse> UploadDocument(UserClaims userClaims, IFormFileCollection formFiles, UploadDocumentRequest request)
+        {
+            var result = new DefaultResponse();
+            try
+            {
+                var archives = _archivesRepository.All(true).ToList();
+                var archive = archives.FirstOrDefault(e => e.Id == request.Id && (userClaims.roleLevel == 1 || e.CompanyId == userClaims.companyId));
+                if (archive == null)
+                {
+                    throw new CommonException("Thư mục không tồn tại!", StatusCodes.Status404NotFound);
+                }
+
+                var s3Config = GetS3Config(userClaims, archive.Type ?? 1);
+                var client = new AmazonS3Client(s3Config.AccessKey, s3Config.SecretKey,
+                    new AmazonS3Config { ServiceURL = s3Config.EndPoint, ForcePathStyle = true });
+                var path = await GetPathS3(archives, archive.Id);
+                var typeRunOcr = new List<string> { ".jpg", ".jpeg", ".png", ".pdf" };
+
+                var existingFiles = await _entityRepo.All().Where(x => x.FolderId == archive.Id).ToListAsync();
+                var newFiles = new List<Document>();
+                var uploaded = new List<Document>();
+                foreach (var postedFile in formFiles.Where(f => f != null && f.Length > 0))
+                {
+                    var key = path + postedFile.FileName;
+                    try
+                    {
+                        using var stream = postedFile.OpenReadStream();
+                        await new TransferUtility(client).UploadAsync(new TransferUtilityUploadRequest
+                        {
+                            InputStream = stream,
+                            Key = key,
+                            BucketName = s3Config.BucketName,
+                            ContentType = postedFile.ContentType
+                        });
+                    }
+                    catch (Exception)
+                    {
+                        throw new CommonException("Tải dữ liệu không thành công!", 400);
+                    }
+
+                    var statusOcr = typeRunOcr.Contains(Path.GetExtension(postedFile.FileName).ToLower()) ? StatusOcr.Waiting : StatusOcr.NotSupport;
+                    var document = existingFiles.FirstOrDefault(x => x.FileName == postedFile.FileName);
+                    if (document != null)
+                    {
+                        document.Path = key;
+                        document.Size = postedFile.Length;
+                        document.OcrStatus = statusOcr;
+                        document.UpdatedAt = DateTime.Now;
+                        document.UpdatedBy = userClaims.fullName;
+                        document.UpdatedById = userClaims.userId;
+                    }
+                    else
+                    {
+                        document = new Document
+                        {
+                            FileName = postedFile.FileName,
+                            Path = key,
+                            FolderId = archive.Id,
+                            ConfigParamId = userClaims.configParamId,
+                            Status = EntityStatus.ACTIVE,
+                            OcrStatus = statusOcr,
+                            CheckStatus = StatusCheck.NOTCHECK,
+                            Size = postedFile.Length,
+                            Type = TypeDocument.OCR,
+                            CreatedAt = DateTime.Now,
+                            CreatedBy = userClaims.fullName,
+                            CreatedById = userClaims.userId,
+                            CompanyId = userClaims.companyId
+                        };
+                        await _entityRepo.AddAsync(document);
+                        newFiles.Add(document);
+                    }
+                    uploaded.Add(document);
+                }
+
+                PrepareFileInsert(existingFiles, newFiles, request.Order);
+                await _unitOfWork.CommitChangesAsync();
+
+                result.data = uploaded;
+                result.meta = new Meta(StatusCodes.Status200OK, "Thành công!");
+            }
+            catch (CommonException ex)
+            {
+                result.meta = new Meta(ex.StatusCode, ex.Message);
+            }
+            catch (Exception ex)
+            {
+                result.meta = new Meta(StatusCodes.Status500InternalServerError, ex.Message);
+            }
+
+            LogAction(userClaims.userId, userClaims.fullName, userClaims.companyId, "Tải lên tài liệu", Action.Upload, result.meta.error_code);
+            return result;
         }
 
         public async Task<DefaultResponse> DeleteData(UserClaims userClaims, int id)

@@ -1,6 +1,5 @@
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Constants;
-using ALSAVAN.Shared.Common.Enum;
 using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using System.Threading.Channels;

@@ -1,4 +1,5 @@
 using System.Data;
+using ALSAVAN.Shared.Common.Bases;
 
 namespace ALSAVAN.Shared.Common.Interfaces.Repository;
 
@@ -9,4 +10,6 @@ public interface IUnitOfWork
     void BeginTransaction(IsolationLevel isolationLevel);
     void CommitTransaction();
     void RollbackTransaction();
+    /// <summary>A repository over any entity of the context, for entities without their own.</summary>
+    IAsyncGenericRepository<T, int> repository<T>() where T : BaseEntity<int>;
 }

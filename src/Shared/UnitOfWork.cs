@@ -32,6 +32,8 @@ public class UnitOfWork : IUnitOfWork
         _transaction = null;
     }
 
+    public IAsyncGenericRepository<T, int> repository<T>() where T : Bases.BaseEntity<int> => new AsyncGenericRepository<T, int>(_dbContext);
+
     public void RollbackTransaction()
     {
         _transaction?.Rollback();

@@ -9,6 +9,14 @@ public class ResponseApi
 {
     public Meta? meta { get; set; }
     public Data? data { get; set; }
+    // What the recognition service posts back to the webhook.
+    public string? s3_path { get; set; }
+    public string? status { get; set; }
+    public string? processing_time { get; set; }
+    public string? ocr_result_path { get; set; }
+    public string? data_result_path { get; set; }
+    public bool? is_done { get; set; }
+    public string? message { get; set; }
 }
 
 /// <summary>
