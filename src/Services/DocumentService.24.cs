@@ -76,9 +76,8 @@ public partial class DocumentService : IDocumentService
                         CompanyId = userClaims.companyId,
                         JsonGeneralData = GenarateJsonGeneraldata(postedFile.FileName)
                     };
-                    Document? maxOrderNumber = _entityRepo.All(true).Where(x => x.FileName == postedFile.FileName && x.FolderId == id).OrderBy(x => x.CreatedAt).FirstOrDefault();
-                    if (maxOrderNumber is not null)
-                        entity.OrderNumber = maxOrderNumber.OrderNumber;
+                    int? maxOrderNumber = _entityRepo.All(true).Where(x => x.FolderId == id).Max(x => x.OrderNumber);
+                    entity.OrderNumber = Math.Max(maxOrderNumber ?? 0, documents.Max(x => x.OrderNumber) ?? 0) + 1;
                     await _entityRepo.AddAsync(entity);
                     documents.Add(entity);
                 }

@@ -465,14 +465,15 @@ namespace ALSAVAN.Ocr.Api.Services
             return await GetDataDocArc(null, id, idt);
         }
 
-        public async Task MoveFileInS3Async(UserClaims userClaims, string oldKey, string newKey)
+        public async Task MoveFileInS3Async(UserClaims userClaims, string oldKey, string newKey, int folderId)
         {
             try
             {
-                string bucketName = userClaims.bucketName;
-                string accessKey = userClaims.accessKey;
-                string secretKey = userClaims.secretKey;
-                string endpoint = userClaims.endpoint;
+                var s3Config = GetS3ConfigOfFolder(userClaims, folderId);
+                string bucketName = s3Config.BucketName;
+                string accessKey = s3Config.AccessKey;
+                string secretKey = s3Config.SecretKey;
+                string endpoint = s3Config.EndPoint;
                 var config = new AmazonS3Config()
                 {
                     ServiceURL = endpoint,

@@ -101,7 +101,7 @@ public partial class DocumentService : IDocumentService
                 if (ChilSub != null)
                 {
                     var hierarchyData = await BuildArchiveHierarchy(ChilSub.Id, false);
-                    foreach (var document in documentInArchives)
+                    foreach (var document in documentInArchives.Where(d => d.FolderId == ChilSub.Id))
                     {
                         string Path = "";
 
@@ -176,10 +176,10 @@ public partial class DocumentService : IDocumentService
                         }
                     }
                 }
-                def.data = response;
-
-                def.meta = new Meta(200, "Thành công!");
             }
+            def.data = response;
+
+            def.meta = new Meta(200, "Thành công!");
         }
         catch (Exception ex)
         {
@@ -293,7 +293,7 @@ public partial class DocumentService : IDocumentService
 
             if (file != null && file.Length > 0)
             {
-                document.Path = document.Path.Replace(document.FileName, file.FileName);
+                document.Path = key[..(key.LastIndexOf('/') + 1)] + file.FileName;
                 try
                 {
                     using (var stream = file.OpenReadStream())
@@ -312,7 +312,7 @@ public partial class DocumentService : IDocumentService
                 }
                 catch (Exception)
                 {
-                    document.Path = document.Path.Replace(file.FileName, file.FileName);
+                    document.Path = key;
                     if (backupOldFile != null)
                     {
                         backupOldFile.Position = 0;
@@ -380,10 +380,11 @@ public partial class DocumentService : IDocumentService
             }
 
             // Cấu hình S3
-            string bucketName = userClaims.bucketName;
-            string accessKey = userClaims.accessKey;
-            string secretKey = userClaims.secretKey;
-            string endpoint = userClaims.endpoint;
+            var s3Config = GetS3ConfigOfFolder(userClaims, folderId);
+            string bucketName = s3Config.BucketName;
+            string accessKey = s3Config.AccessKey;
+            string secretKey = s3Config.SecretKey;
+            string endpoint = s3Config.EndPoint;
 
             var config = new AmazonS3Config
             {

@@ -298,19 +298,6 @@ namespace ALSAVAN.Ocr.Api.Services
         public async Task<DownloadFileS3Respone> DownloadMultiFile(UserClaims userClaims, List<Document> documents)
         {
             var res = new DownloadFileS3Respone();
-            string bucketName = userClaims.bucketName;
-            string accessKey = userClaims.accessKey;
-            string secretKey = userClaims.secretKey;
-            string endpoint = userClaims.endpoint;
-            // Path-style addressing puts the bucket in the URL path instead of the host name,
-            // which S3-compatible endpoints given by address need. The client is built from the
-            // caller's own claims on every call.
-            var config = new AmazonS3Config
-            {
-                ServiceURL = endpoint,
-                ForcePathStyle = true,
-            };
-            var client = new AmazonS3Client(accessKey, secretKey, config);
             try
             {
                 using var outStream = new MemoryStream();
@@ -321,10 +308,20 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     foreach (var item in documents)
                     {
+                        // Path-style addressing puts the bucket in the URL path instead of the
+                        // host name, which S3-compatible endpoints given by address need. Each
+                        // file is read from the storage of its folder's type.
+                        var s3Config = GetS3ConfigOfFolder(userClaims, item.FolderId);
+                        var config = new AmazonS3Config
+                        {
+                            ServiceURL = s3Config.EndPoint,
+                            ForcePathStyle = true,
+                        };
+                        using var client = new AmazonS3Client(s3Config.AccessKey, s3Config.SecretKey, config);
                         // Initiate the request to get the object
                         var downloadRequest = new GetObjectRequest
                         {
-                            BucketName = bucketName,
+                            BucketName = s3Config.BucketName,
                             Key = item.Path
                         };
                         using GetObjectResponse response = await client.GetObjectAsync(downloadRequest);

@@ -312,6 +312,13 @@ namespace ALSAVAN.Ocr.Api.Services
         /// type matches overrides the bucket and keys, but the endpoint always stays the user's
         /// own.
         /// </summary>
+        /// <summary>The storage of the folder's type, as uploads choose it (type 1 when the folder has none).</summary>
+        private S3Config GetS3ConfigOfFolder(UserClaims userClaims, int? folderId)
+        {
+            var type = _archivesRepository.All(true).Where(a => a.Id == folderId).Select(a => a.Type).FirstOrDefault();
+            return GetS3Config(userClaims, type ?? 1);
+        }
+
         public S3Config GetS3Config(UserClaims userClaims, int type)
         {
             if (userClaims == null)

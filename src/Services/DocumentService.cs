@@ -297,18 +297,6 @@ namespace ALSAVAN.Ocr.Api.Services
         {
             var def = new DefaultResponse();
 
-            var bucketName = userClaims.bucketName;
-            var accessKey = userClaims.accessKey;
-            var secretKey = userClaims.secretKey;
-            var endpoint = userClaims.endpoint;
-
-            var config = new AmazonS3Config
-            {
-                ServiceURL = endpoint,
-                ForcePathStyle = true
-            };
-            var client = new AmazonS3Client(accessKey, secretKey, config);
-
             try
             {
                 def.meta = new Meta(StatusCodes.Status200OK, "Thành công!");
@@ -318,6 +306,15 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     throw new CommonException(ApiConstants.MessageResource.NOT_FOUND_DELETE_MESSAGE, StatusCodes.Status404NotFound);
                 }
+
+                var s3Config = GetS3ConfigOfFolder(userClaims, entity.FolderId);
+                var bucketName = s3Config.BucketName;
+                var config = new AmazonS3Config
+                {
+                    ServiceURL = s3Config.EndPoint,
+                    ForcePathStyle = true
+                };
+                var client = new AmazonS3Client(s3Config.AccessKey, s3Config.SecretKey, config);
 
                 entity.UpdatedBy = userClaims.fullName;
                 entity.UpdatedById = userClaims.userId;
@@ -349,18 +346,7 @@ namespace ALSAVAN.Ocr.Api.Services
         {
             var def = new DefaultResponse();
 
-            var bucketName = userClaims.bucketName;
-            var accessKey = userClaims.accessKey;
-            var secretKey = userClaims.secretKey;
-            var endpoint = userClaims.endpoint;
-
             List<int> deletedIds = new List<int>();
-            var config = new AmazonS3Config
-            {
-                ServiceURL = endpoint,
-                ForcePathStyle = true
-            };
-            var client = new AmazonS3Client(accessKey, secretKey, config);
             try
             {
                 var err = 0;
@@ -385,9 +371,16 @@ namespace ALSAVAN.Ocr.Api.Services
 
                     try
                     {
+                        var s3Config = GetS3ConfigOfFolder(userClaims, entity.FolderId);
+                        var config = new AmazonS3Config
+                        {
+                            ServiceURL = s3Config.EndPoint,
+                            ForcePathStyle = true
+                        };
+                        var client = new AmazonS3Client(s3Config.AccessKey, s3Config.SecretKey, config);
                         var deleteObjectRequest = new DeleteObjectRequest
                         {
-                            BucketName = bucketName,
+                            BucketName = s3Config.BucketName,
                             Key = entity.Path,
                         };
                         DeleteObjectResponse response = await client.DeleteObjectAsync(deleteObjectRequest);
@@ -447,7 +440,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     item.UpdatedAt = DateTime.Now;
                     item.UpdatedBy = user.fullName;
                     _entityRepo.Update(item);
-                    await MoveFileInS3Async(user, oldPath, newPath);
+                    await MoveFileInS3Async(user, oldPath, newPath, id);
                 }
 
                 await _unitOfWork.CommitChangesAsync();
