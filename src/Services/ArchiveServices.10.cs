@@ -17,7 +17,7 @@ namespace ALSAVAN.Ocr.Api.Services
         /// shared lookups and bags; nothing is written to the database here, so callers persist the
         /// bags afterwards and resolve ParentId from ParentTempId/FolderTempId.
         /// </summary>
-        public async Task BuildTreeFromS3(AmazonS3Client client,
+        private async Task BuildTreeFromS3(AmazonS3Client client,
         string bucketName,
         string prefix,
         Guid? parentTempId,

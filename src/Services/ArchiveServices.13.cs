@@ -11,6 +11,8 @@ namespace ALSAVAN.Ocr.Api.Services;
 
 public partial class ArchiveServices : IArchiveService
 {
+    public Task UpdateParentFolders(Archive archive, UserClaims userClaims) => UpdateDocumentCount(archive, userClaims);
+
     /// <summary>
     /// Recomputes the statistics of the folder that directly contains the given archive from stored
     /// values, then continues up the tree through UpdateParentFolders.
@@ -25,12 +27,11 @@ public partial class ArchiveServices : IArchiveService
 
         var documentInFolder = await _archivesRepository.All(true).Where(a => a.ParentId == parentFolder.Id).ToListAsync();
         var documents = await _documentRepository.All(true)
-            .Where(d => d.FolderId == parentFolder.Id && d.Type != ApiEnums.TypeDocument.Folder && d.Type != ApiEnums.TypeDocument.SpecialFolder && d.Type != ApiEnums.TypeDocument.MergeFile).ToListAsync();
+            .Where(d => d.FolderId == parentFolder.Id && d.Type != ApiEnums.TypeDocument.File && d.Type != ApiEnums.TypeDocument.Model && d.Type != ApiEnums.TypeDocument.Template).ToListAsync();
 
         int SumFile = documents.Count;
-        // This counts files whose OCR has not succeeded, so pending and failed files are both
-        // included.
-        int SumFileOcr = documents.Count(d => d.OcrStatus != ApiEnums.StatusOcr.Success);
+        // Counted as UpdateChildrenFolders(Archive) counts: a file in recognition or recognised.
+        int SumFileOcr = documents.Count(d => d.OcrStatus == ApiEnums.StatusOcr.Inprocess || d.OcrStatus == ApiEnums.StatusOcr.Done);
         int SumCheckFile = documents.Count(d => d.CheckStatus == ApiEnums.StatusCheck.Checked);
         long SumCountPage = documents.Sum(d => d.NumberPage ?? 0);
         // Subfolders add their already stored totals, so their own counts must be current before

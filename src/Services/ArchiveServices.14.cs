@@ -1,6 +1,4 @@
 using AutoMapper;
-using ALSAVAN.Ocr.Api.Data;
-using ALSAVAN.Ocr.Api.Dtos.Archive;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Models;
 using ALSAVAN.Ocr.Api.Models.Data;
@@ -9,15 +7,10 @@ using Amazon.S3;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Common.ViewModels.Request;
-using ALSAVAN.Shared.Common.ViewModels.Response;
 using Microsoft.EntityFrameworkCore;
-using ALSAVAN.Ocr.Api.HttpClients;
-using ALSAVAN.Ocr.Api.HttpClients.Interfaces;
 using Microsoft.Extensions.Caching.Memory;
 using ALSAVAN.Shared.Common.Enums;
 using static ALSAVAN.Shared.Common.Enums.ApiEnums;
-using ALSAVAN.Ocr.Api.Dtos.Configuration;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using Microsoft.Extensions.Options;
 using Amazon.S3.Model;
@@ -25,12 +18,14 @@ using System.IO.Compression;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Amazon.S3.Transfer;
-using ObjectResult = ALSAVAN.Shared.Common.Bases.OK.ObjectResult;
 using Npgsql;
 
 namespace ALSAVAN.Ocr.Api.Services;
 public partial class ArchiveServices : IArchiveService
 {
+    public Task<DefaultResponse> UploadFolderToArchive(UserClaims userClaims, int rootId, IFormFileCollection formFiles, List<string> keys)
+        => UploadFilesToArchiveFolder(formFiles, rootId, keys, userClaims);
+
     public async Task<DefaultResponse> UploadFilesToArchiveFolder(IFormFileCollection formFiles, int rootId,List<string> keys, UserClaims userClaims)
     {
         var metaDataResponse = new DefaultResponse();
@@ -66,6 +61,7 @@ public partial class ArchiveServices : IArchiveService
             var s3Client = new AmazonS3Client(accessKey, secretKey, amazonS3ConfigReq);
             var fileTransferUtility = new TransferUtility(s3Client);
             var rootFolder = await _archivesRepository.All(true).Where(e => e.Id == rootId).FirstOrDefaultAsync();
+            var rootPath = await GetPathS3(listArchive, rootId);
             if(rootFolder == null)
             {
                 metaDataResponse.meta = new Meta(404, "Không tìm thấy thư mục cha!");
@@ -86,7 +82,7 @@ public partial class ArchiveServices : IArchiveService
                     {
                         var folderName = arr[j];
                         folder2 += folderName + "/";
-                        var existFolder = listArchive.FirstOrDefault(e => e.IsChildren == false && e.Name == folderName && e.ParentId == currentParent);
+                        var existFolder = listArchive.FirstOrDefault(e => e.Name == folderName && e.ParentId == currentParent);
                         if (existFolder != null)
                         {
                             // query folder
@@ -179,7 +175,7 @@ public partial class ArchiveServices : IArchiveService
                         var uploadRequest = new TransferUtilityUploadRequest
                         {
                             InputStream = memoryStream,
-                            Key = folderpath, // S3 object key
+                            Key = rootPath + folderpath, // S3 object key
                             BucketName = client,
                             CannedACL = S3CannedACL.PublicRead, // Điều chỉnh theo nhu cầu của bạn
                             ContentType = file.ContentType
@@ -203,7 +199,7 @@ public partial class ArchiveServices : IArchiveService
 
                             FolderId = currentParent,
                             FileName = filenName,
-                            Path = folderpath,
+                            Path = rootPath + folderpath,
                             Size = file.Length,
                             JsonGeneralData = GenarateJsonGeneraldata(filenName),
                             Type = GetDocumentType(filenName),

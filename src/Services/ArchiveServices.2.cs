@@ -7,11 +7,9 @@ using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Enums;
-using ALSAVAN.Shared.Common.Helpers.Common.Enum;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Queues.Queues.OCR;
 using Microsoft.EntityFrameworkCore;
 
 namespace ALSAVAN.Ocr.Api.Services;
@@ -266,7 +264,7 @@ public partial class ArchiveServices : IArchiveService
                     throw new CommonException("Bạn không có quyền kiểm tra thư mục này", 403);
                 }
                 // Ghi kiem tra 
-                if (validRole.Any(x => x.DocumentUserType == ApiEnums.DocumentUserType.CHECK1) && curEntity.IsCheck1 == false)
+                if (validRole.Any(x => x.DocumentUserType == ApiEnums.DocumentUserType.CHECK1) && curEntity.IsCheck1 != true)
                 {
                     // The stored flag comes from the request, so a reviewer can record either true
                     // or false.

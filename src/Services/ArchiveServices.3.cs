@@ -7,7 +7,6 @@ using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
 using Microsoft.EntityFrameworkCore;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
-using static ALSAVAN.Ocr.Api.Services.ElasticSearchServices;
 using static ALSAVAN.Shared.Common.Enums.ApiEnums;
 
 namespace ALSAVAN.Ocr.Api.Services

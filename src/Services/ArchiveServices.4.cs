@@ -2,19 +2,15 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Models;
-using ALSAVAN.Ocr.Api.Models.CreatFormExtension;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Persistence;
 using ALSAVAN.Ocr.Api.Repositories;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using ALSAVAN.Ocr.Api.Services;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
-using ALSAVAN.Ocr.Api.Utils;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
-using ALSAVAN.Shared.Common.Caching.Interfaces;
 using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Enums;
-using ALSAVAN.Shared.Common.Extentions.Utils;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
@@ -28,7 +24,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using static ALSAVAN.Ocr.Api.Constants.ErrorConstants;
 using static ALSAVAN.Shared.Common.Enums.ApiEnums;
 
 namespace ALSAVAN.Ocr.Api.Services

@@ -1,7 +1,6 @@
 using System.Data;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
-using ALSAVAN.Shared.Common.Const;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
 using MassTransit;
 using MassTransit.Internals.GraphValidation;

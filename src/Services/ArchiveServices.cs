@@ -12,8 +12,6 @@ using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Queues.Bases.Entities;
-using ALSAVAN.Shared.Queues.Dtos;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -30,7 +28,6 @@ using RemoveObjectArgs = Amazon.S3.Model.DeleteObjectRequest;
 using Document = ALSAVAN.Ocr.Api.Entities.Document;
 using Archive = ALSAVAN.Ocr.Api.Entities.Archive;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
-using ALSAVAN.Ocr.Api.RedisPub;
 using Microsoft.Extensions.Configuration;
 using Amazon.S3.Model;
 
@@ -200,7 +197,7 @@ namespace ALSAVAN.Ocr.Api.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error deleting archive {ArchiveId} for user {UserId}", userClaims.userId, userClaims.userId);
+                _logger.LogError(ex, "Error deleting archive {ArchiveId} for user {UserId}", ids, userClaims.userId);
                 def.meta = new Meta(500, ex.Message);
                 Log.Error("DELETE: ", ex);
             }

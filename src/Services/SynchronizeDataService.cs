@@ -2,16 +2,12 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using AutoMapper;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.Extensions.RabbitMqEvents;
-using ALSAVAN.Ocr.Api.Models.Ai;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Enums;
-using ALSAVAN.Shared.Common.Helperss;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
-using ALSAVAN.Shared.Common.Queries;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
 using MassTransit;
@@ -54,9 +50,9 @@ namespace ALSAVAN.Ocr.Api.Services
             try
             {
                 var lstArchive = _archivesRepo.All(true);
-                // Only root folders (no ParentId) are read here, and their subtrees are filled
+                // Only root folders (ParentId null or 0) are read here, and their subtrees are filled
                 // recursively with the same company filter.
-                var lstData = lstArchive.Where(x => x.ParentId == null && (userClaims.roleLevel == 1 || x.CompanyId == userClaims.companyId)).ToList();
+                var lstData = lstArchive.Where(x => (x.ParentId == null || x.ParentId == 0) && (userClaims.roleLevel == 1 || x.CompanyId == userClaims.companyId)).ToList();
                 var lstTree = _mapper.Map<List<ArchiveRespone>>(lstData);
 
                 // Hàm đệ quy lấy cây thư mục
@@ -132,9 +128,9 @@ namespace ALSAVAN.Ocr.Api.Services
                 // Đồng bộ dữ liệu
                 if (pathS3 != null)
                 {
-                    // Parent id 0 marks top-level entries, even when pathS3 points to a nested
-                    // folder.
-                    await SyncS3Recursive(client, bucketName, pathS3, 0, userClaims, lstArchive, lstDocument);
+                    // Parent id 0 marks top-level entries; under a known folder the entries go
+                    // into that folder.
+                    await SyncS3Recursive(client, bucketName, pathS3, pathS3 == "" ? 0 : FolderId, userClaims, lstArchive, lstDocument);
                     def.meta = new Meta(StatusCodes.Status200OK, "Thành công!");
                 }
                 else
@@ -199,6 +195,7 @@ namespace ALSAVAN.Ocr.Api.Services
                             var archive = newArchive;
 
                             _archivesRepo.Add(archive);
+                            archives.Add(archive);
                             // The commit must come before recursing, because the children need
                             // archive.Id as their parent id.
                             await _unitOfWork.CommitChangesAsync();

@@ -36,6 +36,10 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
                 User = User,
                 Identity = identity, // Lưu trữ thêm thông tin Claims nếu cần
                 access_key = identity.Claims.Where(c => c.Type == "AccessKey").Select(c => c.Value).SingleOrDefault() ?? string.Empty,
+                bucketName = identity.Claims.Where(c => c.Type == "BucketNameS3").Select(c => c.Value).SingleOrDefault(),
+                accessKey = identity.Claims.Where(c => c.Type == "AccessKeyS3").Select(c => c.Value).SingleOrDefault(),
+                secretKey = identity.Claims.Where(c => c.Type == "SecretKeyS3").Select(c => c.Value).SingleOrDefault(),
+                endpoint = identity.Claims.Where(c => c.Type == "EndPointS3").Select(c => c.Value).SingleOrDefault(),
                 fullName = identity.Claims.Where(c => c.Type == "Name").Select(c => c.Value).SingleOrDefault() ?? string.Empty,
                 userId = int.Parse(identity.Claims.Where(c => c.Type == "UserId").Select(c => c.Value).SingleOrDefault() ?? "0"),
                 userMapId = int.Parse(identity.Claims.Where(c => c.Type == "UserMapId").Select(c => c.Value).SingleOrDefault() ?? "0"),
@@ -60,6 +64,10 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
                 User = User,
                 Identity = identity, // Lưu trữ thêm thông tin Claims nếu cần
                 access_key = identity.Claims.Where(c => c.Type == "AccessKey").Select(c => c.Value).SingleOrDefault() ?? string.Empty,
+                bucketName = identity.Claims.Where(c => c.Type == "BucketNameS3").Select(c => c.Value).SingleOrDefault(),
+                accessKey = identity.Claims.Where(c => c.Type == "AccessKeyS3").Select(c => c.Value).SingleOrDefault(),
+                secretKey = identity.Claims.Where(c => c.Type == "SecretKeyS3").Select(c => c.Value).SingleOrDefault(),
+                endpoint = identity.Claims.Where(c => c.Type == "EndPointS3").Select(c => c.Value).SingleOrDefault(),
                 fullName = identity.Claims.Where(c => c.Type == "Name").Select(c => c.Value).SingleOrDefault() ?? string.Empty,
                 userId = int.Parse(identity.Claims.Where(c => c.Type == "UserId").Select(c => c.Value).SingleOrDefault() ?? "0"),
                 userMapId = int.Parse(identity.Claims.Where(c => c.Type == "UserMapId").Select(c => c.Value).SingleOrDefault() ?? "0"),
