@@ -58,6 +58,7 @@ namespace ALSAVAN.Ocr.Api.Services
             
             try
             {
+                def.meta = new Meta(200, "Thành công!");
                 var lstArchive = _archivesRepository.All(true).ToList();
 
                 string bucketName = userClaims.bucketName, accessKey = userClaims.accessKey, secretKey = userClaims.secretKey;
