@@ -69,7 +69,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
         };
     });
 builder.Services.AddAuthorization();
-// Tuples (the table of contents) are written with their fields, Item1..., as Newtonsoft did.
+// Tuples (the table of contents) are written with their fields (item1, item2, ...).
 builder.Services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.IncludeFields = true);
 
 var app = builder.Build();

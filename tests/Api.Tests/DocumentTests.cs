@@ -86,6 +86,20 @@ public class DocumentTests : IClassFixture<ApiFactory>
         var read = await Read(client, first.GetProperty("id").GetInt32());
         Assert.Equal("Upload box/a.pdf", read.GetProperty("path").GetString());
         Assert.Equal("aaa", await Object("Upload box/a.pdf", Bucket2));
+
+        // The folder's table of contents is its TOCEntry document, read from the folder's storage.
+        using (var scope = _factory.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<ALSAVANDbContext>().Documents
+                .Where(d => d.Id == first.GetProperty("id").GetInt32())
+                .ExecuteUpdateAsync(s => s.SetProperty(d => d.Type, ALSAVAN.Shared.Common.Enums.ApiEnums.TypeDocument.TOCEntry));
+        var (tocCode, toc, tocBody) = await (await client.GetAsync($"/api/cms/Document/tableOfContents/{folder}")).ReadEnvelope();
+        Assert.True(tocCode == 200, tocBody.ToString());
+        Assert.Equal("a.pdf", toc.GetProperty("item1").GetString());
+        Assert.Equal("aaa", System.Text.Encoding.UTF8.GetString(toc.GetProperty("item2").GetBytesFromBase64()));
+
+        var (arcCode, arc, arcBody) = await (await client.GetAsync($"/api/cms/Document/getDocumentArc/{folder}/0")).ReadEnvelope();
+        Assert.True(arcCode == 200, arcBody.ToString());
+        Assert.Equal(folder, arc.GetProperty("folderId").GetInt32());
     }
 
     [Fact]
