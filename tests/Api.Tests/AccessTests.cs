@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 
 namespace Api.Tests;
 
@@ -13,5 +14,16 @@ public class AccessTests : IClassFixture<ApiFactory>
     {
         var response = await _factory.CreateClient().GetAsync("/api/cms/ArchivalFonds/GetByPage?page=1&page_size=10");
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_caller_without_the_right_to_the_action_is_refused()
+    {
+        var viewer = await _factory.ClientFor(3, new[] { "QLKLT:0" });
+        Assert.Equal(HttpStatusCode.OK, (await viewer.GetAsync("/api/cms/ArchivalFonds/GetByPage?page=1&page_size=10")).StatusCode);
+
+        var response = await viewer.PostAsJsonAsync("/api/cms/ArchivalFonds/SaveData", new { fondNumber = "P", fondName = "P" });
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.Equal(403, (await response.ReadEnvelope()).code);
     }
 }
