@@ -1,9 +1,6 @@
 using Amazon.S3;
 using Amazon.S3.Transfer;
-using ALSAVAN.Ocr.Api.Entities.Data;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Repo.Abstracts;
-using ALSAVAN.Ocr.Api.Repo.Data;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.ViewModels.Common;
@@ -17,7 +14,7 @@ namespace ALSAVAN.Ocr.Api.Services;
 
 public partial class DocumentService : IDocumentService
 {
-    public async Task<DefaultResponse> UploadFile(Shared.Common.ViewModels.Dto.UserClaims userClaims, IFormFileCollection formFiles, int id)
+    public async Task<DefaultResponse> UploadDocumentSoHoa(Shared.Common.ViewModels.Dto.UserClaims userClaims, IFormFileCollection formFiles, int id)
     {
         var result = new DefaultResponse();
         var s3Config = GetS3Config(userClaims, 1);
@@ -79,9 +76,8 @@ public partial class DocumentService : IDocumentService
                         CompanyId = userClaims.companyId,
                         JsonGeneralData = GenarateJsonGeneraldata(postedFile.FileName)
                     };
-                    Document? maxOrderNumber = _entityRepo.All(true).Where(x => x.FileName == postedFile.FileName && x.FolderId == id).OrderBy(x => x.CreatedAt).FirstOrDefault();
-                    if (maxOrderNumber is not null)
-                        entity.OrderNumber = maxOrderNumber.OrderNumber;
+                    int? maxOrderNumber = _entityRepo.All(true).Where(x => x.FolderId == id).Max(x => x.OrderNumber);
+                    entity.OrderNumber = Math.Max(maxOrderNumber ?? 0, documents.Max(x => x.OrderNumber) ?? 0) + 1;
                     await _entityRepo.AddAsync(entity);
                     documents.Add(entity);
                 }
