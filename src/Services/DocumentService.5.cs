@@ -181,7 +181,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                         value = d.OrderNumber
                     });
-                Body = new List<object>();
+                Body = documents.Select(d => (object)d.value).ToList();
 
                 // exportType 1 picks the first template and any other value picks the second.
                 // Cells are written from row 5, ten per row.

@@ -235,7 +235,7 @@ public class DocumentController(IDocumentService entityService) : BaseController
     {
         var result = await _entityService.DocumentRenderingExcel2(request);
         string DateTimeString = DateTime.Now.ToString("yyyyMMddHHmmss");
-        return File(result.ToArray(), "application/pdf", $"KetXuatTaiLieu_{DateTimeString}.pdf");
+        return File(result.ToArray(), "application/vnd.ms-excel", $"KetXuatTaiLieu_{DateTimeString}.xlsx");
     }
 
 

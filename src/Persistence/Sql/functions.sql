@@ -101,3 +101,35 @@ LANGUAGE sql STABLE AS $$
   OFFSET GREATEST(COALESCE(p_page, 1) - 1, 0) * GREATEST(COALESCE(p_page_size, 0), 0)
    LIMIT CASE WHEN COALESCE(p_page_size, 0) > 0 THEN p_page_size END;
 $$;
+
+-- Check-grid exports (DocumentService.13.cs ExportExcelCheckDocsAll, DocumentService.6.cs ExportExcelCheckDocsAllV2):
+--   SELECT * FROM get_leaf_nodes_v2(@p1 folderId, @p2 templateId (0 = any), @p3 companyId)
+--   SELECT * FROM get_leaf_nodes_v3(null, null, @p1 companyId)   (null folder: every folder of the company)
+-- One row per document (a leaf of the folder tree) of the folders that hold files (ischildren) in and under the
+-- folder, in folder and upload order. Read by position, each may be NULL: 2 the folder's profile JSON (its
+-- TypeDocument.JsonGenaral (1) document, as GetDocumentArc reads it), 4 the document's jsoncontent, 5 its path.
+-- The folder's own records, TypeDocument.JsonGenaral (1) and SOHOA (16), are not rows: the callers read them apart.
+-- Hidden (97-99) folders and documents are left out.
+CREATE OR REPLACE FUNCTION get_leaf_nodes_v3(p_folder_id integer, p_idt integer, p_company_id integer)
+RETURNS TABLE (archive_id integer, archive_name text, profile_json text, document_id integer, json_content text,
+               path text)
+LANGUAGE sql STABLE AS $$
+  SELECT a.id, a.name::text,
+         (SELECT p.jsoncontent::text FROM documents p
+           WHERE p.folderid = a.id AND p.type = 1 AND p.status NOT IN (97, 98, 99)
+           ORDER BY p.id LIMIT 1),
+         d.id, d.jsoncontent::text, d.path::text
+    FROM archives a
+    JOIN documents d ON d.folderid = a.id
+   WHERE a.companyid = p_company_id AND a.ischildren AND a.status NOT IN (97, 98, 99)
+     AND (p_folder_id IS NULL OR a.id IN (SELECT get_list_id(p_folder_id, p_company_id)))
+     AND d.companyid = p_company_id AND d.status NOT IN (97, 98, 99)
+     AND COALESCE(d.type, 0) NOT IN (1, 16)
+     AND (COALESCE(p_idt, 0) = 0 OR d.sampleconfigdocumentid = p_idt)
+   ORDER BY a.id, d.ordernumber, d.id;
+$$;
+
+CREATE OR REPLACE FUNCTION get_leaf_nodes_v2(p_folder_id integer, p_idt integer, p_company_id integer)
+RETURNS TABLE (archive_id integer, archive_name text, profile_json text, document_id integer, json_content text,
+               path text)
+LANGUAGE sql STABLE AS $$ SELECT * FROM get_leaf_nodes_v3(p_folder_id, p_idt, p_company_id); $$;
