@@ -73,9 +73,6 @@ builder.Services.AddAuthorization();
 builder.Services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.IncludeFields = true);
 
 var app = builder.Build();
-// Paths written relative to the working directory (wwwroot/..., AppSettings:WebRootPath, Upload:UploadJson) resolve
-// under the content root, in the same web root as IWebHostEnvironment.WebRootPath.
-Directory.SetCurrentDirectory(app.Environment.ContentRootPath);
 
 // A CommonException answers with its code and message in the usual envelope; any other error
 // with 500.

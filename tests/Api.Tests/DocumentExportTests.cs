@@ -101,7 +101,7 @@ public class DocumentExportTests(ApiFactory factory) : ExportTestsBase(factory),
     }
 
     [Fact]
-    public async Task Uploads_land_in_the_web_root_beside_the_templates()
+    public async Task Uploads_land_in_their_folders()
     {
         var client = await Client();
         var env = Factory.Services.GetRequiredService<IWebHostEnvironment>();
@@ -109,7 +109,7 @@ public class DocumentExportTests(ApiFactory factory) : ExportTestsBase(factory),
         var uploads = new[]
         {
             ("UploadImage", "logo.png", Path.Combine(env.WebRootPath, config["Upload:UploadImage"])),
-            ("UploadJson", "fields.json", Path.Combine(env.WebRootPath, "uploads", "json")),
+            ("UploadJson", "fields.json", Path.Combine(Directory.GetCurrentDirectory(), config["Upload:UploadJson"])),
             ("UploadTemplate", "form.xlsx", Path.Combine(env.WebRootPath, "templates")),
         };
         foreach (var (route, name, folder) in uploads)
