@@ -171,7 +171,7 @@ public partial class DocumentService : IDocumentService
                 KiemTraLan2 = $"{((string)(d.UserCheckBy2 ?? "-")).ToTitleCase()}|{(d.DateCheck2?.ToString("dd/MM/yyyy") ?? "-")}"
             })).ToList();
 
-            string templatePath = Path.Combine("wwwroot", "templates", templateFileName);
+            string templatePath = Path.Combine(_hostingEnvironment.WebRootPath + _configuration["AppSettings:templates"], templateFileName);
             if (!File.Exists(templatePath))
             {
                 throw new CommonException($"Không tìm thấy file template: {templateFileName}", 404);

@@ -6,6 +6,7 @@ builder.Services.AddHttpClient();
 var app = builder.Build();
 
 SignIn.Map(app);
+Search.Map(app);
 
 app.Run();
 
