@@ -348,6 +348,8 @@ namespace ALSAVAN.Ocr.Api.Services
 
         public void LogAction(long userId, string userName, int companyId, string title, ApiEnums.Action action, int actionStatus)
         {
+            // The request is read here: the task below may run after the response has started.
+            var ipAddress = GetClientIpAddress();
             // Fire and forget: the caller never waits for the log, and any failure inside,
             // including the producer send, is swallowed.
             Task.Run(async () =>
@@ -361,7 +363,7 @@ namespace ALSAVAN.Ocr.Api.Services
                         ActionType = action,
                         ActionStatus = actionStatus,
                         Status = ApiEnums.EntityStatus.Active,
-                        IpAddress = GetClientIpAddress(),
+                        IpAddress = ipAddress,
                         CreatedById = userId,
                         CreatedBy = userName,
                         CompanyId = companyId,

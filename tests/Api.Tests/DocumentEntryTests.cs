@@ -83,7 +83,9 @@ public class DocumentEntryTests : DocumentEntryBase, IClassFixture<ApiFactory>
         int folder = await CreateFolder(client, "Entry box");
         var ids = await Upload(client, folder, "entry-a.pdf", "entry-b.pdf");
 
-        var (code, _, body) = await Save(client, ids[0], "QD-01");
+        var (code, _, body) = await Save(client, ids[0], "QD-00");
+        Assert.True(code == 200, body.ToString());
+        (code, _, body) = await Save(client, ids[0], "QD-01");
         Assert.True(code == 200, body.ToString());
         (code, _, body) = await Save(client, ids[1], "QD-02", "SaveArc");
         Assert.True(code == 200, body.ToString());
@@ -93,9 +95,11 @@ public class DocumentEntryTests : DocumentEntryBase, IClassFixture<ApiFactory>
         Assert.Equal((int)StatusOcr.ModifiedMustReview, a.GetProperty("ocrStatus").GetInt32());
         Assert.Equal("User 1", a.GetProperty("updatedBy").GetString());
 
+        // One row per save; each keeps the value it replaced.
         var history = (await Get(client, $"/api/cms/Document/GetHistory/{ids[0]}")).EnumerateArray().ToList();
-        var row = Assert.Single(history);
-        Assert.Equal(Fields("QD-01"), row.GetProperty("jsonContent").GetString());
+        Assert.Equal(2, history.Count);
+        var row = Assert.Single(history, r => r.GetProperty("jsonContent").GetString() == Fields("QD-01"));
+        Assert.Equal(Fields("QD-00"), row.GetProperty("jsonOlData").GetString());
         Assert.Equal("User 1", row.GetProperty("createdBy").GetString());
         Assert.Equal(Fields("QD-02"), Assert.Single((await Get(client, $"/api/cms/Document/GetHistory/{ids[1]}")).EnumerateArray()).GetProperty("jsonContent").GetString());
 
