@@ -179,6 +179,8 @@ namespace ALSAVAN.Ocr.Api.Services
         }
         public void LogAction(long userId, string userName, int companyId, string title, ApiEnums.Action action, int actionStatus)
         {
+            // The request is read here: the task below may run after the response has started.
+            var ipAddress = GetClientIpAddress();
             Task.Run(async () =>
             {
                 try
@@ -190,7 +192,7 @@ namespace ALSAVAN.Ocr.Api.Services
                         ActionType = action,
                         ActionStatus = actionStatus,
                         Status = ApiEnums.EntityStatus.ACTIVE,
-                        IpAddress = GetClientIpAddress(),
+                        IpAddress = ipAddress,
                         CreatedById = userId,
                         CreatedBy = userName,
                         CompanyId = companyId,
