@@ -7,6 +7,7 @@ var app = builder.Build();
 
 SignIn.Map(app);
 Backup.Map(app);
+Search.Map(app);
 
 app.Run();
 
