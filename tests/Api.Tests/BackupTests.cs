@@ -81,6 +81,13 @@ public class BackupTests : IClassFixture<BackupFactory>
     [Fact]
     public async Task A_backup_run_is_recorded_sent_and_written_back_with_the_dump_in_the_bucket()
     {
+        // A queue of this test, bound to the notification exchange beside its queue, gets a copy.
+        await using var rabbit = await new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnectionAsync();
+        await using var channel = await rabbit.CreateChannelAsync();
+        await channel.ExchangeDeclareAsync("notification-signalr", ExchangeType.Fanout, durable: true);
+        var copy = (await channel.QueueDeclareAsync()).QueueName;
+        await channel.QueueBindAsync(copy, "notification-signalr", "");
+
         var client = await _factory.ClientFor(1, ApiFactory.AllRights("QLKLT"), _company);
         var id = await Record(client, new { isBackupDatabase = true, fileLocation = "backups", fileExtension = ".sql.gz" });
 
@@ -100,9 +107,14 @@ public class BackupTests : IClassFixture<BackupFactory>
         using var text = new StreamReader(new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress));
         Assert.Contains("CREATE TABLE public.backup", await text.ReadToEndAsync());
 
-        // The callback's notification is on its queue for the user who recorded the run.
-        Assert.Contains(await Notifications(), n => n.GetProperty("itemId").GetInt32() == id
-            && n.GetProperty("userId").GetInt64() == 1 && n.GetProperty("message").GetString() == "success");
+        // The callback's notification went to its queue, for the user who recorded the run.
+        BasicGetResult got = null;
+        for (int i = 0; i < 50 && (got = await channel.BasicGetAsync(copy, autoAck: true)) == null; i++)
+            await Task.Delay(200);
+        var notification = JsonDocument.Parse(Encoding.UTF8.GetString(got.Body.Span)).RootElement.GetProperty("message");
+        Assert.Equal(id, notification.GetProperty("itemId").GetInt32());
+        Assert.Equal(1, notification.GetProperty("userId").GetInt64());
+        Assert.Equal("success", notification.GetProperty("message").GetString());
 
         var (_, page, _) = await (await client.GetAsync("/api/cms/Backup/GetByPage?page=1&page_size=10")).ReadEnvelope();
         Assert.Equal(id, page.EnumerateArray().Single().GetProperty("id").GetInt32());
@@ -159,24 +171,11 @@ public class BackupTests : IClassFixture<BackupFactory>
 
     private async Task<long> Count(string table, int company)
     {
-        await using var connection = new NpgsqlConnection(_factory.Services.GetService(typeof(IConfiguration)) is IConfiguration c
-            ? c.GetConnectionString("DefaultConnection") : null);
+        var configuration = (IConfiguration)_factory.Services.GetService(typeof(IConfiguration));
+        await using var connection = new NpgsqlConnection(configuration.GetConnectionString("DefaultConnection"));
         await connection.OpenAsync();
         await using var command = new NpgsqlCommand($"SELECT count(*) FROM {table} WHERE companyid = @company", connection);
         command.Parameters.AddWithValue("company", company);
         return (long)await command.ExecuteScalarAsync();
-    }
-
-    /// <summary>The notification messages waiting on the SignalR notification queue.</summary>
-    private static async Task<List<JsonElement>> Notifications()
-    {
-        var factory = new ConnectionFactory { HostName = "127.0.0.1", UserName = "guest", Password = "guest" };
-        await using var connection = await factory.CreateConnectionAsync();
-        await using var channel = await connection.CreateChannelAsync();
-        var messages = new List<JsonElement>();
-        BasicGetResult got;
-        while ((got = await channel.BasicGetAsync("notification-signalr", autoAck: false)) != null)
-            messages.Add(JsonDocument.Parse(Encoding.UTF8.GetString(got.Body.Span)).RootElement.GetProperty("message"));
-        return messages;
     }
 }
