@@ -276,7 +276,7 @@ public class S3Service : IS3Service
             };
 
             var provider = new FileExtensionContentTypeProvider();
-            var gen = "";
+            var gen = "application/octet-stream";
             if (provider.TryGetContentType(req.FileName, out var contentType))
             {
                 gen = contentType;
@@ -291,7 +291,7 @@ public class S3Service : IS3Service
                     var bytes = memoryStream.ToArray();
                     res.Bytes = bytes;
                     res.FileName = req.FileName;
-                    res.ContentType = contentType;
+                    res.ContentType = gen;
                 }
             }
         }
@@ -323,7 +323,7 @@ public class S3Service : IS3Service
             };
 
             var provider = new FileExtensionContentTypeProvider();
-            var gen = "";
+            var gen = "application/octet-stream";
             if (provider.TryGetContentType(req.FileName, out var contentType))
             {
                 gen = contentType;
@@ -338,7 +338,7 @@ public class S3Service : IS3Service
                     var bytes = memoryStream.ToArray();
                     res.Bytes = bytes;
                     res.FileName = req.FileName;
-                    res.ContentType = contentType;
+                    res.ContentType = gen;
                 }
             }
         }
@@ -389,11 +389,11 @@ public class S3Service : IS3Service
                             }
                         }
                     }
-                    outStream.Position = 0;
-                    res.Bytes = outStream.ToArray();
-                    res.FileName = $"data-{DateTime.Now:yyyyMMddHHmmssfff}.zip";
-                    res.ContentType = "application/zip";
                 }
+                outStream.Position = 0;
+                res.Bytes = outStream.ToArray();
+                res.FileName = $"data-{DateTime.Now:yyyyMMddHHmmssfff}.zip";
+                res.ContentType = "application/zip";
             }
         }
         catch (AmazonS3Exception e)

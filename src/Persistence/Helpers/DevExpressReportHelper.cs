@@ -1,5 +1,3 @@
-using DevExpress.Data.Filtering;
-using DevExpress.Office.Model;
 using DevExpress.Office.Utils;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraRichEdit;
