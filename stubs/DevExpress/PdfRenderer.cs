@@ -1,7 +1,8 @@
 // Stand-in for the PDF export of DevExpress.XtraRichEdit (not served by the package registry): see
 // DevExpress.csproj. A plain renderer: it writes the text of the document model with PdfSharpCore,
 // paragraph by paragraph (font, size, bold, alignment, spacing), tables as bordered grids, and a
-// form feed as a page break. Every font is drawn with DejaVu Sans; images are not drawn.
+// form feed as a page break. Every font is drawn with DejaVu Sans (package fonts-dejavu-core);
+// images are not drawn.
 using DevExpress.XtraPrinting;
 using DevExpress.XtraRichEdit.API.Native;
 using PdfSharpCore.Drawing;
@@ -15,7 +16,17 @@ internal sealed class PdfRenderer
     private const double Pt = 72.0 / 300.0;
     private const double CellPadding = 2;
 
-    static PdfRenderer() => GlobalFontSettings.FontResolver = new DejaVuFontResolver();
+    static PdfRenderer()
+    {
+        try
+        {
+            GlobalFontSettings.FontResolver = new DejaVuFontResolver();
+        }
+        catch (InvalidOperationException)
+        {
+            // PdfSharpCore was used before in this process: its resolver stays.
+        }
+    }
 
     private readonly PdfDocument _pdf = new();
     private readonly Dictionary<(float, bool), XFont> _fonts = new();

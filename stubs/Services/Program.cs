@@ -6,6 +6,8 @@ builder.Services.AddHttpClient();
 var app = builder.Build();
 
 SignIn.Map(app);
+ProfileName.Map(app);
+HoSoVietTay.Map(app);
 
 app.Run();
 
