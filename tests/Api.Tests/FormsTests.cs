@@ -86,12 +86,18 @@ public class FormsTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
-    public async Task A_bundled_template_gives_a_pdf_with_the_values()
+    public async Task A_bundled_template_gives_a_pdf_with_the_values_and_the_picture_in_place_of_its_placeholder()
     {
         var client = await Client();
+        // The service takes pictures from wwwroot/uploads/images under the working directory.
+        string images = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "uploads", "images");
+        Directory.CreateDirectory(images);
+        File.WriteAllBytes(Path.Combine(images, "before.png"), Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
 
         var response = await client.PostAsJsonAsync("/api/cms/TemplateForms/GenerateDocLocal/1", new
         {
+            beforeImageName = "before.png",
             placeholders = new Dictionary<string, string> { ["TotalPages"] = "48", ["FromPage"] = "01", ["ToPage"] = "48" },
         });
 
@@ -99,6 +105,8 @@ public class FormsTests : IClassFixture<ApiFactory>
         string text = Pdf.Text(await response.Content.ReadAsByteArrayAsync());
         Assert.Contains("Hồ sơ này gồm có: 48 tờ", text);
         Assert.Contains("Được đánh số từ số 01 đến số 48", text);
+        Assert.DoesNotContain("{{IMAGE_BEFORE}}", text);
+        Assert.Contains("{{IMAGE_AFTER}}", text);
     }
 
     [Fact]
