@@ -18,8 +18,6 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using AutoMapper;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.Helpers;
-using ALSAVAN.Ocr.Api.Message;
 using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Persistence;
 using ALSAVAN.Ocr.Api.Persistence.Helpers;
@@ -32,7 +30,6 @@ using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Common.ViewModels.Search;
 using ALSAVAN.Shared.Queues.DtoQueues;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -191,6 +188,26 @@ namespace ALSAVAN.Ocr.Api.Services
         }
 
         /// <summary>
+        /// Writes the caller's grid (GetHeader/GetValue) into the export template, without the
+        /// columns not marked for export.
+        /// </summary>
+        public async Task<MemoryStream> ExportExcelCheckDocs(DynamicTableResponse request, int id, int idt)
+        {
+            var path = Path.Combine(_hostingEnvironment.WebRootPath + _configuration["AppSettings:templates"], "DocsRenderingExport.xlsx");
+            try
+            {
+                request.Columns = (request.Columns ?? new List<ColumnDefinition>()).Where(c => c.IsExport).ToList();
+                request.Rows ??= new List<Dictionary<string, object>>();
+                return DoExportExcelCheckDocs(path, 0, 1, request);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("Error in ExportExcelCheckDocs: {0}", ex.Message);
+                throw new CommonException(ApiConstants.MessageResource.ERROR_500_MESSAGE, StatusCodes.Status500InternalServerError);
+            }
+        }
+
+        /// <summary>
         /// Writes one header cell per column and one cell per column for each row, in the order of
         /// data.Columns. A missing or null value becomes an empty string, so every row has the same
         /// width.
@@ -281,19 +298,6 @@ namespace ALSAVAN.Ocr.Api.Services
         public async Task<DownloadFileS3Respone> DownloadMultiFile(UserClaims userClaims, List<Document> documents)
         {
             var res = new DownloadFileS3Respone();
-            string bucketName = userClaims.bucketName;
-            string accessKey = userClaims.accessKey;
-            string secretKey = userClaims.secretKey;
-            string endpoint = userClaims.endpoint;
-            // Path-style addressing puts the bucket in the URL path instead of the host name,
-            // which S3-compatible endpoints given by address need. The client is built from the
-            // caller's own claims on every call.
-            var config = new AmazonS3Config
-            {
-                ServiceURL = endpoint,
-                ForcePathStyle = true,
-            };
-            var client = new AmazonS3Client(accessKey, secretKey, config);
             try
             {
                 using var outStream = new MemoryStream();
@@ -304,10 +308,20 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     foreach (var item in documents)
                     {
+                        // Path-style addressing puts the bucket in the URL path instead of the
+                        // host name, which S3-compatible endpoints given by address need. Each
+                        // file is read from the storage of its folder's type.
+                        var s3Config = GetS3ConfigOfFolder(userClaims, item.FolderId);
+                        var config = new AmazonS3Config
+                        {
+                            ServiceURL = s3Config.EndPoint,
+                            ForcePathStyle = true,
+                        };
+                        using var client = new AmazonS3Client(s3Config.AccessKey, s3Config.SecretKey, config);
                         // Initiate the request to get the object
                         var downloadRequest = new GetObjectRequest
                         {
-                            BucketName = bucketName,
+                            BucketName = s3Config.BucketName,
                             Key = item.Path
                         };
                         using GetObjectResponse response = await client.GetObjectAsync(downloadRequest);
