@@ -143,7 +143,7 @@ public class S3FileTests : IClassFixture<ApiFactory>
     }
 }
 
-/// <summary>The text of a PDF, as pdftotext reads it.</summary>
+/// <summary>The text of a PDF, as pdftotext reads it, with each run of white space as one space.</summary>
 public static class Pdf
 {
     public static string Text(byte[] pdf)
@@ -156,7 +156,7 @@ public static class Pdf
             string text = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             Assert.Equal(0, process.ExitCode);
-            return text;
+            return System.Text.RegularExpressions.Regex.Replace(text, @"\s+", " ");
         }
         finally
         {
