@@ -43,7 +43,8 @@ public sealed class Paragraph : Block
     internal float LineSpacingMultiplier = 1f;
 
     internal string Text => string.Concat(Runs.Select(r => r.Text));
-    internal override int Length => Text.Length + 1;
+    internal int TextLength => Runs.Sum(r => r.Text.Length);
+    internal override int Length => TextLength + 1;
 
     internal Paragraph Empty() => new Paragraph
     {
