@@ -40,6 +40,7 @@ public class ALSAVANDbContext : DbContext
     public DbSet<DocumentBox> DocumentBox { get; set; }
     public DbSet<SyncHistory> SyncHistories { get; set; }
     public DbSet<Backup> Backups { get; set; }
+    public DbSet<LogExportDocumentExcel> LogExportDocumentExcels { get; set; }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

@@ -663,7 +663,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 _logger.LogInformation("Convert path : " + convertPath);
 
-                var document = _entityRepo.FindByCondition(t => t.Id == id);
+                var document = _entityRepo.FindByCondition(t => t.Id == id, true);
 
                 _logger.LogInformation("document by id: " + JsonConvert.SerializeObject(document));
 
@@ -839,7 +839,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 _logger.LogInformation("Convert path : " + convertPath);
 
-                var document = _entityRepo.FindByCondition(t => t.Id == id);
+                var document = _entityRepo.FindByCondition(t => t.Id == id, true);
 
                 _logger.LogInformation("document by id: " + JsonConvert.SerializeObject(document));
 
@@ -1051,14 +1051,58 @@ namespace ALSAVAN.Ocr.Api.Services
             return def;
         }
 
-        // The recognition callback's helpers (documents.md §2c). The result and data files are
-        // read from the bucket of storage type 1 (…Cl: type 2), and the mapping service has no
-        // address yet: these are written with the callback job.
-        private Task<string> DownLoadFileOcrResultProcess(int id) => throw new NotImplementedException();
-        private Task<string> DownLoadFileOCRDataProcess(int id) => throw new NotImplementedException();
-        private Task<string> DownLoadFileOcrResultProcessCl(int id) => throw new NotImplementedException();
-        private Task<string> DownLoadFileOCRDataProcessCl(int id) => throw new NotImplementedException();
-        private Task<DefaultResponse> MapDataToMapping(string s3Path, string resultOcr, string resultData, long templateId) => throw new NotImplementedException();
+        /// <summary>The recognition result (PartText) of the document, read from the storage of type 1 (S3).</summary>
+        private Task<string> DownLoadFileOcrResultProcess(int id) => DownLoadOcrFile(id, d => d.PartText, "AppSettings:StorageS3");
+
+        /// <summary>The recognised data (PartJson) of the document, read from the storage of type 1 (S3).</summary>
+        private Task<string> DownLoadFileOCRDataProcess(int id) => DownLoadOcrFile(id, d => d.PartJson, "AppSettings:StorageS3");
+
+        private Task<string> DownLoadFileOcrResultProcessCl(int id) => DownLoadOcrFile(id, d => d.PartText, "AppSettings:StorageCl");
+
+        private Task<string> DownLoadFileOCRDataProcessCl(int id) => DownLoadOcrFile(id, d => d.PartJson, "AppSettings:StorageCl");
+
+        /// <summary>
+        /// The object at one of the document's s3:// result paths. The callback carries no keys, so
+        /// the storage's endpoint and keys come from the settings; the bucket is the path's. The
+        /// callback holds the document tracked, so the paths it has just set are read here.
+        /// </summary>
+        private async Task<string> DownLoadOcrFile(int id, Func<Document, string> path, string storage)
+        {
+            var document = _entityRepo.FindByCondition(t => t.Id == id, true);
+            var location = StringHelperExtension.ConvertS3Url(path(document) ?? "");
+            if (string.IsNullOrEmpty(location) || !location.StartsWith("s3://"))
+            {
+                return null;
+            }
+
+            var bucket = location.Substring(5).Split('/')[0];
+            var key = location.Substring(5 + bucket.Length + 1);
+            var config = _configuration.GetSection(storage).Get<S3Config>() ?? new S3Config();
+            using var client = new AmazonS3Client(config.AccessKey, config.SecretKey, new AmazonS3Config { ServiceURL = config.EndPoint, ForcePathStyle = true });
+            using var response = await client.GetObjectAsync(bucket, key);
+            using var reader = new StreamReader(response.ResponseStream);
+            return await reader.ReadToEndAsync();
+        }
+
+        /// <summary>
+        /// The general data that the mapping service (AppSettings:UrlMapping) maps from the
+        /// recognition result and data of a document of template templateId.
+        /// </summary>
+        private async Task<DefaultResponse> MapDataToMapping(string s3Path, string resultOcr, string resultData, long templateId)
+        {
+            using var client = new HttpClient();
+            var response = await client.PostAsJsonAsync(_configuration["AppSettings:UrlMapping"], new
+            {
+                s3_path = s3Path,
+                result_ocr = resultOcr,
+                result_data = resultData,
+                template_id = templateId
+            });
+            var body = await response.Content.ReadAsStringAsync();
+            return response.IsSuccessStatusCode
+                ? JsonConvert.DeserializeObject<DefaultResponse>(body)
+                : new DefaultResponse { meta = new Meta((int)response.StatusCode, body) };
+        }
 
         /// <summary>A copy of the document, of type Review, holding the OCR result for checking.</summary>
         private async Task<Document> CreateReviewForDocument(Document document, string resultOcr, string resultData)
@@ -1090,6 +1134,10 @@ namespace ALSAVAN.Ocr.Api.Services
             return review;
         }
 
+        /// <summary>
+        /// What this step of the callbacks did is not visible from them, and they use no result of
+        /// it: it does nothing.
+        /// </summary>
         private Task GetFieldByDataJson(string s3Path, int documentId, int type) => Task.CompletedTask;
     }
 

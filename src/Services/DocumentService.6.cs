@@ -287,6 +287,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 // This sends a fixed test message to user 1. Failures are not thrown; they come
                 // back as a 500 in meta.
                 await _producer.SendDocumentNotification(messageMail);
+                def.meta = new Meta(StatusCodes.Status200OK, "Thành công!");
             }
             catch (Exception ex)
             {

@@ -1,18 +1,18 @@
-using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace ALSAVAN.Shared.Common.Helpers;
 
 public static class EncryptHelper
 {
     /// <summary>
-    /// Reads an object that a service sent encoded: base64 of its UTF-8 JSON.
+    /// Reads the data of another service's reply as T. No cipher is known to this program: the
+    /// services it calls send the data as plain JSON, either as a JSON value or as JSON text.
     /// </summary>
     public static T DecryptObject<T>(object data)
     {
-        var text = data?.ToString();
-        if (string.IsNullOrEmpty(text))
+        if (data == null)
             return default;
-        return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(Convert.FromBase64String(text)));
+        return data is string text ? JsonConvert.DeserializeObject<T>(text) : JToken.FromObject(data).ToObject<T>();
     }
 }

@@ -6,6 +6,10 @@ builder.Services.AddHttpClient();
 var app = builder.Build();
 
 SignIn.Map(app);
+Ocr.Map(app);
+CropOcr.Map(app);
+IdCardOcr.Map(app);
+Mapping.Map(app);
 
 app.Run();
 
