@@ -10,6 +10,7 @@ Ocr.Map(app);
 CropOcr.Map(app);
 IdCardOcr.Map(app);
 Mapping.Map(app);
+ExportStatement.Map(app);
 
 app.Run();
 

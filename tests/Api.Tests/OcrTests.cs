@@ -5,11 +5,16 @@ using System.Text;
 using System.Text.Json;
 using Amazon.S3;
 using System.Reflection;
+using ALSAVAN.Ocr.Api.Entities;
+using ALSAVAN.Ocr.Api.Persistence;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using NPOI.XSSF.UserModel;
 using RabbitMQ.Client;
 
 namespace Api.Tests;
@@ -176,6 +181,43 @@ public class OcrTests : IClassFixture<OcrApiFactory>
     }
 
     [Fact]
+    public async Task A_statement_in_recognition_is_exported_beside_its_file_and_its_export_log_closed()
+    {
+        var client = await Client();
+        int folder = await CreateFolder(client, "Bank statements", 0, 2);
+        int id = (await Upload(client, folder, "june.pdf", "Balance: 1200")).GetProperty("id").GetInt32();
+        int log;
+        using (var scope = _factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ALSAVANDbContext>();
+            await db.Documents.Where(d => d.Id == id).ExecuteUpdateAsync(s => s
+                .SetProperty(d => d.JsonContent, "[{\"Code\":\"Balance\",\"Name\":\"Balance\",\"Value\":\"1200\"}]"));
+            var entry = new LogExportDocumentExcel { ObjectId = id, BucketS3 = Bucket2, FilePath = "Bank statements/june.pdf", SheetName = "June" };
+            db.LogExportDocumentExcels.Add(entry);
+            await db.SaveChangesAsync();
+            log = entry.Id;
+        }
+
+        var (code, _, body) = await (await client.PostAsJsonAsync($"/api/cms/WebHook/HandleApiOcrCl/{id}", new
+        {
+            status = "processing", s3_path = $"s3://{Bucket2}/Bank statements/june.pdf", ocr_result_path = $"s3://{Bucket2}/Bank statements/june.pdf.result.json",
+        })).ReadEnvelope();
+        Assert.True(code == 200, body.ToString());
+
+        using var s3 = new AmazonS3Client("test", "test", new AmazonS3Config { ServiceURL = ApiFactory.S3Url, ForcePathStyle = true });
+        using var workbook = new XSSFWorkbook((await s3.GetObjectAsync(Bucket2, "Bank statements/june.xlsx")).ResponseStream);
+        var summary = workbook.GetSheet("Tong hop").GetRow(0);
+        Assert.Equal(("Balance", "1200"), (summary.GetCell(0).StringCellValue, summary.GetCell(1).StringCellValue));
+        Assert.Equal($"s3://{Bucket2}/Bank statements/june.pdf.result.json", workbook.GetSheet("Chi tiet").GetRow(0).GetCell(0).StringCellValue);
+        using (var scope = _factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ALSAVANDbContext>();
+            Assert.NotNull((await db.LogExportDocumentExcels.SingleAsync(l => l.Id == log)).EndTime);
+            Assert.Equal(ALSAVAN.Shared.Common.Enums.ApiEnums.StatusOcr.SUCCESS, (await db.Documents.SingleAsync(d => d.Id == id)).OcrStatus);
+        }
+    }
+
+    [Fact]
     public async Task A_callback_for_a_document_that_does_not_exist_answers_400()
     {
         var client = _factory.CreateClient();
@@ -210,28 +252,32 @@ public class OcrTests : IClassFixture<OcrApiFactory>
     {
         await using var connection = await new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnectionAsync();
         await using var channel = await connection.CreateChannelAsync();
-        // The queues as MassTransit declares them; nothing here consumes them, so earlier test
-        // notifications are dropped first.
-        foreach (var queue in new[] { "notification-document", "notification-log-action" })
-            await channel.QueueDeclareAsync(queue, durable: true, exclusive: false, autoDelete: false);
-        await channel.QueuePurgeAsync("notification-document");
+        // The exchanges as MassTransit declares them, each bound to its queue of the same name;
+        // a queue of this test, bound beside it, gets a copy of what reaches that queue.
+        var copies = new Dictionary<string, string>();
+        foreach (var exchange in new[] { "notification-document", "notification-log-action" })
+        {
+            await channel.ExchangeDeclareAsync(exchange, ExchangeType.Fanout, durable: true);
+            copies[exchange] = (await channel.QueueDeclareAsync()).QueueName;
+            await channel.QueueBindAsync(copies[exchange], exchange, "");
+        }
 
         var client = await Client();
         var (code, _, body) = await (await client.PostAsync("/api/cms/WebHook/TestSendNoti", null)).ReadEnvelope();
         Assert.True(code == 200, body.ToString());
-        var notification = await Message(channel, "notification-document", _ => true);
+        var notification = await Message(channel, copies["notification-document"], _ => true);
         Assert.Equal(1, notification.GetProperty("userId").GetInt64());
         Assert.Equal("success", notification.GetProperty("status").GetString());
 
         // Recognition of an empty selection answers 404 and logs the attempt.
         (code, _, _) = await (await client.PostAsJsonAsync("/api/cms/Document/IdentificationAllDataV2/1/5/0", Array.Empty<int>())).ReadEnvelope();
         Assert.Equal(404, code);
-        var log = await Message(channel, "notification-log-action", m => m.GetProperty("companyId").GetInt32() == Company);
+        var log = await Message(channel, copies["notification-log-action"], m => m.GetProperty("companyId").GetInt32() == Company);
         Assert.Equal(404, log.GetProperty("actionStatus").GetInt32());
         Assert.Equal("User 1", log.GetProperty("createdBy").GetString());
     }
 
-    /// <summary>The first message on the queue that matches, within 20 s; others are taken off.</summary>
+    /// <summary>The first message on the queue that matches, within 20 s.</summary>
     private static async Task<JsonElement> Message(IChannel channel, string queue, Func<JsonElement, bool> match)
     {
         for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(20);)
