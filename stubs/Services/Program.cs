@@ -11,6 +11,7 @@ CropOcr.Map(app);
 IdCardOcr.Map(app);
 Mapping.Map(app);
 ExportStatement.Map(app);
+Search.Map(app);
 
 app.Run();
 
