@@ -6,6 +6,12 @@ builder.Services.AddHttpClient();
 var app = builder.Build();
 
 SignIn.Map(app);
+Ocr.Map(app);
+CropOcr.Map(app);
+IdCardOcr.Map(app);
+Mapping.Map(app);
+ExportStatement.Map(app);
+Search.Map(app);
 ProfileName.Map(app);
 HoSoVietTay.Map(app);
 
