@@ -35,5 +35,7 @@ namespace ALSAVAN.Ocr.Api.Entities
         public string BoxNumber { get; set; }
 
         public string Box { get; set; }
+
+        public string ConvertCodeFindFile { get; set; }
     }
 }

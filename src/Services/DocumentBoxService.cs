@@ -1,10 +1,7 @@
 using AutoMapper;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Models.Response;
-using ALSAVAN.Ocr.Api.Persistence.Contexts.Dtos;
 using ALSAVAN.Ocr.Api.Persistence.Helpers.Interfaces;
-using ALSAVAN.Ocr.Api.Persistence.Models;
 using ALSAVAN.Ocr.Api.Repositories;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
@@ -16,7 +13,6 @@ using ALSAVAN.Shared.Common.Interfaces.Repository;
 using ALSAVAN.Shared.Common.Services;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Queues.QueueMessages;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Serilog;
@@ -66,7 +62,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     x.Number,
                     x.Term,
                     x.ArchivalFondId,
-                    x.ArchivalFondName,
+                    ArchivalFondName = _archivalFondRepository.All(true).Where(f => f.Id == x.ArchivalFondId).Select(f => f.FondName).FirstOrDefault(),
                     x.NameDocumentCategory
                 });
                 def.data = (await queryable.GetByPage(paging, _mapper)).Data;

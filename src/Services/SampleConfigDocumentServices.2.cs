@@ -22,7 +22,7 @@ public partial class SampleConfigDocumentServices : ISampleConfigDocumentService
         {
             if (paging is null) throw new CommonException(ApiConstants.MessageResource.BAD_REQUEST_MESSAGE, StatusCodes.Status400BadRequest);
             response.meta = new(200, "Thành công!");
-            var query = _sampleConfigDocumentRepository.All().Where(p => p.Type == type && p.Status == 1 && (user.roleLevel == 1 || p.CompanyId == user.companyId));
+            var query = _sampleConfigDocumentRepository.All().Where(p => p.Type == type && p.Status == EntityStatus.ACTIVE && (user.roleLevel == 1 || p.CompanyId == user.companyId));
             if (paging.query != null)
             {
                 paging.query = HttpUtility.UrlDecode(paging.query);

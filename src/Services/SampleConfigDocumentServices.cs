@@ -7,22 +7,15 @@ using System.Reflection.Metadata.Ecma335;
 using System.Threading.Tasks;
 using ALSAVAN.Ocr.Api.Data;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.Helper;
-using ALSAVAN.Ocr.Api.Helper.Pagination;
-using ALSAVAN.Ocr.Api.Helper.RabbitMQ;
-using ALSAVAN.Ocr.Api.Helper.S3;
-using ALSAVAN.Ocr.Api.QueryParams;
+using ALSAVAN.Ocr.Api.Models.Data;
+using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
-using ALSAVAN.Ocr.Api.ViewModels.AddViewModels;
-using ALSAVAN.Ocr.Api.ViewModels.DataViewModels.System;
-using ALSAVAN.Ocr.Api.ViewModels.EditViewModels;
-using ALSAVAN.Ocr.Api.ViewModels.ViewViewModels;
 using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Enums;
-using ALSAVAN.Shared.Common.Extensions;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
 using ALSAVAN.Shared.Common.ViewModels;
 using ALSAVAN.Shared.Common.ViewModels.Common;
+using ALSAVAN.Shared.Common.ViewModels.Dto;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -30,6 +23,120 @@ namespace ALSAVAN.Ocr.Api.Services
 {
     public partial class SampleConfigDocumentServices : ISampleConfigDocumentService
     {
+        private readonly IUnitOfWork _unitOfWork;
+        private readonly ISampleConfigDocumentRepository _sampleConfigDocumentRepository;
+        private readonly ISampleConfigItemDocumentRepository _sampleConfigDocumentItemRepository;
+        private readonly IHistorySampleConfigDocumentRepository _historySampleDocRepository;
+
+        public SampleConfigDocumentServices(IUnitOfWork unitOfWork,
+            ISampleConfigDocumentRepository sampleConfigDocumentRepository,
+            ISampleConfigItemDocumentRepository sampleConfigDocumentItemRepository,
+            IHistorySampleConfigDocumentRepository historySampleDocRepository)
+        {
+            _unitOfWork = unitOfWork;
+            _sampleConfigDocumentRepository = sampleConfigDocumentRepository;
+            _sampleConfigDocumentItemRepository = sampleConfigDocumentItemRepository;
+            _historySampleDocRepository = historySampleDocRepository;
+        }
+
+        public Task<DefaultResponse> GetByPage(UserClaims userClaims, FilteredPagination paging, ApiEnums.TypeDocument type)
+            => Get(userClaims, paging, type);
+
+        public Task<DefaultResponse> GetById(UserClaims userClaims, int id) => getById(id);
+
+        public Task<DefaultResponse> SaveData(UserClaims userClaims, SampleConfigDocumentRequest entity, ApiEnums.TypeDocument type)
+            => AddSampleConfigDocumentAsync(entity, userClaims, type);
+
+        public Task<DefaultResponse> DeleteData(UserClaims user, int id)
+            => DeleteRange(user, new List<SampleConfigDocument> { new SampleConfigDocument { Id = id } });
+
+        /// <summary>
+        /// Marks the caller's company's templates and their items deleted, in one commit; 404 when
+        /// none of the ids is found.
+        /// </summary>
+        public async Task<DefaultResponse> DeleteRange(UserClaims userClaims, List<SampleConfigDocument> sampleConfigDocuments)
+        {
+            DefaultResponse res = new DefaultResponse();
+            try
+            {
+                res.meta = new Meta(StatusCodes.Status200OK, "Thành công!");
+                var ids = (sampleConfigDocuments ?? new List<SampleConfigDocument>()).Select(p => p.Id).ToList();
+                var documents = await _sampleConfigDocumentRepository.All()
+                    .Where(p => ids.Contains(p.Id) && p.CompanyId == userClaims.companyId).ToListAsync();
+                if (!documents.Any())
+                {
+                    res.meta = new Meta(StatusCodes.Status404NotFound, ApiConstants.MessageResource.NOT_FOUND_DELETE_MESSAGE);
+                    return res;
+                }
+                var documentIds = documents.Select(p => (int?)p.Id).ToList();
+                var items = await _sampleConfigDocumentItemRepository.All()
+                    .Where(p => documentIds.Contains(p.SampleConfigDocumentId)).ToListAsync();
+                foreach (var entity in documents)
+                {
+                    entity.Status = ApiEnums.EntityStatus.DELETED;
+                    entity.UpdatedAt = DateTime.Now;
+                    entity.UpdatedBy = userClaims.fullName;
+                    entity.UpdatedById = userClaims.userId;
+                }
+                foreach (var item in items)
+                {
+                    item.Status = ApiEnums.EntityStatus.DELETED;
+                    item.UpdatedAt = DateTime.Now;
+                    item.UpdatedBy = userClaims.fullName;
+                    item.UpdatedById = userClaims.userId;
+                }
+                await _unitOfWork.CommitChangesAsync();
+            }
+            catch (Exception e)
+            {
+                res.meta = new Meta(StatusCodes.Status500InternalServerError, ApiConstants.MessageResource.ERROR_500_MESSAGE);
+            }
+            return res;
+        }
+
+        /// <summary>
+        /// The template as a history entry saved it (the request that was confirmed).
+        /// </summary>
+        public async Task<DefaultResponse> GetByHistoryId(UserClaims userClaims, Guid Id)
+        {
+            DefaultResponse res = new DefaultResponse();
+            var snapshot = await GetHistorySnapshot(userClaims, Id);
+            if (snapshot == null)
+            {
+                res.meta = new Meta(StatusCodes.Status404NotFound, ApiConstants.MessageResource.NOT_FOUND_VIEW_MESSAGE);
+                return res;
+            }
+            res.meta = new Meta(StatusCodes.Status200OK, "Thành công!");
+            res.data = snapshot;
+            return res;
+        }
+
+        /// <summary>
+        /// Saves the history entry's snapshot over its template: items kept by id, the others added
+        /// or removed.
+        /// </summary>
+        public async Task<DefaultResponse> Revert(UserClaims userClaims, Guid Id)
+        {
+            var snapshot = await GetHistorySnapshot(userClaims, Id);
+            if (snapshot == null)
+            {
+                return new DefaultResponse { meta = new Meta(StatusCodes.Status404NotFound, ApiConstants.MessageResource.NOT_FOUND_UPDATE_MESSAGE) };
+            }
+            var type = await _sampleConfigDocumentRepository.All().Where(p => p.Id == snapshot.Id).Select(p => p.Type).FirstOrDefaultAsync();
+            return await AddSampleConfigDocumentAsync(snapshot, userClaims, type ?? snapshot.Type ?? default);
+        }
+
+        private async Task<SampleConfigDocumentRequest> GetHistorySnapshot(UserClaims userClaims, Guid id)
+        {
+            var history = await _historySampleDocRepository.All()
+                .Where(p => p.Id == id && (userClaims.roleLevel == 1 || p.CompanyId == userClaims.companyId))
+                .AsNoTracking().FirstOrDefaultAsync();
+            if (history == null) return null;
+            var snapshot = System.Text.Json.JsonSerializer.Deserialize<SampleConfigDocumentRequest>(history.ConfigJson);
+            snapshot.Id = history.SampleConfigDocumentId;
+            return snapshot;
+        }
+
         /// <summary>
         /// Looks up one template with Status 1 by id and returns it with its top-level items and
         /// their children. A missing row gives 404 and any exception gives 500, so callers read the

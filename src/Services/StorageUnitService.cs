@@ -1,8 +1,5 @@
 using AutoMapper;
-using DevExpress.Data.Linq.Helpers;
-using DevExpress.Office.Crypto.RC4.Generator;
 using ALSAVAN.Ocr.Api.Entities;
-using ALSAVAN.Ocr.Api.Helpers;
 using ALSAVAN.Ocr.Api.Persistence.Helpers;
 using ALSAVAN.Ocr.Api.Persistence.Helpers.Interfaces;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
@@ -18,7 +15,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using NPOI.HPSF;
-using NPOI.SS.Formula.Functions;
 using Org.BouncyCastle.Ocsp;
 using Serilog;
 using Spire.Doc;
@@ -32,7 +28,6 @@ using System.Reflection.Emit;
 using System.Security.AccessControl;
 using System.Threading.Tasks;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Persistence.ConvertReplace;
 using ALSAVAN.Shared.Common.Services;
 using Spire.Doc.Documents;
 using ALSAVAN.Ocr.Api.Repositories;
@@ -98,7 +93,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 var query = _storageUnitRepository.All(true);
 
                 // Áp dụng filter mặc định
-                query = ((IPaging<StorageUnit>)query).DefaultFilterPagination(paging);
+                query = ((IPaging<StorageUnit>)_storageUnitRepository).DefaultFilterPagination(paging);
                 query = query.OrderByDescending(d => d.ConvertCodeFindFile);
                 query = query.OrderByDescending(d => d.CreatedAt);
 

@@ -1,5 +1,9 @@
 using System.Linq.Expressions;
+using System.Linq.Dynamic.Core;
+using System.Web;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
+using ALSAVAN.Shared.Common.Repositorires.Base;
+using ALSAVAN.Shared.Common.ViewModels.Common;
 using Microsoft.EntityFrameworkCore;
 using static ALSAVAN.Shared.Common.Enums.ApiEnums;
 
@@ -8,7 +12,7 @@ namespace ALSAVAN.Shared.Common.Bases.Repositories;
 /// <summary>
 /// EF Core repository. Writes are only tracked here; IUnitOfWork.CommitChangesAsync saves them.
 /// </summary>
-public class AsyncGenericRepository<T, TKey> : IAsyncGenericRepository<T, TKey> where T : BaseEntity<TKey>
+public class AsyncGenericRepository<T, TKey> : IAsyncGenericRepository<T, TKey>, IPaging<T> where T : BaseEntity<TKey>
 {
     private readonly DbContext _dbContext;
     protected DbSet<T> Set => _dbContext.Set<T>();
@@ -40,6 +44,11 @@ public class AsyncGenericRepository<T, TKey> : IAsyncGenericRepository<T, TKey> 
     {
         var query = trackChanges ? Set : Set.AsNoTracking();
         return await query.FirstOrDefaultAsync(e => e.Id.Equals(key));
+    }
+
+    public IQueryable<T> DefaultFilterPagination(FilteredPagination paging)
+    {
+        return string.IsNullOrEmpty(paging?.query) ? All(true) : All(true).Where(HttpUtility.UrlDecode(paging.query));
     }
 
     public void Add(T entity) => Set.Add(entity);
