@@ -8,7 +8,6 @@ using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Queues.Publishers.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Serilog;

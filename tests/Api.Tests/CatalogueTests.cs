@@ -1,5 +1,8 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using ALSAVAN.Ocr.Api.Entities;
+using ALSAVAN.Ocr.Api.Persistence;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Api.Tests;
 
@@ -138,6 +141,67 @@ public class CatalogueTests : IClassFixture<ApiFactory>
         Assert.Equal(99, read.GetProperty("status").GetInt32());
     }
 
+    [Fact(Skip = "waits for DevExpressReportHelper / DocumentService on main")]
+    public async Task Storage_units_are_added_edited_paged_and_deleted_unless_a_box_holds_them()
+    {
+        var client = await _factory.ClientFor(308, ApiFactory.AllRights("QLKLT"), companyId: 38);
+        var (code, first, _) = await Post(client, "StorageUnit", new { number = "01", name = "Hồ sơ 01", archiveId = 5, archivalFondId = 1, term = "2020", totalPages = 10 });
+        Assert.Equal(200, code);
+        var (_, second, _) = await Post(client, "StorageUnit", new { number = "02", name = "Hồ sơ 02", archiveId = 6, archivalFondId = 1, term = "2020" });
+        string id = first.GetProperty("id").GetString(), secondId = second.GetProperty("id").GetString();
+        (code, _, _) = await Post(client, "StorageUnit", new { id, number = "01", name = "Hồ sơ số 01", archiveId = 5, archivalFondId = 1, term = "2020", totalPages = 12 });
+        Assert.Equal(200, code);
+        Assert.Equal(200, (await Post(client, "DocumentBox", new { number = "H1", archivalFondId = 1, storageUnitId = new[] { id } })).code);
+
+        var (_, read, _) = await Get(client, $"StorageUnit/{id}");
+        Assert.Equal("Hồ sơ số 01", read.GetProperty("name").GetString());
+        Assert.Equal(12, read.GetProperty("totalPages").GetInt32());
+        Assert.Equal("H1", read.GetProperty("documentBoxNumber").GetString());
+        var (_, page, _) = await Get(client, "StorageUnit/GetByPage?PageIndex=1&PageSize=1&query=ArchiveId%3E4");
+        Assert.Equal(2, page.GetProperty("totalCount").GetInt32());
+        Assert.Equal(2, page.GetProperty("pageCount").GetInt32());
+        Assert.Single(Rows(page.GetProperty("data")));
+        (_, page, _) = await Get(client, "StorageUnit/GetByPage?PageIndex=1&PageSize=10&query=ArchiveId%3D%3D6");
+        Assert.Equal(secondId, Rows(page.GetProperty("data")).Single().GetProperty("id").GetString());
+
+        var (refused, _, body) = await Delete(client, $"StorageUnit/{id}");
+        Assert.Equal(500, refused);
+        Assert.Contains("Hộp", body.GetProperty("meta").GetProperty("error_message").GetString());
+        Assert.Equal(200, (await Delete(client, $"StorageUnit/{secondId}")).code);
+        Assert.Equal(99, (await Get(client, $"StorageUnit/{secondId}")).data.GetProperty("status").GetInt32());
+    }
+
+    [Fact(Skip = "waits for DevExpressReportHelper / DocumentService on main")]
+    public async Task Boxes_are_added_edited_paged_with_their_fond_name_and_deleted()
+    {
+        using (var scope = _factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ALSAVANDbContext>();
+            db.Add(new ArchivalFond { Id = 9, FondNumber = "09", FondName = "Phông UBND", CompanyId = 39 });
+            await db.SaveChangesAsync();
+        }
+        var client = await _factory.ClientFor(309, ApiFactory.AllRights("QLKLT"), companyId: 39);
+        var (code, first, _) = await Post(client, "DocumentBox", new { number = "H1", term = "2020", archivalFondId = 9, storageUnitId = new[] { Guid.NewGuid() } });
+        Assert.Equal(200, code);
+        (code, _, _) = await Post(client, "DocumentBox", new { number = "H2", term = "2021", archivalFondId = 9 });
+        Assert.Equal(200, code);
+        string id = first.GetProperty("id").GetString();
+        (code, _, _) = await Post(client, "DocumentBox", new { id, number = "H1", term = "2020-2021", archivalFondId = 9, nameDocumentCategory = "Công văn" });
+        Assert.Equal(200, code);
+
+        var (_, read, _) = await Get(client, $"DocumentBox/{id}");
+        Assert.Equal("2020-2021", read.GetProperty("term").GetString());
+        Assert.Equal("Công văn", read.GetProperty("nameDocumentCategory").GetString());
+        var (_, page, _) = await Get(client, "DocumentBox/GetByPage?page=1&page_size=10&order_by=Number");
+        Assert.Equal(new[] { "H1", "H2" }, Rows(page).Select(r => r.GetProperty("number").GetString()));
+        Assert.All(Rows(page), r => Assert.Equal("Phông UBND", r.GetProperty("archivalFondName").GetString()));
+        Assert.Single(Rows((await Get(client, "DocumentBox/GetByPage?page=1&page_size=10&query=Term%3D%3D%222021%22")).data));
+
+        Assert.Equal(200, (await Delete(client, $"DocumentBox/{id}")).code);
+        Assert.Equal(99, (await Get(client, $"DocumentBox/{id}")).data.GetProperty("status").GetInt32());
+        Assert.Equal(404, (await Get(client, $"DocumentBox/{Guid.NewGuid()}")).code);
+    }
+
     private static object Template(string name, bool confirm, params object[] items) =>
         new { name, templatePath = "templates/" + name, fileName = name + ".docx", isConfirm = confirm, sampleConfigDocumentItems = items };
 
@@ -191,6 +255,38 @@ public class CatalogueTests : IClassFixture<ApiFactory>
         Assert.Equal(404, (await Delete(client, $"SampleConfigDocument/{id}")).code);
         Assert.Equal(200, (await Post(client, "SampleConfigDocument/DeleteRange", new[] { new { id = other.GetProperty("id").GetInt32() } })).code);
         Assert.Equal(0, (await Get(client, "SampleConfigDocument/GetByPage/3?page=1&page_size=10")).body.GetProperty("metadata").GetInt32());
+    }
+
+    [Fact(Skip = "waits for DevExpressReportHelper / DocumentService on main")]
+    public async Task Field_codes_are_added_edited_listed_by_function_and_deleted_and_a_code_is_unique()
+    {
+        var client = await _factory.ClientFor(310, ApiFactory.AllRights("QLMTC"));
+        var (code, added, _) = await Post(client, "TemplateCode/SaveData", new { code = "TTK", name = "Tiêu đề", functionType = "9", functionStatus = "1", dataType = "1" });
+        Assert.Equal(200, code);
+        int id = added.GetProperty("id").GetInt32();
+        (code, added, _) = await Post(client, "TemplateCode/SaveData", new { code = "GCK", name = "Ghi chú", functionType = "9", functionStatus = "0", dataType = "1" });
+        int second = added.GetProperty("id").GetInt32();
+        Assert.Equal(211, (await Post(client, "TemplateCode/SaveData", new { code = "TTK", name = "Lặp", functionType = "9" })).code);
+        Assert.Equal(211, (await Post(client, "TemplateCode/SaveData", new { id = second, code = "SKH", functionType = "9" })).code);
+
+        (code, _, _) = await Post(client, "TemplateCode/SaveData", new { id, code = "TTK", name = "Tiêu đề hồ sơ", functionType = "9", functionStatus = "1", dataType = "1" });
+        Assert.Equal(200, code);
+        (code, _, _) = await Post(client, $"TemplateCode/SaveDataById/{second}", new { code = "GCK", functionType = "9", functionStatus = "1", description = "Ghi chú cuối" });
+        Assert.Equal(200, code);
+        Assert.Equal(404, (await Post(client, "TemplateCode/SaveDataById/99999", new { code = "X" })).code);
+
+        Assert.Equal("Tiêu đề hồ sơ", (await Get(client, $"TemplateCode/{id}")).data.GetProperty("name").GetString());
+        var (_, active, _) = await Get(client, "TemplateCode/GetActiveData/9");
+        Assert.Equal(new[] { "GCK", "TTK" }, Rows(active).Select(c => c.GetProperty("code").GetString()).OrderBy(c => c));
+        int all = Rows((await Get(client, "TemplateCode/GetData")).data).Count;
+        var (_, page, listed) = await Get(client, "TemplateCode/GetByPage?page=1&page_size=1&query=FunctionType%3D%3D%229%22");
+        Assert.Equal(2, listed.GetProperty("metadata").GetInt32());
+        Assert.Equal(second, Rows(page)[0].GetProperty("id").GetInt32());
+
+        Assert.Equal(200, (await Post(client, $"TemplateCode/DeleteById/{id}", new { })).code);
+        Assert.Equal(99, (await Get(client, $"TemplateCode/{id}")).data.GetProperty("status").GetInt32());
+        Assert.Equal(200, (await Post(client, "TemplateCode/DeleteMutilData", new[] { id, second })).code);
+        Assert.Equal(all - 2, Rows((await Get(client, "TemplateCode/GetData")).data).Count);
     }
 
     [Fact]
