@@ -6,6 +6,7 @@ using ALSAVAN.Ocr.Api.Models.Settings;
 using ALSAVAN.Ocr.Api.Persistence;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.Bases.Repositories;
+using ALSAVAN.Shared.Common.Interfaces.Helpers;
 using ALSAVAN.Shared.Common.Interfaces.Repository;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using MassTransit;
@@ -35,6 +36,7 @@ foreach (var type in typeof(Program).Assembly.GetTypes().Where(t => t.IsClass &&
 
 builder.Services.AddAutoMapper(cfg => { }, typeof(ArchiveMapping).Assembly);
 builder.Services.AddHttpClient();
+builder.Services.AddHttpClient<IApiClientService, ApiClientService>();
 builder.Services.AddHttpContextAccessor();
 
 var rabbit = configuration.GetSection("RabbitMQSettings").Get<RabbitMQSettings>() ?? new RabbitMQSettings();
@@ -67,7 +69,8 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
         };
     });
 builder.Services.AddAuthorization();
-builder.Services.AddControllers();
+// Tuples (the table of contents) are written with their fields (item1, item2, ...).
+builder.Services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.IncludeFields = true);
 
 var app = builder.Build();
 

@@ -2,8 +2,6 @@ using Amazon.S3;
 using Amazon.S3.Transfer;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Models.Data;
-using ALSAVAN.Ocr.Api.Models.Requests;
-using ALSAVAN.Ocr.Api.Services.Bases;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.Constants;
@@ -11,7 +9,6 @@ using ALSAVAN.Shared.Common.Enums;
 using ALSAVAN.Shared.Common.Helpers;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
-using ALSAVAN.Shared.Queues.ViewModels;
 using MassTransit;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;
@@ -32,7 +29,7 @@ namespace ALSAVAN.Ocr.Api.Services
 {
     public partial class DocumentService : IDocumentService
     {
-        public async Task<DefaultResponse> UploadDocumnet(UserClaims userClaims, IFormFileCollection formFiles, int id)
+        public async Task<DefaultResponse> UploadArchiveDocument(UserClaims userClaims, IFormFileCollection formFiles, int id)
         {
             var result = new DefaultResponse();
             try
@@ -48,7 +45,6 @@ namespace ALSAVAN.Ocr.Api.Services
                     ForcePathStyle = true,
                 };
 
-                AmazonS3Client tranfer = new AmazonS3Client(accessKey, secretKey, s3Config);
                 var index = 0;
 
                 var checkId = _entityRepo.All(true).FirstOrDefault(p => p.FolderId == id && p.Type == TypeDocument.FileWord);
@@ -71,6 +67,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 accessKey = s3Config3.AccessKey;
                 secretKey = s3Config3.SecretKey;
                 endpoint = s3Config3.EndPoint;
+                AmazonS3Client tranfer = new AmazonS3Client(accessKey, secretKey, s3Config);
 
                 foreach (var item in formFiles)
                 {

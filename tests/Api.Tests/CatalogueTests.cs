@@ -257,7 +257,7 @@ public class CatalogueTests : IClassFixture<ApiFactory>
         Assert.Equal(0, (await Get(client, "SampleConfigDocument/GetByPage/3?page=1&page_size=10")).body.GetProperty("metadata").GetInt32());
     }
 
-    [Fact(Skip = "waits for DevExpressReportHelper / DocumentService on main")]
+    [Fact]
     public async Task Field_codes_are_added_edited_listed_by_function_and_deleted_and_a_code_is_unique()
     {
         var client = await _factory.ClientFor(310, ApiFactory.AllRights("QLMTC"));
