@@ -141,7 +141,7 @@ public class CatalogueTests : IClassFixture<ApiFactory>
         Assert.Equal(99, read.GetProperty("status").GetInt32());
     }
 
-    [Fact(Skip = "waits for DevExpressReportHelper / DocumentService on main")]
+    [Fact]
     public async Task Storage_units_are_added_edited_paged_and_deleted_unless_a_box_holds_them()
     {
         var client = await _factory.ClientFor(308, ApiFactory.AllRights("QLKLT"), companyId: 38);
@@ -171,7 +171,7 @@ public class CatalogueTests : IClassFixture<ApiFactory>
         Assert.Equal(99, (await Get(client, $"StorageUnit/{secondId}")).data.GetProperty("status").GetInt32());
     }
 
-    [Fact(Skip = "waits for DevExpressReportHelper / DocumentService on main")]
+    [Fact]
     public async Task Boxes_are_added_edited_paged_with_their_fond_name_and_deleted()
     {
         using (var scope = _factory.Services.CreateScope())
