@@ -7,7 +7,14 @@ var app = builder.Build();
 
 SignIn.Map(app);
 Backup.Map(app);
+Ocr.Map(app);
+CropOcr.Map(app);
+IdCardOcr.Map(app);
+Mapping.Map(app);
+ExportStatement.Map(app);
 Search.Map(app);
+ProfileName.Map(app);
+HoSoVietTay.Map(app);
 
 app.Run();
 

@@ -10,7 +10,7 @@ namespace Api.Tests;
 
 /// <summary>
 /// Two data-entry users (11, 12) and two checkers (21, 22) of company 7, all working today:
-/// documents of two folders, unit prices, and the users' attendance (put in through the API).
+/// documents of two folders, and unit prices and the users' attendance put in through the API.
 /// </summary>
 public class ReportFactory : ApiFactory
 {
@@ -22,7 +22,7 @@ public class ReportFactory : ApiFactory
 
     public async Task<HttpClient> Seeded()
     {
-        var client = await ClientFor(1, AllRights("QLKLT", "QLBCNC"));
+        var client = await ClientFor(1, AllRights("QLKLT", "QLBCNC", "QLDG"));
         await _gate.WaitAsync();
         try
         {
@@ -35,7 +35,6 @@ public class ReportFactory : ApiFactory
 
     private async Task Seed(HttpClient client)
     {
-        int dayShift, morningShift;
         using (var scope = Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ALSAVANDbContext>();
@@ -63,17 +62,22 @@ public class ReportFactory : ApiFactory
                 Doc(hs02, Entry2, TypeDocument.Word, "b3.docx"),
                 Doc(hs02, Entry2, TypeDocument.CongVanDi, "cv1.pdf", "Checker 22"),
                 Doc(hs02, Entry2, TypeDocument.CongVanDen, "cv2.pdf"));
-
-            var prices = new UnitPrice { Type = 1, EffectiveDate = Today.AddDays(-30), ExpiryDate = Today.AddDays(30), CompanyId = CompanyId };
-            db.UnitPrices.Add(prices);
             await db.SaveChangesAsync();
-            var day = new UnitPriceItem { UnitPriceId = prices.Id, Shift = "Ca ngày", ShiftStart = new(8, 0, 0), ShiftEnd = new(18, 0, 0), Price = 30000, Unit = "giờ", CompanyId = CompanyId };
-            var morning = new UnitPriceItem { UnitPriceId = prices.Id, Shift = "Ca sáng", ShiftStart = new(8, 0, 0), ShiftEnd = new(12, 0, 0), Price = 40000, Unit = "giờ", CompanyId = CompanyId };
-            db.UnitPriceItems.AddRange(day, morning);
-            await db.SaveChangesAsync();
-            dayShift = day.Id;
-            morningShift = morning.Id;
         }
+
+        var (priced, prices, priceBody) = await (await client.PostAsJsonAsync("/api/cms/UnitPrice", new
+        {
+            type = 1, effectiveDate = Today.AddDays(-30).ToString("yyyy-MM-dd"), expiryDate = Today.AddDays(30).ToString("yyyy-MM-dd"),
+            unitPriceItems = new[]
+            {
+                new { shift = "Ca ngày", shiftStart = "08:00:00", shiftEnd = "18:00:00", price = 30000, unit = "giờ" },
+                new { shift = "Ca sáng", shiftStart = "08:00:00", shiftEnd = "12:00:00", price = 40000, unit = "giờ" },
+            },
+        })).ReadEnvelope();
+        Assert.True(priced == 200, priceBody.ToString());
+        var shifts = prices.GetProperty("unitPriceItems").EnumerateArray()
+            .ToDictionary(i => i.GetProperty("shift").GetString(), i => i.GetProperty("id").GetInt32());
+        int dayShift = shifts["Ca ngày"], morningShift = shifts["Ca sáng"];
 
         var saved = await client.PostAsJsonAsync("/api/cms/Attendance", new
         {
