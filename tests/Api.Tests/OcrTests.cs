@@ -4,16 +4,13 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using Amazon.S3;
-using System.Reflection;
 using ALSAVAN.Ocr.Api.Entities;
 using ALSAVAN.Ocr.Api.Persistence;
-using ALSAVAN.Ocr.Api.Services.Interfaces;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using NPOI.XSSF.UserModel;
 using RabbitMQ.Client;
 
@@ -39,14 +36,6 @@ public class OcrApiFactory : ApiFactory
             ["AppSettings:StorageS3:EndPoint"] = S3Url,
             ["AppSettings:StorageCl:EndPoint"] = S3Url,
         }));
-        // WebHookController also takes IBackupService; until BackupService is built (reports
-        // area), it gets one whose every call throws.
-        builder.ConfigureTestServices(services => services.TryAddScoped(_ => DispatchProxy.Create<IBackupService, NoBackupService>()));
-    }
-
-    public class NoBackupService : DispatchProxy
-    {
-        protected override object Invoke(MethodInfo method, object[] args) => throw new NotSupportedException(method.Name);
     }
 }
 
