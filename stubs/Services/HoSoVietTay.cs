@@ -1,8 +1,8 @@
-// Stand-in for the handwritten dossier cover service (AppSettings:HoSoVietTay): it reads the text
-// layer of the uploaded PDF (multipart field upload_file) with pdftotext and answers the six cover
-// fields: the page count, and the values written after the labels "Nhiệm kỳ", "Thời hạn bảo quản",
-// "Mục lục số", "ĐVBQ" (or "Đơn vị bảo quản") and "Tiêu đề hồ sơ" (else the first other line).
-using System.Diagnostics;
+// Stand-in for the handwritten dossier cover service (AppSettings:HoSoVietTay): it reads the text of
+// the uploaded file (multipart field upload_file) with the OCR stand-in's Ocr.ReadText (a PDF's
+// text layer, an image through tesseract) and answers the six cover fields: the page count, and
+// the values written after the labels "Nhiệm kỳ", "Thời hạn bảo quản", "Mục lục số", "ĐVBQ" (or
+// "Đơn vị bảo quản") and "Tiêu đề hồ sơ" (else the first other line).
 using System.Text.RegularExpressions;
 
 namespace Stubs.Services;
@@ -17,19 +17,16 @@ public static class HoSoVietTay
             var file = form.Files["upload_file"];
             if (file == null) return Results.BadRequest(new { message = "upload_file is missing" });
 
-            string path = Path.GetTempFileName();
-            await using (var stream = File.Create(path)) await file.CopyToAsync(stream);
+            using var content = new MemoryStream();
+            await file.CopyToAsync(content);
             string text;
             try
             {
-                using var process = Process.Start(new ProcessStartInfo("pdftotext", $"-enc UTF-8 {path} -") { RedirectStandardOutput = true, RedirectStandardError = true });
-                text = await process.StandardOutput.ReadToEndAsync();
-                await process.WaitForExitAsync();
-                if (process.ExitCode != 0) return Results.BadRequest(new { message = "upload_file is not a readable PDF" });
+                text = await Ocr.ReadText(content.ToArray());
             }
-            finally
+            catch (InvalidOperationException)
             {
-                File.Delete(path);
+                return Results.BadRequest(new { message = "upload_file is not a readable PDF or image" });
             }
 
             // pdftotext ends every page with a form feed.
