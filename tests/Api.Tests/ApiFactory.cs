@@ -82,3 +82,16 @@ public static class JsonExtensions
         return (code, data, body);
     }
 }
+
+public static class ArchiveRoutes
+{
+    /// <summary>A folder made through POST api/cms/Archives/{type}; its id.</summary>
+    public static async Task<int> CreateFolder(this HttpClient client, string name, int parentId = 0, int type = 1,
+        object permissions = null)
+    {
+        var (code, data, body) = await (await client.PostAsJsonAsync($"/api/cms/Archives/{type}",
+            new { name, parentId, listArchivesPermission = permissions })).ReadEnvelope();
+        Assert.True(code == 200, body.ToString());
+        return data.GetProperty("id").GetInt32();
+    }
+}

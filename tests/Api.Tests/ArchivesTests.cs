@@ -19,14 +19,6 @@ public class ArchivesTests : IClassFixture<ApiFactory>
     private Task<HttpClient> Client(long userId, string bucket = null) =>
         _factory.ClientFor(userId, ApiFactory.AllRights("QLKLT"), bucket: bucket);
 
-    private static async Task<int> CreateFolder(HttpClient client, string name, int parentId = 0, object permissions = null)
-    {
-        var (code, data, body) = await (await client.PostAsJsonAsync("/api/cms/Archives/1",
-            new { name, parentId, listArchivesPermission = permissions })).ReadEnvelope();
-        Assert.True(code == 200, body.ToString());
-        return data.GetProperty("id").GetInt32();
-    }
-
     private static async Task<JsonElement> Folder(HttpClient client, int id)
     {
         var (code, data, body) = await (await client.GetAsync($"/api/cms/Archives/{id}")).ReadEnvelope();
@@ -51,8 +43,8 @@ public class ArchivesTests : IClassFixture<ApiFactory>
     public async Task Two_nested_folders_read_back_as_a_tree()
     {
         var client = await Client(1);
-        int root = await CreateFolder(client, "Tree root");
-        int child = await CreateFolder(client, "Tree child", root);
+        int root = await client.CreateFolder("Tree root");
+        int child = await client.CreateFolder("Tree child", root);
 
         var (_, page, _) = await (await client.GetAsync("/api/cms/Archives/GetByPage/1?page=1&page_size=50")).ReadEnvelope();
         Assert.Contains(page.EnumerateArray(), f => f.GetProperty("id").GetInt32() == root);
@@ -83,8 +75,8 @@ public class ArchivesTests : IClassFixture<ApiFactory>
         var owner = await Client(1);
         var second = await Client(2);
         var third = await Client(3);
-        int parent = await CreateFolder(owner, "Rights parent");
-        int child = await CreateFolder(owner, "Rights child", parent, new[] { UserRight(1), UserRight(2) });
+        int parent = await owner.CreateFolder("Rights parent");
+        int child = await owner.CreateFolder("Rights child", parent, permissions: new[] { UserRight(1), UserRight(2) });
 
         Assert.Equal(200, await CheckPermission(second, child));
         Assert.Equal(223, await CheckPermission(second, parent));
@@ -111,11 +103,11 @@ public class ArchivesTests : IClassFixture<ApiFactory>
     public async Task A_folder_holding_a_document_below_it_is_not_deleted_an_empty_one_is_with_its_subfolders()
     {
         var client = await Client(1);
-        int full = await CreateFolder(client, "Delete full");
-        int fullLeaf = await CreateFolder(client, "Delete full leaf", full);
+        int full = await client.CreateFolder("Delete full");
+        int fullLeaf = await client.CreateFolder("Delete full leaf", full);
         await AddDocuments(new Document { FileName = "kept.pdf", FolderId = fullLeaf });
-        int empty = await CreateFolder(client, "Delete empty");
-        int emptyLeaf = await CreateFolder(client, "Delete empty leaf", empty);
+        int empty = await client.CreateFolder("Delete empty");
+        int emptyLeaf = await client.CreateFolder("Delete empty leaf", empty);
 
         var (code, _, body) = await (await client.DeleteAsync($"/api/cms/Archives/{full}")).ReadEnvelope();
         Assert.Equal(500, code);
@@ -134,7 +126,7 @@ public class ArchivesTests : IClassFixture<ApiFactory>
     public async Task Reviewers_sign_off_in_turn_and_others_are_refused()
     {
         var owner = await Client(1);
-        int folder = await CreateFolder(owner, "Review folder", 0, new[]
+        int folder = await owner.CreateFolder("Review folder", permissions: new[]
         {
             UserRight(1), UserRight(2, ApiEnums.DocumentUserType.CHECK1), UserRight(3, ApiEnums.DocumentUserType.CHECK2),
         });
@@ -160,8 +152,8 @@ public class ArchivesTests : IClassFixture<ApiFactory>
     public async Task Recounts_sum_a_folders_documents_into_it_and_its_parents()
     {
         var client = await Client(1);
-        int root = await CreateFolder(client, "Count root");
-        int leaf = await CreateFolder(client, "Count leaf", root);
+        int root = await client.CreateFolder("Count root");
+        int leaf = await client.CreateFolder("Count leaf", root);
         await AddDocuments(
             new Document { FileName = "a.pdf", FolderId = leaf, OcrStatus = ApiEnums.StatusOcr.Done, CheckStatus = ApiEnums.StatusCheck.Done, NumberPage = 3, Type = ApiEnums.TypeDocument.BlockRemoval },
             new Document { FileName = "b.pdf", FolderId = leaf, OcrStatus = ApiEnums.StatusOcr.Waiting, NumberPage = 2 },
@@ -192,8 +184,8 @@ public class ArchivesTests : IClassFixture<ApiFactory>
     public async Task A_wrong_folder_password_is_refused_and_the_right_one_opens_its_subfolders_too()
     {
         var client = await Client(1);
-        int root = await CreateFolder(client, "Locked root");
-        int leaf = await CreateFolder(client, "Locked leaf", root);
+        int root = await client.CreateFolder("Locked root");
+        int leaf = await client.CreateFolder("Locked leaf", root);
 
         var (code, _, body) = await (await client.PostAsJsonAsync("/api/cms/Archives/setFolderPassword",
             new { folderId = root, password = "s3cret", activePassword = true, setPasswordForSub = true })).ReadEnvelope();
@@ -226,8 +218,8 @@ public class ArchivesTests : IClassFixture<ApiFactory>
         using var s3 = new AmazonS3Client("test", "test", new AmazonS3Config { ServiceURL = ApiFactory.S3Url, ForcePathStyle = true });
         await s3.PutBucketAsync(bucket);
         var client = await Client(1, bucket);
-        int root = await CreateFolder(client, "Upload root");
-        int leaf = await CreateFolder(client, "Upload leaf", root);
+        int root = await client.CreateFolder("Upload root");
+        int leaf = await client.CreateFolder("Upload leaf", root);
 
         var (code, _, body) = await (await client.PostAsync($"/api/cms/Archives/UploadFile/{leaf}", Files(("a-001.pdf", "one"), ("a-002.pdf", "two")))).ReadEnvelope();
         Assert.True(code == 200, body.ToString());

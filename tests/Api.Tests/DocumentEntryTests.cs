@@ -25,14 +25,6 @@ public abstract class DocumentEntryBase
         return await Factory.ClientFor(userId, ApiFactory.AllRights("QLKLT"), companyId, bucket: Bucket);
     }
 
-    protected static async Task<int> CreateFolder(HttpClient client, string name, object permissions = null)
-    {
-        var (code, data, body) = await (await client.PostAsJsonAsync("/api/cms/Archives/1",
-            new { name, parentId = 0, listArchivesPermission = permissions })).ReadEnvelope();
-        Assert.True(code == 200, body.ToString());
-        return data.GetProperty("id").GetInt32();
-    }
-
     protected static async Task<int[]> Upload(HttpClient client, int folderId, params string[] names)
     {
         var form = new MultipartFormDataContent();
@@ -80,7 +72,7 @@ public class DocumentEntryTests : DocumentEntryBase, IClassFixture<ApiFactory>
     public async Task Saved_values_are_read_back_with_their_history_and_replaced_in_bulk()
     {
         var client = await Client();
-        int folder = await CreateFolder(client, "Entry box");
+        int folder = await client.CreateFolder("Entry box");
         var ids = await Upload(client, folder, "entry-a.pdf", "entry-b.pdf");
 
         var (code, _, body) = await Save(client, ids[0], "QD-00");
@@ -116,7 +108,7 @@ public class DocumentEntryTests : DocumentEntryBase, IClassFixture<ApiFactory>
     {
         var owner = await Client();
         var checker = await Client(2);
-        int folder = await CreateFolder(owner, "Check box", new[] { UserRight(1, DocumentUserType.Editor), UserRight(2, DocumentUserType.CHECK1) });
+        int folder = await owner.CreateFolder("Check box", permissions: new[] { UserRight(1, DocumentUserType.Editor), UserRight(2, DocumentUserType.CHECK1) });
         int id = (await Upload(owner, folder, "check.pdf"))[0];
 
         var (code, _, body) = await Save(checker, id, "checked");
@@ -142,7 +134,7 @@ public class DocumentEntryTests : DocumentEntryBase, IClassFixture<ApiFactory>
     public async Task A_search_finds_the_saved_document_that_holds_the_words_and_not_the_other()
     {
         var client = await Client();
-        int folder = await CreateFolder(client, "Search box");
+        int folder = await client.CreateFolder("Search box");
         var ids = await Upload(client, folder, "search-a.pdf", "search-b.pdf");
         string word = "w" + Guid.NewGuid().ToString("N")[..10], other = "w" + Guid.NewGuid().ToString("N")[..10];
         Assert.Equal(200, (await Save(client, ids[0], "Quyết định " + word)).code);
@@ -165,7 +157,7 @@ public class DocumentEntryTests : DocumentEntryBase, IClassFixture<ApiFactory>
     {
         var owner = await Client();
         var checker = await Client(2);
-        int folder = await CreateFolder(owner, "Log box", new[] { UserRight(1, DocumentUserType.Editor), UserRight(2, DocumentUserType.CHECK1) });
+        int folder = await owner.CreateFolder("Log box", permissions: new[] { UserRight(1, DocumentUserType.Editor), UserRight(2, DocumentUserType.CHECK1) });
         var ids = await Upload(owner, folder, "log-a.pdf", "log-b.pdf");
         Assert.Equal(200, (await Save(checker, ids[1], "checked")).code);
 
@@ -205,8 +197,8 @@ public class DocumentStatisticsTests : DocumentEntryBase, IClassFixture<ApiFacto
     {
         var client = await Client();
         var other = await Client(5, companyId: 8);
-        var ids = await Upload(client, await CreateFolder(client, "Stats box"), "s1.pdf", "s2.pdf", "s3.pdf");
-        int otherId = (await Upload(other, await CreateFolder(other, "Other stats box"), "o1.pdf"))[0];
+        var ids = await Upload(client, await client.CreateFolder("Stats box"), "s1.pdf", "s2.pdf", "s3.pdf");
+        int otherId = (await Upload(other, await other.CreateFolder("Other stats box"), "o1.pdf"))[0];
         var (code, _, body) = await (await client.DeleteAsync($"/api/cms/Document/{ids[2]}")).ReadEnvelope();
         Assert.True(code == 200, body.ToString());
         // Sizes and recognition as the upload and the OCR callback leave them.

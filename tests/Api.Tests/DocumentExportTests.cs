@@ -30,9 +30,7 @@ public abstract class ExportTestsBase
     /// <summary>A folder holding a.pdf (A-1, secret) and b.pdf (B-2), then the given extra files.</summary>
     protected async Task<(int folder, int[] ids)> FolderWithTwoDocuments(HttpClient client, string name, params string[] extra)
     {
-        var (code, data, body) = await (await client.PostAsJsonAsync("/api/cms/Archives/1", new { name, parentId = 0 })).ReadEnvelope();
-        Assert.True(code == 200, body.ToString());
-        int folder = data.GetProperty("id").GetInt32();
+        int folder = await client.CreateFolder(name);
 
         var form = new MultipartFormDataContent();
         foreach (var file in new[] { "a.pdf", "b.pdf" }.Concat(extra))
@@ -41,7 +39,7 @@ public abstract class ExportTestsBase
             content.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
             form.Add(content, "files", file);
         }
-        (code, data, body) = await (await client.PostAsync($"/api/cms/Document/UploadDocument?Id={folder}&Order=0", form)).ReadEnvelope();
+        var (code, data, body) = await (await client.PostAsync($"/api/cms/Document/UploadDocument?Id={folder}&Order=0", form)).ReadEnvelope();
         Assert.True(code == 200, body.ToString());
         var ids = data.EnumerateArray().Select(d => d.GetProperty("id").GetInt32()).ToArray();
 

@@ -28,13 +28,6 @@ public class DocumentTests : IClassFixture<ApiFactory>
         return await _factory.ClientFor(1, ApiFactory.AllRights("QLKLT"), bucket: Bucket, listStorages: $"2::{Bucket2}::test::test");
     }
 
-    private static async Task<int> CreateFolder(HttpClient client, string name, int parentId = 0, int type = 1)
-    {
-        var (code, data, body) = await (await client.PostAsJsonAsync($"/api/cms/Archives/{type}", new { name, parentId })).ReadEnvelope();
-        Assert.True(code == 200, body.ToString());
-        return data.GetProperty("id").GetInt32();
-    }
-
     private static MultipartFormDataContent Files(params (string name, string text)[] files)
     {
         var form = new MultipartFormDataContent();
@@ -74,7 +67,7 @@ public class DocumentTests : IClassFixture<ApiFactory>
     public async Task Uploads_are_placed_before_the_given_order_listed_and_read_back()
     {
         var client = await Client();
-        int folder = await CreateFolder(client, "Upload box", type: 2);
+        int folder = await client.CreateFolder("Upload box", type: 2);
         await Upload(client, folder, 0, ("b.pdf", "bbb"), ("c.pdf", "ccc"));
         var first = (await Upload(client, folder, 2, ("a.pdf", "aaa")))[0];
 
@@ -114,9 +107,9 @@ public class DocumentTests : IClassFixture<ApiFactory>
     public async Task The_check_grid_holds_one_row_per_document_of_each_leaf_folder()
     {
         var client = await Client();
-        int root = await CreateFolder(client, "Grid root");
-        int left = await CreateFolder(client, "Grid left", root);
-        int right = await CreateFolder(client, "Grid right", root);
+        int root = await client.CreateFolder("Grid root");
+        int left = await client.CreateFolder("Grid left", root);
+        int right = await client.CreateFolder("Grid right", root);
         int l = (await Upload(client, left, 0, ("l.pdf", "l")))[0].GetProperty("id").GetInt32();
         int r = (await Upload(client, right, 0, ("r.pdf", "r")))[0].GetProperty("id").GetInt32();
         using (var scope = _factory.Services.CreateScope())
@@ -147,7 +140,7 @@ public class DocumentTests : IClassFixture<ApiFactory>
     public async Task A_replaced_file_is_read_back_from_the_bucket_under_its_new_name()
     {
         var client = await Client();
-        int folder = await CreateFolder(client, "old.pdf scans");
+        int folder = await client.CreateFolder("old.pdf scans");
         int id = (await Upload(client, folder, 0, ("old.pdf", "old")))[0].GetProperty("id").GetInt32();
 
         var form = Files(("new.pdf", "new content"));
@@ -165,8 +158,8 @@ public class DocumentTests : IClassFixture<ApiFactory>
     public async Task A_document_moves_to_another_folder_and_another_is_deleted_in_the_folders_storage()
     {
         var client = await Client();
-        int from = await CreateFolder(client, "Move from", type: 2);
-        int to = await CreateFolder(client, "Move to", type: 2);
+        int from = await client.CreateFolder("Move from", type: 2);
+        int to = await client.CreateFolder("Move to", type: 2);
         var uploaded = await Upload(client, from, 0, ("m.pdf", "move me"), ("d.pdf", "delete me"));
         int moved = uploaded[0].GetProperty("id").GetInt32(), deleted = uploaded[1].GetProperty("id").GetInt32();
 
@@ -187,7 +180,7 @@ public class DocumentTests : IClassFixture<ApiFactory>
     public async Task Two_documents_download_as_one_zip_from_the_folders_storage()
     {
         var client = await Client();
-        int folder = await CreateFolder(client, "Zip box", type: 2);
+        int folder = await client.CreateFolder("Zip box", type: 2);
         var uploaded = await Upload(client, folder, 0, ("one.pdf", "first"), ("two.pdf", "second"));
         var documents = new[] { await Read(client, uploaded[0].GetProperty("id").GetInt32()), await Read(client, uploaded[1].GetProperty("id").GetInt32()) };
 

@@ -61,13 +61,6 @@ public class OcrTests : IClassFixture<OcrApiFactory>
         return await _factory.ClientFor(1, ApiFactory.AllRights("QLKLT"), Company, Bucket, $"2::{Bucket2}::test::test");
     }
 
-    private static async Task<int> CreateFolder(HttpClient client, string name, int parentId, int type)
-    {
-        var (code, data, body) = await (await client.PostAsJsonAsync($"/api/cms/Archives/{type}", new { name, parentId })).ReadEnvelope();
-        Assert.True(code == 200, body.ToString());
-        return data.GetProperty("id").GetInt32();
-    }
-
     private static async Task<JsonElement> Upload(HttpClient client, int folderId, string name, params string[] lines)
     {
         var form = new MultipartFormDataContent();
@@ -143,9 +136,9 @@ public class OcrTests : IClassFixture<OcrApiFactory>
     {
         var client = await Client();
         // A folder of storage 1 (S3, result to HandleApiOcr) and a child folder of storage 2 (CL, HandleApiOcrCl).
-        int folder = await CreateFolder(client, "Decisions", 0, 1);
-        int parent = await CreateFolder(client, "Statements", 0, 2);
-        int child = await CreateFolder(client, "Statements 2024", parent, 2);
+        int folder = await client.CreateFolder("Decisions", 0, 1);
+        int parent = await client.CreateFolder("Statements", 0, 2);
+        int child = await client.CreateFolder("Statements 2024", parent, 2);
         var decision = await Upload(client, folder, "decision.pdf", "Title: Land allocation", "Number: 101/QD");
         int statement = (await Upload(client, child, "statement.pdf", "Title: Bank statement", "Account: 0071000123"))
             .GetProperty("id").GetInt32();
@@ -173,7 +166,7 @@ public class OcrTests : IClassFixture<OcrApiFactory>
     public async Task A_statement_in_recognition_is_exported_beside_its_file_and_its_export_log_closed()
     {
         var client = await Client();
-        int folder = await CreateFolder(client, "Bank statements", 0, 2);
+        int folder = await client.CreateFolder("Bank statements", 0, 2);
         int id = (await Upload(client, folder, "june.pdf", "Balance: 1200")).GetProperty("id").GetInt32();
         int log;
         using (var scope = _factory.Services.CreateScope())
