@@ -143,7 +143,11 @@ public class BackupTests : IClassFixture<BackupFactory>
         }
 
         var id = await Record(client, new { isClearMinio = true, isClearAttendance = true });
-        var (code, _, body) = await (await client.PostAsJsonAsync("/api/cms/Backup/ClearMinio", new { id, type = "minio" })).ReadEnvelope();
+        // Clearing needs the delete right; the insert right alone is refused.
+        var insertOnly = await _factory.ClientFor(3, new[] { "QLKLT:1" }, _company);
+        var (code, _, body) = await (await insertOnly.PostAsJsonAsync("/api/cms/Backup/ClearMinio", new { id, type = "minio" })).ReadEnvelope();
+        Assert.Equal(403, code);
+        (code, _, body) = await (await client.PostAsJsonAsync("/api/cms/Backup/ClearMinio", new { id, type = "minio" })).ReadEnvelope();
         Assert.True(code == 200, body.ToString());
         Assert.Equal("success", (await WaitFor(client, id, "clearStatus")).GetProperty("clearStatus").GetString());
         Assert.Empty((await s3.ListObjectsV2Async(new ListObjectsV2Request { BucketName = $"company-{_company}" })).S3Objects);

@@ -106,26 +106,26 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
     }
 
     /// <summary>
-    /// Clearing file storage also requires only CanInsert, although it removes stored objects
+    /// Clearing file storage requires CanDelete, since it removes stored objects
     /// rather than adding them.
     /// </summary>
     [HttpPost("ClearMinio")]
     public async Task<IActionResult> ClearMinio([FromBody] ClearMinioModel model)
     {
-      var authorize = GetUserClaims(functionCode, Authorize.CanInsert);
+      var authorize = GetUserClaims(functionCode, Authorize.CanDelete);
       var userClaims = (UserClaims)authorize.data;
       var result = await _service.ClearMinio(userClaims, model);
       return Ok(result);
     }
 
     /// <summary>
-    /// Selective database clearing uses the same CanInsert right as ClearMinio; the service decides
+    /// Selective database clearing uses the same CanDelete right as ClearMinio; the service decides
     /// which data the model selects.
     /// </summary>
     [HttpPost("ClearPostgresSelective")]
     public async Task<IActionResult> ClearPostgresSelective([FromBody] ClearPostgresSelectiveModel model)
     {
-      var authorize = GetUserClaims(functionCode, Authorize.CanInsert);
+      var authorize = GetUserClaims(functionCode, Authorize.CanDelete);
       var userClaims = (UserClaims)authorize.data;
       var result = await _service.ClearPostgresSelective(userClaims, model);
       return Ok(result);
