@@ -233,6 +233,7 @@ public class DocumentController(IDocumentService entityService) : BaseController
     [HttpPost("DocumentRenderingExcel2")]
     public async Task<IActionResult> DocumentRenderingExcel2(DocsRenderingExportRequest2 request)
     {
+        var userClaims = (UserClaims)base.GetUserClaims(functionCode, (int)FnAction.Export).data;
         var result = await _entityService.DocumentRenderingExcel2(request);
         string DateTimeString = DateTime.Now.ToString("yyyyMMddHHmmss");
         return File(result.ToArray(), "application/vnd.ms-excel", $"KetXuatTaiLieu_{DateTimeString}.xlsx");
