@@ -99,7 +99,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
             var userClaims = (UserClaims)GetUserClaims(functionCode: functionCode, functionActionId: 5).data;
             var bucketKySoS3 = _configuration.GetValue<int?>("AppSettings:bucketKySoS3") ?? 0;
             if (bucketKySoS3== 0) req.Type = 3;
-            var s3Config = GetS3Config(userClaims, req.Type.Value);
+            var s3Config = GetS3Config(userClaims, req.Type ?? 1);
             var res = await _entityService.DownloadFileFromS3ByBucket(userClaims, req, s3Config);
             return File(res.Bytes, res.ContentType, res.FileName);
         }
@@ -134,7 +134,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
             var userClaims = (UserClaims)GetUserClaims(functionCode: functionCode).data;
             var bucketKySoS3 = _configuration.GetValue<int?>("AppSettings:bucketKySoS3") ?? 0;
             if (bucketKySoS3== 0) req.Type = 3;
-            var s3Config = GetS3Config(userClaims, req.Type.Value);
+            var s3Config = GetS3Config(userClaims, req.Type ?? 1);
             var response = await _entityService.ViewFileFromS3ByBucket(req, s3Config);
             return Ok(response);
         }
