@@ -160,6 +160,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("ProcessHoSoVietTay")]
         public async Task<IActionResult> ProcessHoSoVietTay(IFormFile upload_file)
         {
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 1).data;
             var result = await _entityService.ProcessHoSoVietTay(upload_file);
             return Ok(result);
         }
