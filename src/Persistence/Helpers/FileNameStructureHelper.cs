@@ -127,8 +127,11 @@ public static class FileNameStructureHelper
         }
 
         // The extension is removed before matching, so "ABC.27-27-1.pdf" is matched as
-        // "ABC.27-27-1".
-        string fileNameWithoutExt = System.IO.Path.GetFileNameWithoutExtension(actualFileName);
+        // "ABC.27-27-1". A last dot part that holds a dash is kept as part of the name.
+        string actualName = System.IO.Path.GetFileName(actualFileName);
+        string fileNameWithoutExt = System.IO.Path.GetExtension(actualName).Contains('-')
+            ? actualName
+            : System.IO.Path.GetFileNameWithoutExtension(actualName);
         if (string.IsNullOrWhiteSpace(fileNameWithoutExt))
         {
             return result;
