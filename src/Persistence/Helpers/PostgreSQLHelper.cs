@@ -210,7 +210,7 @@ public static class PostgreSQLHelper
         string tableName, string comment)
     {
         context.Database.ExecuteSqlRaw(
-            $"COMMENT ON TABLE {tableName.ToLower()} IS {comment}");
+            $"COMMENT ON TABLE {tableName.ToLower()} IS '{comment.Replace("'", "''")}'");
     }
 
     /// <summary>
@@ -221,7 +221,7 @@ public static class PostgreSQLHelper
         string tableName, string columnName, string comment)
     {
         context.Database.ExecuteSqlRaw(
-            $"COMMENT ON COLUMN {tableName.ToLower()}.{columnName.ToLower()} IS {comment}");
+            $"COMMENT ON COLUMN {tableName.ToLower()}.{columnName.ToLower()} IS '{comment.Replace("'", "''")}'");
     }
 
     /// <summary>
