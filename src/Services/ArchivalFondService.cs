@@ -156,10 +156,13 @@ public class ArchivalFondService : IArchivalFondService
 
                 def.meta = new Meta(200, "Sửa thông tin thành công!");
                 entity.Status = curEntity.Status;
+                entity.CreatedAt = curEntity.CreatedAt;
+                entity.CreatedBy = curEntity.CreatedBy;
+                entity.CreatedById = curEntity.CreatedById;
                 entity.UpdatedById = userClaims.userId;
                 entity.UpdatedBy = userClaims.fullName;
                 entity.UpdatedAt = DateTime.Now;
-                entity.CompanyId = userClaims.companyId;
+                entity.CompanyId = curEntity.CompanyId;
                 _repository.Update(entity);
             }
             else
@@ -264,7 +267,7 @@ public class ArchivalFondService : IArchivalFondService
             existing.UpdatedAt = DateTime.Now;
             existing.UpdatedById = userClaims.userId;
             existing.UpdatedBy = userClaims.fullName;
-            existing.CompanyId = userClaims.companyId;
+            existing.CompanyId = userClaims.roleLevel == 1 ? existing.CompanyId : userClaims.companyId;
 
             _repository.Update(existing);
             await _unitOfWork.CommitChangesAsync();
