@@ -109,6 +109,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 List<int> parentIds = archives.Select(e => e.Id).ToList();
                 List<Archive> listArchiveReasive = await GetArchivesByParentRecursive(parentIds);
+                listArchiveReasive.AddRange(archives);
                 bool checkHaveChildShareDocument = _documentShareRepository
                     .FindByCondition(e => listArchiveReasive
                     .Select(item => item.Id).Contains((int)e.ArchiveId))
