@@ -113,8 +113,9 @@ namespace ALSAVAN.Ocr.Api.Services
                                 entity.DocumentPermissionsInArchive ?? "111110000";
                             archivesPermission.DocumentUserType = entity.DocumentUserType ?? DocumentUserType.Editor;
                             archivesPermission.PermissionTypeId = entity.PermissionTypeId;
-                            // The user ids are taken as sent, even when null, unlike on insert.
-                            archivesPermission.PermissionUserId = entity.PermissionUserId;
+                            // For User entries the users with access are the type ids themselves.
+                            // Other types take the user ids as sent, even when null, unlike on insert.
+                            archivesPermission.PermissionUserId = archivesPermission.PermissionType == PermissionType.User ? entity.PermissionTypeId : entity.PermissionUserId;
                             archivesPermission.UpdatedAt = DateTime.Now;
                             archivesPermission.UpdatedById = userClaims.userId;
                             archivesPermission.UpdatedBy = userClaims.fullName;
