@@ -264,9 +264,10 @@ namespace ALSAVAN.Ocr.Api.Services
 
                         await _unitOfWork.CommitChangesAsync();
 
-                        // This branch adds the request's own user list, or the caller when that
-                        // list is null.
-                        permissionUserId.UnionWith(entity.PermissionUserId ?? new List<long> { userClaims.userId });
+                        // This branch adds the same user list that was stored for the entry.
+                        permissionUserId.UnionWith(entity.PermissionType == PermissionType.Personal
+                            ? entity.PermissionTypeId
+                            : entity.PermissionUserId ?? new List<long> { userClaims.userId });
                     }
                 }
 
@@ -313,7 +314,7 @@ namespace ALSAVAN.Ocr.Api.Services
             };
             AmazonS3Client client = new AmazonS3Client(accessKey, secretKey, config);
             DefaultResponse def = new DefaultResponse();
-            // meta starts as success and is overwritten only by the catch block.
+            // meta starts as success and is overwritten when the delete cannot go ahead.
             try
             {
                 def.meta = new Meta(200, "Thành công!");
@@ -323,6 +324,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 if (entity == null)
                 {
                     _logger.LogWarning("Archive {ArchiveId} not found for deletion", id);
+                    def.meta = new Meta(404, ApiConstants.MessageResource.NOT_FOUND_DELETE_MESSAGE);
                     throw new CommonException(ApiConstants.MessageResource.NOT_FOUND_DELETE_MESSAGE, 404);
                 }
 
@@ -337,11 +339,12 @@ namespace ALSAVAN.Ocr.Api.Services
                 var checkItemExist = _documentRepository.All(true).Where(f => f.FolderId == id).FirstOrDefault();
 
                 // The check covers the folder and its descendants, so a document deep in the tree
-                // blocks the whole delete. The code 211 is passed to CommonException here, but the
-                // catch block below reports 500.
+                // blocks the whole delete. The code 211 is set on meta before the throw, and the
+                // catch block below keeps it.
                 if (HasDocumentsInThisOrChild(id))
                 {
                     _logger.LogWarning("Archive {ArchiveId} cannot be deleted because it contains files", id);
+                    def.meta = new Meta(211, "Thư mục không thể xóa do đã có tài liệu được lưu trữ trong thư mục!");
                     throw new CommonException("Thư mục không thể xóa do đã có tài liệu được lưu trữ trong thư mục!", 211);
                 }
                 // Soft delete: the row is kept with DELETED status and the audit fields record who
@@ -359,7 +362,8 @@ namespace ALSAVAN.Ocr.Api.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error deleting archive {ArchiveId} for user {UserId}", id, userClaims.userId);
-                def.meta = new Meta(500, ex.Message);
+                if (!(ex is CommonException))
+                    def.meta = new Meta(500, ex.Message);
                 Serilog.Log.Error("DELETE: ", ex);
             }
             // Runs on both paths. After a failure it saves whatever changes are still pending in

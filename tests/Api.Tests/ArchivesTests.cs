@@ -110,7 +110,7 @@ public class ArchivesTests : IClassFixture<ApiFactory>
         int emptyLeaf = await client.CreateFolder("Delete empty leaf", empty);
 
         var (code, _, body) = await (await client.DeleteAsync($"/api/cms/Archives/{full}")).ReadEnvelope();
-        Assert.Equal(500, code);
+        Assert.Equal(211, code);
         Assert.Contains("không thể xóa", body.GetProperty("meta").GetProperty("error_message").GetString());
         Assert.Equal(1, (await Folder(client, full)).GetProperty("status").GetInt32());
 
