@@ -488,6 +488,10 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 return def;
             }
+            catch (CommonException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error setting password for folder {FolderId}", data.FolderId);
