@@ -192,7 +192,7 @@ public class ArchivesTests : IClassFixture<ApiFactory>
         Assert.True(code == 200, body.ToString());
 
         (code, _, body) = await (await client.PostAsJsonAsync("/api/cms/Archives/checkFolderPassword", new { folderId = leaf, password = "wrong" })).ReadEnvelope();
-        Assert.Equal(500, code);
+        Assert.Equal(214, code);
         Assert.Equal("Mật khẩu không chính xác!", body.GetProperty("meta").GetProperty("error_message").GetString());
 
         var (okCode, data, okBody) = await (await client.PostAsJsonAsync("/api/cms/Archives/checkFolderPassword", new { folderId = leaf, password = "s3cret" })).ReadEnvelope();
