@@ -248,6 +248,7 @@ public partial class ArchiveServices : IArchiveService
         var subPrefixes = new List<string>();
         ListObjectsV2Response subResponse;
         {
+            listRequest.ContinuationToken = null;
             do
             {
                 subResponse = await client.ListObjectsV2Async(listRequest);
@@ -256,14 +257,19 @@ public partial class ArchiveServices : IArchiveService
                 {
                     subPrefixes.Add(prefixKey);
                 }
+
+                listRequest.ContinuationToken = subResponse.NextContinuationToken;
             } while (subResponse.IsTruncated == true);
         }
+
+        // Child folders are returned only as common prefixes, so they are walked as folder keys.
+        subfolders.AddRange(subPrefixes.Select(p => new S3Object { Key = p }));
 
         foreach (var subPrefix in subPrefixes)
         {
             // The id is the text after the last underscore. Text that does not parse as a long is
             // left out of the gap check.
-            string? id = subPrefix.Split('_').LastOrDefault();
+            string? id = subPrefix.TrimEnd('/').Split('_').LastOrDefault();
 
             if (long.TryParse(id, out var lid))
                 subfolderIds.Add(lid);
@@ -337,7 +343,7 @@ public partial class ArchiveServices : IArchiveService
                 {
                     // Keys ending in "__" are metadata files that belong to the current folder.
                     // They are neither children nor documents.
-                    ProcessS3ObjectMetadataFile(client, bucketName, subfolder.Key, currentArchiveEntry);
+                    await ProcessS3ObjectMetadataFile(client, bucketName, subfolder.Key, currentArchiveEntry);
 
                     continue;
                 }
@@ -345,7 +351,7 @@ public partial class ArchiveServices : IArchiveService
                 var eleming = subfolder.Key.TrimEnd('/');
                 // The type is the text after the last split keyword. When it does not parse,
                 // newType is 0 and the child is created with type 0.
-                var isDigit = int.TryParse(eleming[eleming.LastIndexOf(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD)..].ToString().Trim(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD), out var newType);
+                var isDigit = int.TryParse(eleming.LastIndexOf(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD) < 0 ? string.Empty : eleming[eleming.LastIndexOf(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD)..].ToString().Trim(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD), out var newType);
 
                 // Only types up to 4 are filtered. Larger types are always kept. An unparsed type,
                 // 0, is dropped whenever a non-empty filter is given.
@@ -416,7 +422,7 @@ public partial class ArchiveServices : IArchiveService
 
                     // The folder is the key up to its last '/'. When no entry has that prefix,
                     // FolderTempId falls back to Guid.Empty.
-                    var fullPath = subfolder.Key.EndsWith('/') ? subfolder.Key : subfolder.Key[..subfolder.Key.LastIndexOf('/')];
+                    var fullPath = subfolder.Key.EndsWith('/') ? subfolder.Key : subfolder.Key[..(subfolder.Key.LastIndexOf('/') + 1)];
 
                     var tempDocEntry = new TempDocumentEntry
                     {
@@ -437,7 +443,7 @@ public partial class ArchiveServices : IArchiveService
                 //Metadata
                 if (subfolder.Key.EndsWith("__", StringComparison.OrdinalIgnoreCase))
                 {
-                    ProcessS3ObjectMetadataFile(client, bucketName, subfolder.Key, currentArchiveEntry);
+                    await ProcessS3ObjectMetadataFile(client, bucketName, subfolder.Key, currentArchiveEntry);
 
                     continue;
                 }
@@ -498,7 +504,7 @@ public partial class ArchiveServices : IArchiveService
 
                     tempDoc.XEdmsDocUUID = Guid.NewGuid().ToString();
 
-                    var fullPath = subfolder.Key.EndsWith('/') ? subfolder.Key : subfolder.Key[..subfolder.Key.LastIndexOf('/')];
+                    var fullPath = subfolder.Key.EndsWith('/') ? subfolder.Key : subfolder.Key[..(subfolder.Key.LastIndexOf('/') + 1)];
 
                     var tempDocEntry = new TempDocumentEntry
                     {
@@ -635,7 +641,7 @@ public partial class ArchiveServices : IArchiveService
             long lastId = arr[0];
             // The expected name is the folder name, a space, the keyword, a space, and the
             // smallest id.
-            string parentName = prefix!.TrimEnd('/').Split('/').Last() + " " + CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD + " " + lastId;
+            string parentName = prefix?.TrimEnd('/').Split('/').Last() + " " + CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD + " " + lastId;
 
             foreach (var subfolder in subfolders)
             {
@@ -668,7 +674,7 @@ public partial class ArchiveServices : IArchiveService
         {
             // When numbering has gaps or is absent, objects whose name does not start with the
             // folder name, a space, the keyword and a space are tagged instead.
-            string parentName = prefix!.TrimEnd('/').Split('/').Last() + " " + CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD + " ";
+            string parentName = prefix?.TrimEnd('/').Split('/').Last() + " " + CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD + " ";
 
             foreach (var subfolder in subfolders)
             {
