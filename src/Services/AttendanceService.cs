@@ -221,10 +221,13 @@ namespace ALSAVAN.Ocr.Api.Services
                         throw new CommonException(ApiConstants.MessageResource.NOT_FOUND_UPDATE_MESSAGE, StatusCodes.Status404NotFound);
                     }
                     entity.Status = EntityStatus.ACTIVE;
+                    entity.CreatedAt = curEntity.CreatedAt;
+                    entity.CreatedBy = curEntity.CreatedBy;
+                    entity.CreatedById = curEntity.CreatedById;
                     entity.UpdatedAt = DateTime.Now;
                     entity.UpdatedBy = userClaims.fullName;
                     entity.UpdatedById = userClaims.userId;
-                    entity.CompanyId = userClaims.companyId;
+                    entity.CompanyId = curEntity.CompanyId;
                     _entityRepo.Update(entity);
                     var attendanceItems = _attendanceItemRepo.All().Where(p => p.AttendanceId == entity.Id).ToList();
                     if (entity.attendanceItems != null)
