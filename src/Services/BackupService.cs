@@ -158,10 +158,14 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     def.meta = new Meta(200, "Sửa thông tin thành công!");
                     entity.Status = curEntity.Status;
+                    entity.CreatedById = curEntity.CreatedById;
+                    entity.CreatedBy = curEntity.CreatedBy;
+                    entity.CreatedAt = curEntity.CreatedAt;
+                    entity.ExecutionDate = curEntity.ExecutionDate;
                     entity.UpdatedById = userClaims.userId;
                     entity.UpdatedBy = userClaims.fullName;
                     entity.UpdatedAt = DateTime.Now;
-                    entity.CompanyId = userClaims.companyId;
+                    entity.CompanyId = curEntity.CompanyId;
                     _repository.Update(entity);
                 }
                 else
