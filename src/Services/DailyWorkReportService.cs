@@ -215,7 +215,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     entity.UpdatedById = userClaims.userId;
                     entity.UpdatedBy = userClaims.fullName;
                     entity.UpdatedAt = DateTime.Now;
-                    entity.CompanyId = userClaims.companyId;
+                    entity.CompanyId = cur.CompanyId;
                     _reportRepo.Update(entity);
                 }
                 else
