@@ -118,6 +118,9 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     def.meta = new Meta(200, "Sửa thông tin thành công!");
                     entity.Status = curEntity.Status;
+                    entity.CreatedAt = curEntity.CreatedAt;
+                    entity.CreatedBy = curEntity.CreatedBy;
+                    entity.CreatedById = curEntity.CreatedById;
                     entity.UpdatedById = userClaims.userId;
                     entity.UpdatedBy = userClaims.fullName;
                     entity.UpdatedAt = DateTime.Now;
