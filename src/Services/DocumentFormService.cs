@@ -127,6 +127,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     def.meta = new Meta(200, "Sửa thông tin thành công!");
                     entity.Status = curEntity.Status;
+                    entity.CreatedAt = curEntity.CreatedAt;
                     _repository.Update(entity);
                 }
                 else
