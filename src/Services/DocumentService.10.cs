@@ -22,9 +22,8 @@ namespace ALSAVAN.Ocr.Api.Services
     {
         public long GetMinId(int userId)
         {
-            // The cache key depends only on the user id, so the filters in effect are not part of
-            // it.
-            var key = $"document:minid:{userId}";
+            // The cache key combines the user id with the filters and sort in effect.
+            var key = $"document:minid:{userId}:{Filters.IsSupervisor}:{Filters.CustomerId}:{Filters.ProjectId}:{Filters.TypeId}:{Filters.ContainerId}:{Filters.OCRStatus}:{Filters.ExportStatus}:{Filters.FromDate:o}:{Filters.ToDate:o}:{Filters.SortField}:{Filters.IsSortAscending}";
 
             var cache = _cacheService.Get<long?>(key, 5);
             if (cache is not null) return cache.Value;
