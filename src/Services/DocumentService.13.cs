@@ -58,7 +58,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 // row.
                 Document document = _entityRepo.All(true).Where(p => p.FolderId == id && p.Type == ApiEnums.TypeDocument.SOHOA && p.CompanyId == userClaims.companyId).FirstOrDefault();
                 Dictionary<string, object> rowAttr = new Dictionary<string, object>();
-                if (!string.IsNullOrEmpty(document.JsonContent))
+                if (document != null && !string.IsNullOrEmpty(document.JsonContent))
                 {
                     var data = JsonConvert.DeserializeObject<List<GeneralData>>(document.JsonContent);
 
@@ -95,6 +95,7 @@ namespace ALSAVAN.Ocr.Api.Services
                         {
                             var isAddColums = false;
                             var isAddCommonColums = false;
+                            var isAddFieldColums = false;
                             while (reader.Read())
                             {
                                 var row = new Dictionary<string, object>();
@@ -129,7 +130,7 @@ namespace ALSAVAN.Ocr.Api.Services
                                         row[f.Code] = f.Value; // store actual field
 
                                         // add column only once
-                                        if (!isAddCommonColums && isAddColums)
+                                        if (!isAddFieldColums)
                                         {
                                             dynamicTable.Columns.Add(new ColumnDefinition
                                             {
@@ -144,6 +145,7 @@ namespace ALSAVAN.Ocr.Api.Services
                                         }
                                     }
                                     isAddColums = true;
+                                    isAddFieldColums = true;
                                     getFields = null;
                                 }
                                 // add column only once
@@ -175,8 +177,8 @@ namespace ALSAVAN.Ocr.Api.Services
                                 // or NULL path gives "".
                                 row["FileName"] = !string.IsNullOrEmpty(path_file) ? Path.GetFileName(path_file) : "";
                                 dynamicTable.Rows.Add(row);
-                                // Set after the first row, which stops any more columns from being
-                                // added.
+                                // Set after the first row, which stops the Path and FileName columns
+                                // from being added again.
                                 if (isAddColums) isAddCommonColums = true;
                             }
                         }
@@ -185,12 +187,15 @@ namespace ALSAVAN.Ocr.Api.Services
                 // A folder with no leaves still exports its folder-field columns, with no rows.
                 memoryStream = DoExportExcelCheckDocs(xlxPathTemplate, 0, 1, dynamicTable);
             }
+            catch (CommonException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 _logger.LogInformation("Path Tempalte: {0}", xlxPathTemplate);
                 _logger.LogError("Error in ExportExcelCheckDocs : {0}", ex.Message);
-                // Every failure, including the rejection above, reaches the caller as a 500. The
-                // cause is kept only in the log.
+                // Any other failure reaches the caller as a 500. The cause is kept only in the log.
                 throw new CommonException(ApiConstants.MessageResource.ERROR_500_MESSAGE, StatusCodes.Status500InternalServerError);
             }
             return memoryStream;

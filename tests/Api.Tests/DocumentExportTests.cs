@@ -130,11 +130,11 @@ public class DocumentExportTests(ApiFactory factory) : ExportTestsBase(factory),
     }
 
     [Fact]
-    public async Task A_folder_export_of_a_folder_that_does_not_exist_answers_500()
+    public async Task A_folder_export_of_a_folder_without_digitized_fields_or_documents_is_a_sheet_without_rows()
     {
         var client = await Client();
-        var (code, _, _) = await (await client.PostAsync("/api/cms/Document/ExportExcelCheckDocsAll/987654/0", null)).ReadEnvelope();
-        Assert.Equal(500, code);
+        var rows = await Sheet(await client.PostAsync("/api/cms/Document/ExportExcelCheckDocsAll/987654/0", null), 1);
+        Assert.Empty(rows.SelectMany(row => row).Where(cell => cell != ""));
     }
 }
 
