@@ -237,8 +237,8 @@ namespace ALSAVAN.Ocr.Api.Services
                                         field.Value = string.Empty;
                                     }
                                 }
-                                // Rule 6 reads end-of-file records. Unlike rule 5, it takes the
-                                // first storage unit returned, with no ordering by creation date.
+                                // Rule 6 reads end-of-file records. Like rule 5, it takes the
+                                // most recently created storage unit of the archive.
                                 if (firstText == "6")
                                 {
                                     try
@@ -248,6 +248,7 @@ namespace ALSAVAN.Ocr.Api.Services
                                         {
                                             var storageUnit = await _storageUnitRepository.All(true)
                                                 .Where(su => su.ArchiveId == archive.FolderClId)
+                                                .OrderByDescending(su => su.CreatedAt)
                                                 .FirstOrDefaultAsync();
 
                                             if (storageUnit == null)
