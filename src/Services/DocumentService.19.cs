@@ -44,7 +44,7 @@ public partial class DocumentService : IDocumentService
             StorageDocumentId = 7,
             FileFolderId = id,
             DateMonthDayYear =
-                docName != null && docName.Date.StartsWith("00/") && docName.Date.Length == 8
+                docName?.Date != null && docName.Date.StartsWith("00/") && docName.Date.Length == 8
                     ? docName.Date.Replace("00/", "01/")
                     : docName?.Date,
             YearRange = docName?.YearRange,
@@ -382,13 +382,12 @@ public partial class DocumentService : IDocumentService
                 req.RequestStatus,
                 req.RequestMessage);
 
-            // The response returned after both audit rows are written has Status false, "Update
-            // Failed" and code 500.
+            // The response returned after both audit rows are written has Status true and code
+            // 200.
             var result = new DefaultResponse
             {
-                Status = false,
-                MessageError = "Update Failed",
-                MsgCode = 500
+                Status = true,
+                MsgCode = 200
             };
 
             return result;
