@@ -201,6 +201,7 @@ namespace ALSAVAN.Ocr.Api.Services
                         item.CompanyId = userClaims.companyId;
 
                         _entityRepo.Update(item);
+                        await _unitOfWork.CommitChangesAsync();
                     }
                     else
                     {
@@ -977,7 +978,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                                 _logger.LogInformation("Response post async: " + JsonConvert.SerializeObject(response));
 
-                                if (response is not null)
+                                if (response is not null && response.IsSuccessStatusCode)
                                 {
                                     _logger.LogInformation("Response post async khác null");
 
