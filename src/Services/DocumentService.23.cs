@@ -45,6 +45,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     ForcePathStyle = true,
                 };
 
+                AmazonS3Client tranfer = new AmazonS3Client(accessKey, secretKey, s3Config);
                 var index = 0;
 
                 var checkId = _entityRepo.All(true).FirstOrDefault(p => p.FolderId == id && p.Type == TypeDocument.FileWord);
@@ -67,7 +68,12 @@ namespace ALSAVAN.Ocr.Api.Services
                 accessKey = s3Config3.AccessKey;
                 secretKey = s3Config3.SecretKey;
                 endpoint = s3Config3.EndPoint;
-                AmazonS3Client tranfer = new AmazonS3Client(accessKey, secretKey, s3Config);
+                tranfer.Dispose();
+                tranfer = new AmazonS3Client(accessKey, secretKey, new AmazonS3Config
+                {
+                    ServiceURL = endpoint,
+                    ForcePathStyle = true,
+                });
 
                 foreach (var item in formFiles)
                 {
