@@ -177,10 +177,14 @@ namespace ALSAVAN.Ocr.Api.Services
                 ms = DoExportExcelCheckDocs(path, 0, 1, request);
                 return ms;
             }
+            catch (CommonException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
-                // Any failure, including the 400 "not enough records" case above, is logged and
-                // rethrown as a generic 500 carrying the template path.
+                // Any other failure is logged and rethrown as a generic 500 carrying the template
+                // path.
                 _logger.LogInformation("Path Template: {0}", path);
                 _logger.LogError("Error in ExportExcelCheckDocsAllV2: {0}", ex.Message);
                 throw new CommonException(ApiConstants.MessageResource.ERROR_500_MESSAGE, StatusCodes.Status500InternalServerError);
