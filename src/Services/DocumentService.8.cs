@@ -58,7 +58,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     // than skipped. The result therefore always holds twelve entries.
                     var sizeBytes = monthlyData.ContainsKey(month) ? monthlyData[month] : 0;
                     // Chuyển đổi từ bytes sang GB và làm tròn 2 chữ số
-                    var sizeGB = Math.Round((double)(sizeBytes / (1024 * 1024 * 1024)), 2);
+                    var sizeGB = Math.Round((double)sizeBytes / (1024 * 1024 * 1024), 2);
 
                     // The label pads the month to two digits, so month 3 gives "03/" followed by
                     // the year.
@@ -225,7 +225,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     // A missing month is reported as 0, which keeps the series at twelve points.
                     var sizeBytes = monthlyData.ContainsKey(month) ? monthlyData[month] : 0;
                     // Chuyển đổi từ bytes sang GB và làm tròn 2 chữ số
-                    var sizeGB = Math.Round((double)(sizeBytes / (1024 * 1024 * 1024)), 2);
+                    var sizeGB = Math.Round((double)sizeBytes / (1024 * 1024 * 1024), 2);
 
                     result.Add(new
                     {
