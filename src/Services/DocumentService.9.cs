@@ -19,9 +19,9 @@ namespace ALSAVAN.Ocr.Api.Services
     {
         public async Task<(object?, object?)> getDocument(Guid id)
         {
-            // The connection is taken from the EF Core context, so disposing it here closes the
-            // context's shared connection; it is opened only if not already open.
-            await using var conn = (NpgsqlConnection)context.Database.GetDbConnection();
+            // The connection is taken from the EF Core context, so it is not disposed here; it is
+            // opened only if not already open.
+            var conn = (NpgsqlConnection)context.Database.GetDbConnection();
 
             if (conn.State != System.Data.ConnectionState.Open)
                 await conn.OpenAsync();
@@ -127,7 +127,7 @@ namespace ALSAVAN.Ocr.Api.Services
         /// </summary>
         public async Task<IEnumerable<object?>?> getDocuments(UserClaims userClaims, FilteredPaginationWithDate paging)
         {
-            await using var conn = (NpgsqlConnection)context.Database.GetDbConnection();
+            var conn = (NpgsqlConnection)context.Database.GetDbConnection();
 
             if (conn.State != System.Data.ConnectionState.Open)
                 await conn.OpenAsync();
@@ -320,7 +320,7 @@ namespace ALSAVAN.Ocr.Api.Services
         /// </summary>
         public async Task<IEnumerable<object?>?> getLastBatch()
         {
-            await using var conn = (NpgsqlConnection)context.Database.GetDbConnection();
+            var conn = (NpgsqlConnection)context.Database.GetDbConnection();
 
             if (conn.State != System.Data.ConnectionState.Open)
                 await conn.OpenAsync();
@@ -358,7 +358,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
         public async Task<IEnumerable<object?>?> getBatch(string search)
         {
-            await using var conn = (NpgsqlConnection)context.Database.GetDbConnection();
+            var conn = (NpgsqlConnection)context.Database.GetDbConnection();
 
             if (conn.State != System.Data.ConnectionState.Open)
                 await conn.OpenAsync();
@@ -408,7 +408,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
             List<string?> masterList = await context.DocumentMasters
                 .Where(p => (
-                            ($"bucket/{userClaims.rolegroup}/{userClaims.department}/") == "all" && bucketShowAll.Contains(userClaims.rolegroup ?? "") ||
+                            bucketShowAll.Contains(userClaims.rolegroup ?? "") ||
                             (p.FilePath.Contains($"bucket/{userClaims.rolegroup}/{userClaims.department}/"))
                         ))
                 .Select(p => p.FilePath)
@@ -659,12 +659,12 @@ namespace ALSAVAN.Ocr.Api.Services
                                 	,""DocumentMaster"".""UserCheckBy2""
                                 	,TO_CHAR(""DocumentMaster"".""DateCheck2""::TIMESTAMP AT TIME ZONE 'UTC+7', 'DD/MM/YYYY HH24:MI:SS') AS ""DateCheck2"" 
                                 FROM ""DocumentMaster"" 
-                                JOIN ""CTE_PARENTINGMASTER"" ON ""DocumentMaster"".""FileName"" = ""CTE_PARENTINGMASTER"".""FileName""
+                                JOIN CTE_PARENTINGMASTER ON ""DocumentMaster"".""FileName"" = CTE_PARENTINGMASTER.""FileName""
                                 WHERE NULLIF(@inpsearchTerm, '') is null or ""DocumentMaster"".""FileName"" ilike @inpsearchTerm
                         ) 
                         SELECT *
-                        , (SELECT COUNT(*) FROM ""CTE_FINAL"") AS ""filter_counter"" 
-                        FROM ""CTE_FINAL"" order by (""CTE_FINAL"".""UserScanAt"")::timestamp desc offset @inppageindex limit @inppagesize
+                        , (SELECT COUNT(*) FROM CTE_FINAL) AS ""filter_counter"" 
+                        FROM CTE_FINAL order by (CTE_FINAL.""UserScanAt"")::timestamp desc offset @inppageindex limit @inppagesize
                         ";
 
                 cmd.CommandText = query;
@@ -761,7 +761,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 String query = @"select ""History"" ->> 'UserScanAt' as ""ScanAt""
                                 from ""DocumentMaster""
                                 where
-                                  (""History"" ->> 'UserScanAt')::TEXT = @period";
+                                  (""History"" ->> 'UserScanAt')::TEXT LIKE @period || '%'";
 
                 cmd.CommandText = query;
                 cmd.CommandType = CommandType.Text;
