@@ -429,7 +429,16 @@ namespace ALSAVAN.Ocr.Api.Services
             try
             {
                 var lstArchive = _archivesRepository.All(true).ToList();
-                foreach (var item in documents)
+                var entities = new List<Document>();
+                foreach (var doc in documents)
+                {
+                    var entity = await _entityRepo.GetByKeyAsync(doc.Id, true);
+                    if (entity == null || entity.CompanyId != user.companyId)
+                        throw new CommonException(ApiConstants.MessageResource.BAD_REQUEST_MESSAGE,
+                            StatusCodes.Status400BadRequest);
+                    entities.Add(entity);
+                }
+                foreach (var item in entities)
                 {
                     var oldPath = item.Path;
 
@@ -445,7 +454,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 await _unitOfWork.CommitChangesAsync();
 
-                def.data = documents;
+                def.data = entities;
                 def.meta = new Meta(StatusCodes.Status200OK, "Thành công!");
             }
             catch (Exception ex)

@@ -163,6 +163,11 @@ public class DocumentTests : IClassFixture<ApiFactory>
         var uploaded = await Upload(client, from, 0, ("m.pdf", "move me"), ("d.pdf", "delete me"));
         int moved = uploaded[0].GetProperty("id").GetInt32(), deleted = uploaded[1].GetProperty("id").GetInt32();
 
+        // A user of another company cannot move the folder's documents.
+        var stranger = await _factory.ClientFor(2, ApiFactory.AllRights("QLKLT"), ApiFactory.CompanyId + 1, Bucket, $"2::{Bucket2}::test::test");
+        await stranger.PostAsJsonAsync($"/api/cms/Document/MoveData/{to}", new[] { await Read(client, moved) });
+        Assert.Equal(from, (await Read(client, moved)).GetProperty("folderId").GetInt32());
+
         var (code, _, body) = await (await client.PostAsJsonAsync($"/api/cms/Document/MoveData/{to}", new[] { await Read(client, moved) })).ReadEnvelope();
         Assert.True(code == 200, body.ToString());
         var read = await Read(client, moved);
