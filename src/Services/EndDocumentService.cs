@@ -134,7 +134,10 @@ public class EndDocumentService : IEndDocumentService
                 entity.UpdatedById = userClaims.userId;
                 entity.UpdatedBy = userClaims.fullName;
                 entity.UpdatedAt = DateTime.Now;
-                entity.CompanyId = userClaims.companyId;
+                entity.CreatedAt = curEntity.CreatedAt;
+                entity.CreatedById = curEntity.CreatedById;
+                entity.CreatedBy = curEntity.CreatedBy;
+                entity.CompanyId = curEntity.CompanyId;
                 _repository.Update(entity);
             }
             else
@@ -254,7 +257,8 @@ public class EndDocumentService : IEndDocumentService
             existing.UpdatedAt = DateTime.Now;
             existing.UpdatedById = userClaims.userId;
             existing.UpdatedBy = userClaims.fullName;
-            existing.CompanyId = userClaims.companyId;
+            if (userClaims.roleLevel != 1)
+                existing.CompanyId = userClaims.companyId;
 
             _repository.Update(existing);
             await _unitOfWork.CommitChangesAsync();
