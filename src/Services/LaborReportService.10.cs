@@ -110,8 +110,8 @@ namespace ALSAVAN.Ocr.Api.Services
                                   att.WorkDate <= request.EndDate)
                     .Select(a => new { a.Id, a.WorkDate });
 
-                // Held as dynamic so both can be reset to empty if attendance loading fails,
-                // leaving a document-only report instead of an error.
+                // Held as dynamic so both can hold the anonymous rows built below; a failure while
+                // loading attendance is reported as an error.
                 List<dynamic> attendanceItems = new List<dynamic>();
                 // Key is "{userId}_{yyyy-MM-dd}"; the loop in step 5 must build the key with
                 // exactly the same format or lookups miss.
@@ -206,10 +206,11 @@ namespace ALSAVAN.Ocr.Api.Services
                 }
                 catch (Exception ex)
                 {
-                    // Any failure while loading attendance drops all attendance data but keeps the
-                    // document counts.
+                    // Any failure while loading attendance clears the attendance data and is passed
+                    // on so the request reports an error.
                     attendanceItems = new List<dynamic>();
                     attendanceItemsByDateUser = new Dictionary<string, List<dynamic>>();
+                    throw;
                 }
 
 
