@@ -44,6 +44,7 @@ namespace ALSAVAN.Ocr.Api.Services
             // produces are replaced in the loop below.
             var query = await (from d in _context.Documents
                                where !(d.FileName != null && (d.FileName.ToLower().Contains("bia") || d.FileName.ToLower().Contains("ctkt") || d.FileName.ToLower().Contains("mltl")))
+                               where d.UpdatedById != null
                                join a in _context.Archives on d.FolderId equals a.Id
                                select new
                                {
@@ -176,10 +177,11 @@ namespace ALSAVAN.Ocr.Api.Services
                 }).AsNoTracking().ToListAsync();
 
             var attendanceResult = attendanceResultRaw
-                .GroupBy(x => x.UserId)
+                .GroupBy(x => new { x.UserId, x.WorkDate })
                 .Select(g => new
                 {
-                    UserId = g.Key,
+                    g.Key.UserId,
+                    g.Key.WorkDate,
                     TotalHours = g.Sum(x => CalculateWorkHours(x.HourStart, x.HourEnd, x.LunchBreak))
                 })
                 .ToList();
@@ -229,7 +231,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
             var result1 = (
                 from doc in documentResult
-                join att in attendanceResult on doc.UserId equals att.UserId into attGroup
+                join att in attendanceResult on new { UserId = doc.UserId, doc.WorkDate } equals new { UserId = (long?)att.UserId, att.WorkDate } into attGroup
                 from att in attGroup.DefaultIfEmpty()
                 select new
                 {
@@ -285,12 +287,12 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     // The user's total hours are clamped into the span between the earliest
                     // configured start and the latest configured end, taken across all users'
-                    // configs. Min and Max throw when timekeepingConfig is empty.
-                    var hourStart = item.TotalHours < timekeepingConfig.Select(d => d.HourStart!.Value.TotalHours).Min(x => x)
+                    // configs. When timekeepingConfig is empty, the total hours are kept as they are.
+                    var hourStart = item.TotalHours < timekeepingConfig.Select(d => d.HourStart!.Value.TotalHours).DefaultIfEmpty(item.TotalHours).Min(x => x)
                         ? timekeepingConfig.Select(d => d.HourStart!.Value.TotalHours).Min()
                         : item.TotalHours;
-                    var hourEnd = item.TotalHours >= timekeepingConfig.Select(d => d.HourEnd!.Value.TotalHours).Max()
-                        ? timekeepingConfig.Select(d => d.HourEnd!.Value.TotalHours).Max()
+                    var hourEnd = item.TotalHours >= timekeepingConfig.Select(d => d.HourEnd!.Value.TotalHours).DefaultIfEmpty(item.TotalHours).Max()
+                        ? timekeepingConfig.Select(d => d.HourEnd!.Value.TotalHours).DefaultIfEmpty(item.TotalHours).Max()
                         : item.TotalHours;
                     // The first config for this user whose hour window contains either clamped
                     // bound is chosen.
@@ -302,7 +304,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                     var gia = config1 != null
                         ? (double)config1.Price
-                        : (double)timekeepingConfig.First(d => d.Baseline == true).Price;
+                        : (double)(timekeepingConfig.FirstOrDefault(d => d.Baseline == true)?.Price ?? 0);
 
                     // The minimum document count is taken in this order: the matched config once
                     // its end hour has been reached, then the first config that passes
@@ -311,7 +313,7 @@ namespace ALSAVAN.Ocr.Api.Services
                         ? (int)config1.MinDocument!
                         : timekeepingConfig.Count(x => x.UserId == item.UserId && item.TotalHours <= x.HourEnd!.Value.TotalHours && configFilter(item.TotalHours, x)) != 0
                         ? (int)timekeepingConfig.First(x => x.UserId == item.UserId && item.TotalHours <= x.HourEnd!.Value.TotalHours && configFilter(item.TotalHours, x)).MinDocument!
-                        : (int)timekeepingConfig.First(d => d.Baseline == true).MinDocument!;
+                        : (int)(timekeepingConfig.FirstOrDefault(d => d.Baseline == true)?.MinDocument ?? 0);
 
                     result.Data.Add(
                         new AverageProduction
@@ -381,7 +383,7 @@ namespace ALSAVAN.Ocr.Api.Services
                         d.FileName.ToLower().Contains("bia") ||
                         d.FileName.ToLower().Contains("ctkt") ||
                         d.FileName.ToLower().Contains("mltl")
-                    )) && d.UpdatedAt >= fromDate.Date && d.UpdatedAt <= toDate &&
+                    )) && d.UpdatedAt >= fromDate.Date && d.UpdatedAt < toDate.Date.AddDays(1) &&
                     ((d.WorkflowId == request.WorkflowId && request.WorkflowId > 0) || request.WorkflowId <= 0) &&
                     ((d.Type == request.TypeDocument && request.TypeDocument != null) || request.TypeDocument == null) &&
                     d.StatusDocument == StatusDocument.Done);
@@ -580,7 +582,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 if (user != null && !user.SelfPrice)
                 {
                     var matchingItems = payrollList
-                        .Where(d => Path.GetDirectoryName(item.ArchiveType) == Path.GetDirectoryName(d.Day.ToString()))
+                        .Where(d => d.UserId == userId && d.Day.Date == item.UpdateAt.Date)
                         .ToList();
                     if (!matchingItems.Any())
                     {
@@ -753,7 +755,7 @@ namespace ALSAVAN.Ocr.Api.Services
                         <= item.HourStart
                         && item.TimeConfig!.HourEnd
                         >= item.HourStart
-                        && (item.TimeConfig.HourEnd!.Value.TotalHours >= (item.TimeConfig.Baseline == true ? result1.Where(x => x.UpdatedById == item.UpdatedById && x.WorkDate == item.WorkDate)
+                        && (item.TimeConfig.HourEnd!.Value.TotalHours < (item.TimeConfig.Baseline == true ? result1.Where(x => x.UpdatedById == item.UpdatedById && x.WorkDate == item.WorkDate)
                         .Sum(d => d.TimeConfig!.HourEnd!.Value.TotalHours) + (double)(0.5)
                             : result1.Where(x => x.UpdatedById == item.UpdatedById && x.WorkDate == item.WorkDate)
                         .Sum(d => d.TotalHours))))
