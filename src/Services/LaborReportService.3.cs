@@ -42,11 +42,9 @@ namespace ALSAVAN.Ocr.Api.Services
 
             bool hasDays = dateFrom <= dateTo;
             DateTime firstDay = dateFrom.Date;
-            // When dateTo's time of day is earlier than dateFrom's, subtracting dateFrom's time
-            // pulls the last day back one; e.g. from 10:00 on the 1st to 09:00 on the 5th gives a
-            // last day of the 4th. An inverted range collapses to firstDay, and the filters below
-            // then match nothing because hasDays is false.
-            DateTime lastDay = hasDays ? dateTo.Subtract(dateFrom.TimeOfDay).Date : firstDay;
+            // The last day is dateTo's own calendar date. An inverted range collapses to
+            // firstDay, and the filters below then match nothing because hasDays is false.
+            DateTime lastDay = hasDays ? dateTo.Date : firstDay;
             List<Document> documentss = await query
             .Where(doc => hasDays && doc.CreatedAt.Date >= firstDay && doc.CreatedAt.Date <= lastDay)
             .ToListAsync();
@@ -73,9 +71,10 @@ namespace ALSAVAN.Ocr.Api.Services
                 };
             }
             // This pass filters on UpdatedAt rather than CreatedAt, so it picks up documents
-            // touched inside the range even when they were created before it.
+            // touched inside the range even when they were created before it, plus the day after
+            // it for shifts that run past midnight.
             var queryDocument = _unitOfWork.DocumentRepository.GetAll()
-                .Where(doc => hasDays && doc.UpdatedAt.Date >= firstDay && doc.UpdatedAt.Date <= lastDay);
+                .Where(doc => hasDays && doc.UpdatedAt.Date >= firstDay && doc.UpdatedAt.Date <= lastDay.AddDays(1));
             List<Document> listDocument = await queryDocument.ToListAsync();
             var userDocuments = listDocument
                 .Select(doc => new { doc.Id, doc.UpdatedById, doc.UpdatedAt, doc.UserCheckBy1, doc.UserCheckBy2 })
@@ -99,7 +98,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 foreach (var date in shiftDates)
                 {
                     var userDocumentsForDate = userDocuments
-                        .Where(d => d.UpdatedById.HasValue && d.UpdatedById.Value == userId && d.UpdatedAt.Date == date.Date)
+                        .Where(d => d.UpdatedById.HasValue && d.UpdatedById.Value == userId && (d.UpdatedAt.Date == date.Date || d.UpdatedAt.Date == date.Date.AddDays(1)))
                         .ToList();
                     var shiftResults = ListWorkdayTimeSheet
                         .Where(x => (long)x.UserId == userId && ((DateTime)x.WorkDate).Date == date.Date)
@@ -119,13 +118,13 @@ namespace ALSAVAN.Ocr.Api.Services
                                 }
                                 var docTime = doc.UpdatedAt.TimeOfDay;
                                 // A start later than the end marks a shift that crosses midnight;
-                                // e.g. 22:00 to 06:00 accepts 23:30 and 05:00 but rejects 12:00.
-                                // Both bounds are inclusive.
+                                // e.g. 22:00 to 06:00 accepts 23:30 on the shift date and 05:00 on
+                                // the next day but rejects 12:00. Both bounds are inclusive.
                                 if (shiftHourStart.Value > shiftHourEnd.Value)
                                 {
-                                    return docTime >= shiftHourStart.Value || docTime <= shiftHourEnd.Value;
+                                    return (doc.UpdatedAt.Date == date.Date && docTime >= shiftHourStart.Value) || (doc.UpdatedAt.Date == date.Date.AddDays(1) && docTime <= shiftHourEnd.Value);
                                 }
-                                return docTime >= shiftHourStart.Value && docTime <= shiftHourEnd.Value;
+                                return doc.UpdatedAt.Date == date.Date && docTime >= shiftHourStart.Value && docTime <= shiftHourEnd.Value;
                             })
                             .ToList();
                             var totalDocsInShift = docsInShift.Count;
@@ -187,10 +186,9 @@ namespace ALSAVAN.Ocr.Api.Services
             // 3. Apply date filters if necessary
             if (request.DateStart != null)
             {
-                // DateEnd is cast without its own null check, so a request that sets DateStart but
-                // leaves DateEnd null throws here.
+                // A request that sets DateStart but leaves DateEnd null gets no upper bound.
                 var fromDate = ((DateTime)request.DateStart).Date;
-                var toDate = ((DateTime)request.DateEnd).Date;
+                var toDate = request.DateEnd != null ? ((DateTime)request.DateEnd).Date : DateTime.MaxValue.Date;
 
                 data = data.Where(document =>
                     document.a.CreatedAt.Date >= fromDate.Date && document.a.CreatedAt.Date <= toDate.Date);
