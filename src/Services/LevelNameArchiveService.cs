@@ -108,6 +108,10 @@ namespace ALSAVAN.Ocr.Api.Services
                 var curEntity = await _levelNameArchiveRepository.GetByKeyAsync(entity.Id, true);
                 if (curEntity != null)
                 {
+                    if (curEntity.CompanyId != userClaims.companyId)
+                    {
+                        throw new CommonException(ApiConstants.MessageResource.BAD_REQUEST_MESSAGE, 400);
+                    }
                     def.meta = new Meta(200, "Sửa thông tin thành công!");
                     var checkExist = _levelNameArchiveRepository.All(true).Where(f => f.Level == entity.Level && f.Id != entity.Id && f.CompanyId == userClaims.companyId)
                             .FirstOrDefault();
@@ -116,6 +120,9 @@ namespace ALSAVAN.Ocr.Api.Services
                         throw new CommonException("Cấp đã tồn tại", 211);
                     }
                     entity.Status = curEntity.Status;
+                    entity.CreatedById = curEntity.CreatedById;
+                    entity.CreatedBy = curEntity.CreatedBy;
+                    entity.CreatedAt = curEntity.CreatedAt;
                     entity.UpdatedById = userClaims.userId;
                     entity.UpdatedBy = userClaims.fullName;
                     entity.UpdatedAt = DateTime.Now;
@@ -164,7 +171,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 def.meta = new Meta(200, "Thành công!");
 
                 var entity = await _levelNameArchiveRepository.GetByKeyAsync(id, true);
-                if (entity == null)
+                if (entity == null || (userClaims.roleLevel != 1 && entity.CompanyId != userClaims.companyId))
                 {
                     throw new CommonException(ApiConstants.MessageResource.NOT_FOUND_DELETE_MESSAGE, 404);
                 }
