@@ -273,10 +273,12 @@ namespace ALSAVAN.Ocr.Api.Services
                         itemSync.AddRange(exitingChildren);
                     }
 
-                    // Only top-level leftovers are added here; orphaned children were already
-                    // collected item by item. The children of a top-level item that was left out
-                    // of the request are not added to the delete set.
-                    itemSync.AddRange(exitingItems.Where(p=>p.GroupId == null).ToList());
+                    // Top-level leftovers are added here; orphaned children of matched items were
+                    // already collected item by item. The children of a top-level item that was
+                    // left out of the request are added to the delete set along with it.
+                    var removedParents = exitingItems.Where(p=>p.GroupId == null).ToList();
+                    itemSync.AddRange(exitingItems.Where(p => p.GroupId != null && removedParents.Any(r => r.Id == p.GroupId)).ToList());
+                    itemSync.AddRange(removedParents);
                     _sampleConfigDocumentItemRepository.DeleteRange(itemSync);
                 }
                 // A single commit flushes the header update, the inserts, the updates, the deletes
