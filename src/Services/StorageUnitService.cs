@@ -174,7 +174,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 var result = await _storageUnitRepository
                     .All(true)
-                    .Where(e => e.Id == id)
+                    .Where(e => e.Id == id && (userClaims.roleLevel == 1 || e.CompanyId == userClaims.companyId))
                     .Select(c => new
                     {
                         c.Id,
@@ -222,6 +222,11 @@ namespace ALSAVAN.Ocr.Api.Services
                 var curEntity = await _storageUnitRepository.GetByKeyAsync(entity.Id, true);
                 if (curEntity != null)
                 {
+                    if (userClaims.roleLevel != 1 && curEntity.CompanyId != userClaims.companyId)
+                    {
+                        def.meta = new Meta(403, "Không có quyền truy cập đơn vị bảo quản");
+                        return def;
+                    }
                    
                     def.meta = new Meta(200, "Sửa thông tin thành công!");
                     entity.CreatedAt = curEntity.CreatedAt;
@@ -231,7 +236,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     entity.UpdatedById = userClaims.userId;
                     entity.UpdatedBy = userClaims.fullName;
                     entity.UpdatedAt = DateTime.Now;
-                    entity.CompanyId = userClaims.companyId;
+                    entity.CompanyId = curEntity.CompanyId;
                     _storageUnitRepository.Update(entity);
                 }
                 else
@@ -269,6 +274,10 @@ namespace ALSAVAN.Ocr.Api.Services
                 if (entity == null)
                 {
                     throw new CommonException(ApiConstants.MessageResource.NOT_FOUND_DELETE_MESSAGE, 404);
+                }
+                if (userClaims.roleLevel != 1 && entity.CompanyId != userClaims.companyId)
+                {
+                    throw new CommonException("Không có quyền truy cập đơn vị bảo quản", 403);
                 }
 
 

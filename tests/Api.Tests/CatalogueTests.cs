@@ -157,6 +157,10 @@ public class CatalogueTests : IClassFixture<ApiFactory>
         Assert.Equal("Hồ sơ số 01", read.GetProperty("name").GetString());
         Assert.Equal(12, read.GetProperty("totalPages").GetInt32());
         Assert.Equal("H1", read.GetProperty("documentBoxNumber").GetString());
+        // Another company's user neither reads nor edits the unit.
+        var stranger = await _factory.ClientFor(309, ApiFactory.AllRights("QLKLT"), companyId: 39);
+        Assert.Equal(JsonValueKind.Null, (await Get(stranger, $"StorageUnit/{id}")).data.ValueKind);
+        Assert.Equal(403, (await Post(stranger, "StorageUnit", new { id, number = "01", name = "Khác", archiveId = 5, archivalFondId = 1, term = "2020" })).code);
         var (_, page, _) = await Get(client, "StorageUnit/GetByPage?PageIndex=1&PageSize=1&query=ArchiveId%3E4");
         Assert.Equal(2, page.GetProperty("totalCount").GetInt32());
         Assert.Equal(2, page.GetProperty("pageCount").GetInt32());
