@@ -157,6 +157,9 @@ namespace ALSAVAN.Ocr.Api.Services
                     }
                     def.meta = new Meta(200, "Sửa thông tin thành công!");
                     templateCode.Status = curEntity.Status;
+                    templateCode.CreatedAt = curEntity.CreatedAt;
+                    templateCode.CreatedBy = curEntity.CreatedBy;
+                    templateCode.CreatedById = curEntity.CreatedById;
                     templateCode.UpdatedById = userClaims.userId;
                     templateCode.UpdatedBy = userClaims.fullName;
                     templateCode.UpdatedAt = DateTime.Now;
