@@ -91,6 +91,11 @@ namespace ALSAVAN.Ocr.Api.Services
             try
             {
                 var cur = await _repository.GetByKeyAsync(entity.Id);
+                if (cur != null && entity.Id != 0 && userClaims.roleLevel != 1 && cur.CompanyId != userClaims.companyId)
+                {
+                    def.meta = new Meta(404, "Không tìm thấy!");
+                    return def;
+                }
 
                 if (cur != null && entity.Id != 0)
                 {
@@ -103,7 +108,6 @@ namespace ALSAVAN.Ocr.Api.Services
                     cur.RichEditTemplateContent = entity.RichEditTemplateContent;
                     cur.UpdatedById = userClaims.userId;
                     cur.UpdatedBy = userClaims.fullName;
-                    cur.CompanyId = userClaims.companyId;
                     cur.UpdatedAt = DateTime.Now;
 
                     _repository.Update(cur);
