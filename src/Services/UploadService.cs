@@ -94,7 +94,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 }
 
                 _response.data = listExcelPath;
-                _response.meta = new Meta(MessageConstant.Code200, "Thành công!");
+                if (listExcelPath.Count == formFiles.Count) _response.meta = new Meta(MessageConstant.Code200, "Thành công!");
                 _logger.LogInformation("Completed uploading {FileCount} excel files", listExcelPath.Count);
             }
             catch (Exception ex)
@@ -121,7 +121,7 @@ namespace ALSAVAN.Ocr.Api.Services
                         int maxFileSize = 104857600;
                         IList<string> listImgExt = new List<string>() { ".jpg", ".jpeg", ".gif", ".png", ".bmp", ".svg" };
                         string fileExtension = formFile.FileName.Substring(formFile.FileName.LastIndexOf('.'));
-                        string filenameNotExt = formFile.FileName.Substring(0, formFile.FileName.LastIndexOf('.'));
+                        string filenameNotExt = Path.GetFileNameWithoutExtension(formFile.FileName);
                         string fileExtLower = fileExtension.ToLower();
 
                         _logger.LogDebug("Processing file: {FileName}, Size: {FileSize} bytes", formFile.FileName, formFile.Length);
@@ -152,6 +152,7 @@ namespace ALSAVAN.Ocr.Api.Services
                             string directoryPath = _configuration["Upload:UploadImage"];
                             string webRootPath = _env.WebRootPath;
                             string filePath = Path.Combine(webRootPath, directoryPath);
+                            System.IO.Directory.CreateDirectory(filePath);
                             string newFileName = $"{filenameNotExt}_{Guid.NewGuid().ToString()}{fileExtLower}";
                             string fullPath = Path.Combine(filePath, newFileName);
 
@@ -172,7 +173,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     }
                 }
                 _response.data = listFilePath;
-                _response.meta = new Meta(MessageConstant.Code200, "Thành công!");
+                if (listFilePath.Count == formFiles.Count) _response.meta = new Meta(MessageConstant.Code200, "Thành công!");
                 _logger.LogInformation("Completed uploading {FileCount} images", listFilePath.Count);
             }
             catch (Exception ex)
@@ -260,7 +261,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 }
 
                 _response.data = listJsonPath;
-                _response.meta = new Meta(MessageConstant.Code200, "Thành công!");
+                if (listJsonPath.Count == formFiles.Count) _response.meta = new Meta(MessageConstant.Code200, "Thành công!");
                 _logger.LogInformation("Completed uploading {FileCount} JSON files", listJsonPath.Count);
             }
             catch (Exception ex)

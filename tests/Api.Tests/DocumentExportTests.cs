@@ -127,6 +127,10 @@ public class DocumentExportTests(ApiFactory factory) : ExportTestsBase(factory),
                 File.Delete(stored);
             }
         }
+
+        // A batch with a file of the wrong kind is not reported as a success.
+        var rejected = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1 }), "files", "notes.txt" } };
+        Assert.Equal(600, (await (await client.PostAsync("/api/cms/Upload/UploadTemplate", rejected)).ReadEnvelope()).code);
     }
 
     [Fact]
