@@ -65,7 +65,8 @@ namespace ALSAVAN.Ocr.Api.Services
         }
 
 
-        // The working bodies of these jobs stand in LaborReportService.7, .9 and .10 under other names.
+        // The working bodies of these jobs stand in LaborReportService.PaginatedReport, .FixedDocuments and .ManagementReport under
+        // other names.
         public Task<DefaultResponse> GetByPage(UserClaims userClaims, FilteredPaginationWithDate paging, int? userId = null, int? archiveType = null) => GetPaginatedLaborReport(userClaims, paging, userId, archiveType);
         public Task<DefaultResponse> GetDocumentCheckedResult(DocumentCheckedResultRequest request, UserClaims userClaims) => GetFixedDocuments(request, userClaims);
         public Task<DefaultResponse> GetLaborReport(GetLaborReport request, UserClaims userClaims) => GetLaborManagementReport(userClaims, request);

@@ -4,10 +4,10 @@
 -- EntityStatus.DELETED 99; StatusOcr.Inprocess 2, Done 3; StatusCheck.Done 2;
 -- TypeDocument.File 2, Model 6, Template 7.
 
--- ArchiveServices.6.cs GetSubFoldersV2: select * from get_folders_v2(@p1 folderId, @p2 companyId, @p3 userId).
+-- ArchiveServices.TreeAndSync.cs GetSubFoldersV2: select * from get_folders_v2(@p1 folderId, @p2 companyId, @p3 userId).
 -- One row, one JSON text: the folder with "subfolder" = its direct children that the user may see (named in the
 -- child's permissionuserid or in one of its permission rows), projected as GetSubFolders does
--- (ArchiveServices.5.cs), ordered as GetSortKey orders them (digits first, then by name).
+-- (ArchiveServices.SubFolders.cs), ordered as GetSortKey orders them (digits first, then by name).
 CREATE OR REPLACE FUNCTION folder_json(p_id integer)
 RETURNS jsonb LANGUAGE sql STABLE AS $$
   SELECT to_jsonb(a)
@@ -35,7 +35,7 @@ $$;
 
 -- ArchiveServices.cs UpdateChildrenFolders: SELECT update_folder_document_counts_recursive_bycompany_v2(@p1 companyId,
 -- @p2 type), type = folder.Type ?? 1. For every folder of the company and type, what UpdateChildrenFolders(Archive)
--- (ArchiveServices.12.cs) stores: over its own and all descendant folders' documents of the company, leaving out
+-- (ArchiveServices.ChildFolderCounts.cs) stores: over its own and all descendant folders' documents of the company, leaving out
 -- types File, Model and Template, the count, the count in OCR or recognised, the count checked, and the pages.
 CREATE OR REPLACE FUNCTION update_folder_document_counts_recursive_bycompany_v2(p_company_id integer, p_type integer)
 RETURNS void LANGUAGE sql AS $$
@@ -74,7 +74,7 @@ RETURNS SETOF integer LANGUAGE sql STABLE AS $$
   SELECT id FROM t;
 $$;
 
--- DocumentService.2.cs (GetAllDocumnetByFolderId): select * from public.get_list_documents_rec(@p1 folderId,
+-- DocumentService.Ocr.cs (GetAllDocumnetByFolderId): select * from public.get_list_documents_rec(@p1 folderId,
 -- @p2 companyId, @p3 sampleConfigDocumentId (0 = any), @p4 page (from 1), @p5 pageSize (0 = all)).
 -- The caller reads by position: 0 id, 1 folderid, 2 filename, 3 path, 4 sampleconfigdocumentid, 5 size (Int64),
 -- 6 jsoncontent, 9 ocrstatus, 10 status, 11 createdat, 13 companyid, 18 jsongeneraldata, 20 checkstatus, 24 type.
@@ -102,7 +102,7 @@ LANGUAGE sql STABLE AS $$
    LIMIT CASE WHEN COALESCE(p_page_size, 0) > 0 THEN p_page_size END;
 $$;
 
--- Check-grid exports (DocumentService.13.cs ExportExcelCheckDocsAll, DocumentService.6.cs ExportExcelCheckDocsAllV2):
+-- Check-grid exports (DocumentService.ExportCheckDocsAll.cs ExportExcelCheckDocsAll, DocumentService.CheckDocsExport.cs ExportExcelCheckDocsAllV2):
 --   SELECT * FROM get_leaf_nodes_v2(@p1 folderId, @p2 templateId (0 = any), @p3 companyId)
 --   SELECT * FROM get_leaf_nodes_v3(null, null, @p1 companyId)   (null folder: every folder of the company)
 -- One row per document (a leaf of the folder tree) of the folders that hold files (ischildren) in and under the

@@ -1,5 +1,5 @@
-// The first copy of ArchiveServices.BuildTreeFromS3, split out of ArchiveServices.6.cs. It stays out
-// of the build (src/Api.csproj, README "Left out of the build"): the copy in ArchiveServices.10.cs is
+// The first copy of ArchiveServices.BuildTreeFromS3, split out of ArchiveServices.TreeAndSync.cs. It stays out
+// of the build (src/Api.csproj, README "Left out of the build"): the copy in ArchiveServices.BuildTreeFromS3.cs is
 // built; this one is written against members that exist nowhere (TempArchiveEntry.TempParentTempId and
 // UserPermissions, PermissionArchivePair.PermissionModel and userId, Document.TempFolderId,
 // DbSet UserGroupWhitelistFolder).
