@@ -23,7 +23,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpGet("GetByPage")]
         public async Task<IActionResult> GetByPage([FromQuery] FilteredPagination paging)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             var result = await _service.GetByPage(userClaims, paging);
             return Ok(result);
         }
@@ -31,7 +31,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpGet("{id}")]
         public async Task<IActionResult> GetById(Guid id)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             var result = await _service.GetById(userClaims, id);
             return Ok(result);
         }
@@ -39,7 +39,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpGet("GetAll")]
         public async Task<IActionResult> GetAll()
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             var result = await _service.GetAll(userClaims);
             return Ok(result);
         }
@@ -47,7 +47,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("SaveData")]
         public async Task<IActionResult> SaveData([FromBody] EndDocument data)
         {
-            var userClaims = GetUserClaims(functionCode, 1).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanInsert).data as UserClaims;
             var result = await _service.SaveData(userClaims, data);
             return Ok(result);
         }
@@ -55,7 +55,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("SaveDataById/{id}")]
         public async Task<IActionResult> SaveDataById(Guid id, [FromBody] EndDocument data)
         {
-            var userClaims = GetUserClaims(functionCode, 2).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, (int)FnAction.Update).data as UserClaims;
             var result = await _service.SaveDataById(userClaims, id, data);
             return Ok(result);
         }
@@ -63,14 +63,14 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("DeleteData/{id}")]
         public async Task<IActionResult> DeleteData(Guid id)
         {
-            var userClaims = GetUserClaims(functionCode, 3).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanDelete).data as UserClaims;
             var result = await _service.DeleteData(userClaims, id);
             return Ok(result);
         }
         [HttpPost("DeleteMultiData")]
         public async Task<IActionResult> DeleteMultiData([FromBody] List<Guid> ids)
         {
-            var userClaims = GetUserClaims(functionCode, 3).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanDelete).data as UserClaims;
             var result = await _service.DeleteMultiData(userClaims, ids);
             return Ok(result);
         }

@@ -26,7 +26,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
             [FromQuery] string? userId = null,
             [FromQuery] string? archiveType = null)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             int? userIdValue = null;
             if (!string.IsNullOrEmpty(userId) && userId.ToLower() != "null")
             {
@@ -50,7 +50,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("ExportExcel")]
         public async Task<IActionResult> DocumentRenderingExcel(string dateStart, string dateEnd, string? userId = null, string? archiveType = null)
         {
-            var userClaims = GetUserClaims(functionCode, 5).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanExport).data as UserClaims;
             int? userIdValue = null;
             if (!string.IsNullOrEmpty(userId) && userId.ToLower() != "null")
             {
@@ -79,7 +79,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("GetCheckedReportDocument")]
         public async Task<IActionResult> GetCheckedReportDocument([FromBody] CheckedReportDocumentRequest request)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             var result = await _entityService.GetCheckedReportDocument(request, userClaims);
             return Ok(result);
         }
@@ -87,21 +87,21 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("GetDocumentCheckedResult")]
         public async Task<IActionResult> GetDocumentCheckedResult([FromBody] DocumentCheckedResultRequest request)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             var result = await _entityService.GetDocumentCheckedResult(request, userClaims);
             return Ok(result);
         }
         [HttpPost("GetAverageProdution")]
         public async Task<IActionResult> GetAverageProdution(GetAverageProdution request)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             var result = await _entityService.GetAverageProdution(request, userClaims);
             return Ok(result);
         }
         [HttpPost("GetLaborReport")]
         public async Task<IActionResult> GetLaborReport(GetLaborReport request)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             var result = await _entityService.GetLaborReport(request, userClaims);
             return Ok(result);
         }

@@ -22,7 +22,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpGet("GetByPage")]
         public async Task<IActionResult> GetByPage([FromQuery] FilteredPagination paging)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
            
             var result = await _entityService.GetByPage(userClaims, paging);
             return Ok(result);
@@ -30,7 +30,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost]
         public async Task<IActionResult> SaveData(LevelNameArchive data)
         {
-            var userClaims = GetUserClaims(functionCode, 1).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanInsert).data as UserClaims;
             if (!ModelState.IsValid)
             {
                 throw new CommonException("Không hợp lệ!", 400);
@@ -42,7 +42,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpDelete("{id}")]
         public async Task<IActionResult> DeleteData(Guid id)
         {
-            var userClaims = GetUserClaims(functionCode, 3).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanDelete).data as UserClaims;
             var result = await _entityService.DeleteData(userClaims, id);
             return Ok(result);
         }

@@ -25,7 +25,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpGet("GetByPage")]
         public async Task<IActionResult> GetByPage([FromQuery] FilteredPagination paging)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             var result = await _entityService.GetByPage(userClaims, paging);
             return Ok(result);
         }
@@ -33,7 +33,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpGet("{id}")]
         public async Task<IActionResult> GetData(int id)
         {
-            var userClaims = GetUserClaims(functionCode, 0).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanView).data as UserClaims;
             var result = await _entityService.GetById(userClaims, id);
             return Ok(result);
         }
@@ -41,7 +41,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost]
         public async Task<IActionResult> SaveData(PhysicalWarehouseRequest data)
         {
-            var userClaims = GetUserClaims(functionCode, 1).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanInsert).data as UserClaims;
             if (!ModelState.IsValid)
             {
                 throw new CommonException("Không hợp lệ!", 400);
@@ -53,7 +53,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpDelete("{id}")]
         public async Task<IActionResult> DeleteData(int id)
         {
-            var userClaims = GetUserClaims(functionCode, 3).data as UserClaims;
+            var userClaims = GetUserClaims(functionCode, Authorize.CanDelete).data as UserClaims;
             var result = await _entityService.DeleteData(userClaims, id);
             return Ok(result);
         }

@@ -39,7 +39,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost]
         public async Task<IActionResult> SaveData(Api.Entities.StorageUnit data)
         {
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 1).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanInsert).data;
             if (!ModelState.IsValid)
             {
                 throw new CommonException("Không hợp lệ!", 400);
@@ -51,7 +51,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpDelete("{id}")]
         public async Task<IActionResult> DeleteData(Guid id)
         {
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 3).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanDelete).data;
             var result = await _entityService.DeleteData(userClaims, id);
             return Ok(result);
         }
@@ -68,7 +68,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
             if (storageUnitIds == null || !storageUnitIds.Any())
                 throw new CommonException("Danh sách StorageUnitId không được để trống", 400);
 
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 6).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanPrint).data;
 
             var result = await _entityService.PrintStorageUnitNameAsync(userClaims, storageUnitIds);
             if (result == null) return NotFound();
@@ -86,7 +86,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
             if (storageUnitIds == null || !storageUnitIds.Any())
                 throw new CommonException("Danh sách StorageUnitId không được để trống", 400);
 
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 6).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanPrint).data;
 
             var result = await _entityService.PrintArchiveNameAsync(userClaims, storageUnitIds);
             if (result == null) return NotFound();
@@ -106,7 +106,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
             if (storageUnitIds == null || !storageUnitIds.Any())
                 throw new CommonException("Danh sách StorageUnitId không được để trống", 400);
 
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 6).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanPrint).data;
             var result = await _entityService.PrintArchivalFondNameTermAsync(userClaims, storageUnitIds);
             if (result == null) return NotFound();
             return File(result, "application/pdf", $"ArchivalFondNameTerm_{DateTime.Now:yyyyMMdd_HHmmss}.pdf");
@@ -116,7 +116,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         public async Task<IActionResult> GenerateMarkdownTable(int id)
         {
 
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 6).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanPrint).data;
             var result = await _entityService.GenerateMarkdownTable(userClaims, id);
             return Ok(result);
         }
@@ -132,7 +132,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
             if (storageUnitIds == null || !storageUnitIds.Any())
                 throw new CommonException("Danh sách StorageUnitId không được để trống", 400);
 
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 5).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanExport).data;
 
             try
             {
@@ -160,7 +160,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("ProcessHoSoVietTay")]
         public async Task<IActionResult> ProcessHoSoVietTay(IFormFile upload_file)
         {
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 1).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanInsert).data;
             var result = await _entityService.ProcessHoSoVietTay(upload_file);
             return Ok(result);
         }

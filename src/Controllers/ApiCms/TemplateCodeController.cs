@@ -58,7 +58,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("SaveData")]
         public async Task<IActionResult> SaveData([FromBody] Entities.TemplateCode templateCode)
         {
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 1).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanInsert).data;
             if (!ModelState.IsValid)
             {
                 throw new CommonException("Không hợp lệ!", 400);
@@ -70,7 +70,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("SaveDataById/{id}")]
         public async Task<IActionResult> SaveDataById(int id, [FromBody] Entities.TemplateCode templateCode)
         {
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 2).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, (int)FnAction.Update).data;
             if (!ModelState.IsValid)
             {
                 throw new CommonException("Không hợp lệ!", 400);
@@ -82,7 +82,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("DeleteById/{id}")]
         public async Task<IActionResult> DeleteById(int id)
         {
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 3).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanDelete).data;
             var result = await _entityService.DeleteById(userClaims, id);
             return Ok(result);
         }
@@ -90,7 +90,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("DeleteMutilData")]
         public async Task<IActionResult> DeleteMutilData(List<int> ids)
         {
-            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, 3).data;
+            var userClaims = (Shared.Common.ViewModels.Dto.UserClaims)GetUserClaims(functionCode, Authorize.CanDelete).data;
             var result = await _entityService.DeleteMutilData(ids);
             return Ok(result);
         }

@@ -46,7 +46,7 @@ public class TemplateFormsController : BaseController
     [HttpPost("SaveData")]
     public async Task<IActionResult> SaveData([FromBody] TemplateForm data)
     {
-        var claims = (UserClaims)GetUserClaims(functionCode, 1).data;
+        var claims = (UserClaims)GetUserClaims(functionCode, Authorize.CanInsert).data;
         var result = await _service.SaveData(claims, data);
         return Ok(result);
     }
@@ -54,7 +54,7 @@ public class TemplateFormsController : BaseController
     [HttpPost("SaveDataById/{id}")]
     public async Task<IActionResult> SaveDataById(int id, [FromBody] TemplateForm data)
     {
-        var claims = (UserClaims)GetUserClaims(functionCode, 2).data;
+        var claims = (UserClaims)GetUserClaims(functionCode, (int)FnAction.Update).data;
         var result = await _service.SaveDataById(claims, id, data);
         return Ok(result);
     }
@@ -62,7 +62,7 @@ public class TemplateFormsController : BaseController
     [HttpPost("DeleteData/{id}")]
     public async Task<IActionResult> DeleteData(int id)
     {
-        var claims = (UserClaims)GetUserClaims(functionCode, 3).data;
+        var claims = (UserClaims)GetUserClaims(functionCode, Authorize.CanDelete).data;
         var result = await _service.DeleteData(claims, id);
         return Ok(result);
     }
@@ -70,7 +70,7 @@ public class TemplateFormsController : BaseController
     [HttpPost("DeleteMultiData")]
     public async Task<IActionResult> DeleteMultiData([FromBody] System.Collections.Generic.List<int> ids)
     {
-        var claims = (UserClaims)GetUserClaims(functionCode, 3).data;
+        var claims = (UserClaims)GetUserClaims(functionCode, Authorize.CanDelete).data;
         var result = await _service.DeleteMultiData(claims, ids);
         return Ok(result);
     }
@@ -93,7 +93,7 @@ public class TemplateFormsController : BaseController
     [HttpPost("Upload")]
     public async Task<IActionResult> Upload([FromForm] IFormFile file, [FromForm] int documentFormId)
     {
-        var claims = (UserClaims)GetUserClaims(functionCode, 1).data;
+        var claims = (UserClaims)GetUserClaims(functionCode, Authorize.CanInsert).data;
         var result = await _service.UploadTemplateFile(claims, file, documentFormId);
         return Ok(result);
     }
@@ -169,7 +169,7 @@ public class TemplateFormsController : BaseController
                 return BadRequest("Placeholders is required");
             }
             
-            var claims = (UserClaims)GetUserClaims(functionCode, 6).data;
+            var claims = (UserClaims)GetUserClaims(functionCode, Authorize.CanPrint).data;
             var res = await _service.GenerateDocFromTemplate(claims, req.TemplateFormId, req.Placeholders, req.BeforeImageName, req.AfterImageName);
             
             if (res.meta.error_code != 200)
@@ -218,7 +218,7 @@ public class TemplateFormsController : BaseController
                 return BadRequest("Placeholders is required");
             }
             
-            var claims = (UserClaims)GetUserClaims(functionCode, 6).data;
+            var claims = (UserClaims)GetUserClaims(functionCode, Authorize.CanPrint).data;
             var res = await _service.GenerateDocFromLocalTemplate(req.Placeholders, documentFormId, req.BeforeImageName, req.AfterImageName);
 
             if (res.meta.error_code != 200)
