@@ -108,10 +108,10 @@ namespace ALSAVAN.Ocr.Api.Services
                 }
 
                 List<int> parentIds = archives.Select(e => e.Id).ToList();
-                List<Archive> listArchiveReasive = await GetArchivesByParentRecursive(parentIds);
-                listArchiveReasive.AddRange(archives);
+                List<Archive> listArchiveRecursive = await GetArchivesByParentRecursive(parentIds);
+                listArchiveRecursive.AddRange(archives);
                 bool checkHaveChildShareDocument = _documentShareRepository
-                    .FindByCondition(e => listArchiveReasive
+                    .FindByCondition(e => listArchiveRecursive
                     .Select(item => item.Id).Contains((int)e.ArchiveId))
                     .Any();
                 if (checkHaveChildShareDocument)

@@ -348,10 +348,10 @@ public partial class ArchiveServices : IArchiveService
                     continue;
                 }
 
-                var eleming = subfolder.Key.TrimEnd('/');
+                var folderKey = subfolder.Key.TrimEnd('/');
                 // The type is the text after the last split keyword. When it does not parse,
                 // newType is 0 and the child is created with type 0.
-                var isDigit = int.TryParse(eleming.LastIndexOf(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD) < 0 ? string.Empty : eleming[eleming.LastIndexOf(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD)..].ToString().Trim(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD), out var newType);
+                var isDigit = int.TryParse(folderKey.LastIndexOf(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD) < 0 ? string.Empty : folderKey[folderKey.LastIndexOf(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD)..].ToString().Trim(CommonConstants.EDMS_ARCHIVE_NAME_SPLIT_KEYWORD), out var newType);
 
                 // Only types up to 4 are filtered. Larger types are always kept. An unparsed type,
                 // 0, is dropped whenever a non-empty filter is given.

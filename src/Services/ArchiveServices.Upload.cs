@@ -288,12 +288,12 @@ namespace ALSAVAN.Ocr.Api.Services
             if (string.IsNullOrEmpty(fileName))
                 return ApiEnums.TypeDocument.BlockRemoval;
 
-            string fileNameWithoutEx2t = Path.GetFileNameWithoutExtension(fileName);
-            if (fileNameWithoutEx2t.EndsWith("Bia", StringComparison.OrdinalIgnoreCase))
+            string fileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
+            if (fileNameWithoutExt.EndsWith("Bia", StringComparison.OrdinalIgnoreCase))
                 return ApiEnums.TypeDocument.CoverPage;
-            else if (fileNameWithoutEx2t.EndsWith("MLTL", StringComparison.OrdinalIgnoreCase))
+            else if (fileNameWithoutExt.EndsWith("MLTL", StringComparison.OrdinalIgnoreCase))
                 return ApiEnums.TypeDocument.User_Manual;
-            else if (fileNameWithoutEx2t.EndsWith("CTKT", StringComparison.OrdinalIgnoreCase))
+            else if (fileNameWithoutExt.EndsWith("CTKT", StringComparison.OrdinalIgnoreCase))
                 return ApiEnums.TypeDocument.ConcludeMeeting;
             return ApiEnums.TypeDocument.BlockRemoval;
         }
