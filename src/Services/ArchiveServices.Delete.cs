@@ -314,7 +314,8 @@ namespace ALSAVAN.Ocr.Api.Services
             };
             AmazonS3Client client = new AmazonS3Client(accessKey, secretKey, config);
             DefaultResponse def = new DefaultResponse();
-            // meta starts as success and is overwritten when the delete cannot go ahead.
+            // meta starts as success and is overwritten only by the catch block, which keeps a
+            // CommonException's code.
             try
             {
                 def.meta = new Meta(200, "Thành công!");
@@ -324,7 +325,6 @@ namespace ALSAVAN.Ocr.Api.Services
                 if (entity == null)
                 {
                     _logger.LogWarning("Archive {ArchiveId} not found for deletion", id);
-                    def.meta = new Meta(404, ApiConstants.MessageResource.NOT_FOUND_DELETE_MESSAGE);
                     throw new CommonException(ApiConstants.MessageResource.NOT_FOUND_DELETE_MESSAGE, 404);
                 }
 
@@ -339,12 +339,11 @@ namespace ALSAVAN.Ocr.Api.Services
                 var checkItemExist = _documentRepository.All(true).Where(f => f.FolderId == id).FirstOrDefault();
 
                 // The check covers the folder and its descendants, so a document deep in the tree
-                // blocks the whole delete. The code 211 is set on meta before the throw, and the
-                // catch block below keeps it.
+                // blocks the whole delete. The catch block below answers with the code 211 that is
+                // passed to CommonException.
                 if (HasDocumentsInThisOrChild(id))
                 {
                     _logger.LogWarning("Archive {ArchiveId} cannot be deleted because it contains files", id);
-                    def.meta = new Meta(211, "Thư mục không thể xóa do đã có tài liệu được lưu trữ trong thư mục!");
                     throw new CommonException("Thư mục không thể xóa do đã có tài liệu được lưu trữ trong thư mục!", 211);
                 }
                 // Soft delete: the row is kept with DELETED status and the audit fields record who
@@ -362,8 +361,7 @@ namespace ALSAVAN.Ocr.Api.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error deleting archive {ArchiveId} for user {UserId}", id, userClaims.userId);
-                if (!(ex is CommonException))
-                    def.meta = new Meta(500, ex.Message);
+                def.meta = ex is CommonException common ? new Meta(common.StatusCode, common.Message) : new Meta(500, ex.Message);
                 Serilog.Log.Error("DELETE: ", ex);
             }
             // Runs on both paths. After a failure it saves whatever changes are still pending in

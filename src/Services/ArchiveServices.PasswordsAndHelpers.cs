@@ -148,19 +148,16 @@ namespace ALSAVAN.Ocr.Api.Services
                 }
                 if (folder == null)
                 {
-                    def.meta = new(404, "Không tìm thấy!");
                     throw new CommonException("Không tìm thấy!", 404);
                 }
                 if (string.IsNullOrEmpty(folder.Password))
                 {
-                    def.meta = new(213, "Thư mục này không có mật khẩu!");
                     throw new CommonException("Thư mục này không có mật khẩu!", 213);
                 }
                 // Mã hóa MD5 để so sánh (giống như khi lưu)
                 string encryptedPassword = UtilsService.GetMD5Hash(data.Password);
                 if (folder.Password != encryptedPassword)
                 {
-                    def.meta = new(214, "Mật khẩu không chính xác!");
                     throw new CommonException("Mật khẩu không chính xác!", 214);
                 }
 
@@ -175,7 +172,7 @@ namespace ALSAVAN.Ocr.Api.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error checking password for folder {FolderId}", data.FolderId);
-                if (def.meta.error_code == 200) def.meta = new(500, ex.Message);
+                def.meta = ex is CommonException common ? new(common.StatusCode, common.Message) : new(500, ex.Message);
             }
             LogAction(userClaims.userId, userClaims.fullName, userClaims.companyId, "Kiểm tra mật khẩu thư mục", ApiEnums.Action.View, def.meta.error_code);
             return def;
