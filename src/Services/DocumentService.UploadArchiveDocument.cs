@@ -45,7 +45,6 @@ namespace ALSAVAN.Ocr.Api.Services
                     ForcePathStyle = true,
                 };
 
-                AmazonS3Client tranfer = new AmazonS3Client(accessKey, secretKey, s3Config);
                 var index = 0;
 
                 var checkId = _entityRepo.All(true).FirstOrDefault(p => p.FolderId == id && p.Type == TypeDocument.FileWord);
@@ -68,12 +67,8 @@ namespace ALSAVAN.Ocr.Api.Services
                 accessKey = s3Config3.AccessKey;
                 secretKey = s3Config3.SecretKey;
                 endpoint = s3Config3.EndPoint;
-                tranfer.Dispose();
-                tranfer = new AmazonS3Client(accessKey, secretKey, new AmazonS3Config
-                {
-                    ServiceURL = endpoint,
-                    ForcePathStyle = true,
-                });
+                s3Config.ServiceURL = endpoint;
+                AmazonS3Client tranfer = new AmazonS3Client(accessKey, secretKey, s3Config);
 
                 foreach (var item in formFiles)
                 {
