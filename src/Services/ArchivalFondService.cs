@@ -267,7 +267,6 @@ public class ArchivalFondService : IArchivalFondService
             existing.UpdatedAt = DateTime.Now;
             existing.UpdatedById = userClaims.userId;
             existing.UpdatedBy = userClaims.fullName;
-            existing.CompanyId = userClaims.roleLevel == 1 ? existing.CompanyId : userClaims.companyId;
 
             _repository.Update(existing);
             await _unitOfWork.CommitChangesAsync();

@@ -257,8 +257,6 @@ public class EndDocumentService : IEndDocumentService
             existing.UpdatedAt = DateTime.Now;
             existing.UpdatedById = userClaims.userId;
             existing.UpdatedBy = userClaims.fullName;
-            if (userClaims.roleLevel != 1)
-                existing.CompanyId = userClaims.companyId;
 
             _repository.Update(existing);
             await _unitOfWork.CommitChangesAsync();
