@@ -39,12 +39,12 @@ public class ApiFactory : WebApplicationFactory<Program>
 
     /// <summary>A client that carries a token from the sign-in stand-in for this user.</summary>
     public async Task<HttpClient> ClientFor(long userId, IEnumerable<string> permissions, int companyId = CompanyId,
-        string bucket = null, string listStorages = null)
+        string bucket = null, string listStorages = null, int roleLevel = 2)
     {
         using var signIn = new HttpClient();
         var reply = await signIn.PostAsJsonAsync(StubsUrl + "/api/token", new
         {
-            userId, name = "User " + userId, companyId, roleLevel = 2, permissions,
+            userId, name = "User " + userId, companyId, roleLevel, permissions,
             bucketName = bucket, accessKey = "test", secretKey = "test", endPoint = S3Url, listStorages,
         });
         reply.EnsureSuccessStatusCode();

@@ -228,13 +228,15 @@ public class DocumentStatisticsTests : DocumentEntryBase, IClassFixture<ApiFacto
         Assert.Equal(1.5, usage[month - 1].GetProperty("value").GetDouble());
         Assert.Equal(1.5, usage.Sum(m => m.GetProperty("value").GetDouble()));
 
-        // The administrator's figures cover every company.
-        var ad = await Get(client, $"/api/cms/Document/GetStorageStatisticsAd?dateStart={now.AddHours(-1):s}&dateEnd={now.AddHours(1):s}");
+        // The administrator's figures cover every company, and are refused to anyone else.
+        Assert.Equal(403, (int)(await client.GetAsync("/api/cms/Document/GetStorageUsageMonthlyStatsAd?year=2026")).StatusCode);
+        var admin = await Factory.ClientFor(9, ApiFactory.AllRights("QLKLT"), bucket: Bucket, roleLevel: 1);
+        var ad = await Get(admin, $"/api/cms/Document/GetStorageStatisticsAd?dateStart={now.AddHours(-1):s}&dateEnd={now.AddHours(1):s}");
         Assert.Equal(1.75, ad.GetProperty("totalSizeGB").GetDouble());
         Assert.Equal(1.75m * GiB, ad.GetProperty("totalSize").GetDecimal());
         Assert.Equal(1.75, Assert.Single(ad.GetProperty("dailyStats").EnumerateArray()).GetProperty("sizeGB").GetDouble());
-        Assert.Equal(2, (await Get(client, $"/api/cms/Document/GetDocumentRecognitionMonthlyStatsAd?year={year}")).EnumerateArray().ToList()[month - 1].GetProperty("value").GetInt32());
-        Assert.Equal(1.75, (await Get(client, $"/api/cms/Document/GetStorageUsageMonthlyStatsAd?year={year}")).EnumerateArray().ToList()[month - 1].GetProperty("value").GetDouble());
-        Assert.Equal(0, (await Get(client, $"/api/cms/Document/GetStorageUsageMonthlyStatsAd?year={year - 1}")).EnumerateArray().Sum(m => m.GetProperty("value").GetDouble()));
+        Assert.Equal(2, (await Get(admin, $"/api/cms/Document/GetDocumentRecognitionMonthlyStatsAd?year={year}")).EnumerateArray().ToList()[month - 1].GetProperty("value").GetInt32());
+        Assert.Equal(1.75, (await Get(admin, $"/api/cms/Document/GetStorageUsageMonthlyStatsAd?year={year}")).EnumerateArray().ToList()[month - 1].GetProperty("value").GetDouble());
+        Assert.Equal(0, (await Get(admin, $"/api/cms/Document/GetStorageUsageMonthlyStatsAd?year={year - 1}")).EnumerateArray().Sum(m => m.GetProperty("value").GetDouble()));
     }
 }

@@ -4,6 +4,7 @@ using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
 using ALSAVAN.Shared.Common.Bases;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
+using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.ViewModels.Common;
 using ALSAVAN.Shared.Common.ViewModels.Dto;
 using Microsoft.AspNetCore.Authorization;
@@ -349,6 +350,7 @@ public class DocumentController(IDocumentService entityService) : BaseController
     [HttpGet("GetStorageStatisticsAd")]
     public async Task<IActionResult> GetStorageStatisticsAd([FromQuery] DateTime? dateStart, [FromQuery] DateTime? dateEnd)
     {
+        RequireAdmin();
         var result = await _entityService.GetStorageStatisticsAd(dateStart, dateEnd);
         return Ok(result);
     }
@@ -356,6 +358,7 @@ public class DocumentController(IDocumentService entityService) : BaseController
     [HttpGet("GetDocumentRecognitionMonthlyStatsAd")]
     public async Task<IActionResult> GetDocumentRecognitionMonthlyStatsAd(int year)
     {
+        RequireAdmin();
         var result = await _entityService.GetDocumentRecognitionMonthlyStatsAd(year);
         return Ok(result);
     }
@@ -363,8 +366,20 @@ public class DocumentController(IDocumentService entityService) : BaseController
     [HttpGet("GetStorageUsageMonthlyStatsAd")]
     public async Task<IActionResult> GetStorageUsageMonthlyStatsAd(int year)
     {
+        RequireAdmin();
         var result = await _entityService.GetStorageUsageMonthlyStatsAd(year);
         return Ok(result);
+    }
+
+    /// <summary>
+    /// The figures of every company are for the super-admin (roleLevel 1) alone, who also needs the
+    /// view right.
+    /// </summary>
+    private void RequireAdmin()
+    {
+        var userClaims = (UserClaims)base.GetUserClaims(functionCode, (int)FnAction.Read).data;
+        if (userClaims.roleLevel != 1)
+            throw new CommonException(ApiConstants.MessageResource.UNAUTHORIZED_ERROR_MESSAGE, 403);
     }
 
     [HttpGet("GetListDocumentLog")]
