@@ -296,10 +296,12 @@ public class CatalogueTests : IClassFixture<ApiFactory>
     [Fact]
     public async Task Document_forms_start_seeded_and_are_added_edited_and_deleted()
     {
-        var client = await _factory.ClientFor(306, Array.Empty<string>());
-        var (_, all, _) = await Get(client, "DocumentForms/GetAll");
+        var client = await _factory.ClientFor(306, ApiFactory.AllRights("DVBQ"));
+        var viewer = await _factory.ClientFor(307, Array.Empty<string>());
+        var (_, all, _) = await Get(viewer, "DocumentForms/GetAll");
         int seeded = Rows(all).Count;
         Assert.Contains(Rows(all), f => f.GetProperty("formCode").GetString() == "CTKT");
+        Assert.Equal(403, (await Post(viewer, "DocumentForms/SaveData", new { formCode = "BB", formName = "Biên bản" })).code);
 
         var (code, added, _) = await Post(client, "DocumentForms/SaveData", new { formCode = "BB", formName = "Biên bản" });
         Assert.Equal(200, code);

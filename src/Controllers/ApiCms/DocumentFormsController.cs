@@ -12,6 +12,8 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
     [ApiController]
     public class DocumentFormsController : BaseController
     {
+        // Document forms are the forms of the template files (TemplateForms), under their function.
+        private static string functionCode = "DVBQ";
         private readonly IDocumentFormService _service;
         public DocumentFormsController(IDocumentFormService service)
         {
@@ -42,6 +44,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("SaveData")]
         public async Task<IActionResult> SaveData([FromBody] DocumentForm data)
         {
+            GetUserClaims(functionCode, Authorize.CanInsert);
             var result = await _service.SaveData(data);
             return Ok(result);
         }
@@ -49,6 +52,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("SaveDataById/{id}")]
         public async Task<IActionResult> SaveDataById(int id, [FromBody] DocumentForm data)
         {
+            GetUserClaims(functionCode, (int)FnAction.Update);
             var result = await _service.SaveDataById(id, data);
             return Ok(result);
         }
@@ -56,6 +60,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("DeleteData/{id}")]
         public async Task<IActionResult> DeleteData(int id)
         {
+            GetUserClaims(functionCode, Authorize.CanDelete);
             var result = await _service.DeleteData(id);
             return Ok(result);
         }
@@ -63,6 +68,7 @@ namespace ALSAVAN.Ocr.Api.Controllers.ApiCms
         [HttpPost("DeleteMultiData")]
         public async Task<IActionResult> DeleteMultiData([FromBody] List<int> ids)
         {
+            GetUserClaims(functionCode, Authorize.CanDelete);
             var result = await _service.DeleteMultiData(ids);
             return Ok(result);
         }
