@@ -154,9 +154,8 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     throw new CommonException("Thư mục này không có mật khẩu!", 213);
                 }
-                // Mã hóa MD5 để so sánh (giống như khi lưu)
-                string encryptedPassword = UtilsService.GetMD5Hash(data.Password);
-                if (folder.Password != encryptedPassword)
+                // So sánh với mật khẩu đã băm khi lưu
+                if (!UtilsService.VerifyPassword(data.Password, folder.Password))
                 {
                     throw new CommonException("Mật khẩu không chính xác!", 214);
                 }

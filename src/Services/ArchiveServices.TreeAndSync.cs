@@ -6,6 +6,7 @@ using ALSAVAN.Ocr.Api.Models.Data;
 using ALSAVAN.Ocr.Api.Persistence;
 using ALSAVAN.Ocr.Api.Repositories.Interfaces;
 using ALSAVAN.Ocr.Api.Services.Interfaces;
+using ALSAVAN.Shared.Common.Services;
 using ALSAVAN.Shared.Common.Bases.Exceptions;
 using ALSAVAN.Shared.Common.Constants;
 using ALSAVAN.Shared.Common.Enums;
@@ -426,11 +427,11 @@ namespace ALSAVAN.Ocr.Api.Services
                 {
                     throw new CommonException(ApiConstants.MessageResource.NOT_FOUND_UPDATE_MESSAGE, 404);
                 }
-                if (Cur.Password != request.OldPassword && request.OldPassword != null)
+                if (!string.IsNullOrEmpty(Cur.Password) && !UtilsService.VerifyPassword(request.OldPassword, Cur.Password))
                 {
                     throw new CommonException("Mật khẩu cũ không chính xác!", 400);
                 }
-                Cur.Password = request.Password;
+                Cur.Password = string.IsNullOrEmpty(request.Password) ? request.Password : UtilsService.HashPassword(request.Password);
                 Cur.UpdatedBy = userClaims.fullName;
                 Cur.UpdatedById = userClaims.userId;
                 Cur.UpdatedAt = DateTime.Now;
@@ -438,7 +439,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 if (request.SetPasswordForSub == true)
                 {
-                    SetPassWordForSub(request.Id, userClaims.userId, userClaims.fullName, request.Password);
+                    SetPassWordForSub(request.Id, userClaims.userId, userClaims.fullName, Cur.Password);
                 }
                 _unitOfWork.CommitChanges();
             }

@@ -467,7 +467,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     }
                 }
 
-                string encryptedPassword = data.ActivePassword ? UtilsService.GetMD5Hash(data.Password ?? "") : "";
+                string encryptedPassword = data.ActivePassword ? UtilsService.HashPassword(data.Password ?? "") : "";
                 folder.Password = encryptedPassword;
                 folder.UpdatedAt = DateTime.Now;
                 folder.UpdatedById = userClaims.userId;

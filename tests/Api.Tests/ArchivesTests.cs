@@ -198,6 +198,9 @@ public class ArchivesTests : IClassFixture<ApiFactory>
         var (okCode, data, okBody) = await (await client.PostAsJsonAsync("/api/cms/Archives/checkFolderPassword", new { folderId = leaf, password = "s3cret" })).ReadEnvelope();
         Assert.True(okCode == 200, okBody.ToString());
         Assert.True(data.GetProperty("isValid").GetBoolean());
+        // Kept salted, not as the bare MD5 of its text.
+        await InDb(async db => Assert.NotEqual(Convert.ToHexString(System.Security.Cryptography.MD5.HashData("s3cret"u8)).ToLowerInvariant(),
+            (await db.Archives.SingleAsync(a => a.Id == leaf)).Password));
     }
 
     private static MultipartFormDataContent Files(params (string key, string content)[] files)
