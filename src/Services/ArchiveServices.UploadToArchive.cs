@@ -67,6 +67,12 @@ public partial class ArchiveServices : IArchiveService
                 metaDataResponse.meta = new Meta(404, "Không tìm thấy thư mục cha!");
                 return metaDataResponse;
             }
+            // A key is a path below the root folder: "." and ".." would name a place outside it.
+            if (keys.Any(key => key.Split("/").Any(part => part == "." || part == "..")))
+            {
+                metaDataResponse.meta = new Meta(400, "Đường dẫn không hợp lệ!");
+                return metaDataResponse;
+            }
             for (int i = 0; i < formFiles.Count; ++i)
             {
                 // Read the file

@@ -229,6 +229,8 @@ public class ArchivesTests : IClassFixture<ApiFactory>
         // Keys below the root name a new folder, made once for both files.
         (code, _, body) = await (await client.PostAsync($"/api/cms/Archives/UploadFolderToArchive/{root}", Files(("Batch/x.pdf", "x"), ("Batch/y.pdf", "y")))).ReadEnvelope();
         Assert.True(code == 200, body.ToString());
+        // A key that climbs out of the root is refused, and nothing of it is stored.
+        Assert.Equal(400, (await (await client.PostAsync($"/api/cms/Archives/UploadFolderToArchive/{root}", Files(("../Elsewhere/z.pdf", "z")))).ReadEnvelope()).code);
         (code, _, body) = await (await client.PostAsync("/api/cms/Archives/UploadFolder/1", Files(("Loose/p.pdf", "p"), ("Loose/q.pdf", "q")))).ReadEnvelope();
         Assert.True(code == 200, body.ToString());
 
