@@ -96,7 +96,15 @@ using (var scope = app.Services.CreateScope())
 }
 
 app.UseSerilogRequestLogging();
-app.UseStaticFiles();
+// Uploaded SVG images are served sandboxed, so a script inside one does not run as this site.
+app.UseStaticFiles(new StaticFileOptions
+{
+    OnPrepareResponse = context =>
+    {
+        if (context.File.Name.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
+            context.Context.Response.Headers.ContentSecurityPolicy = "sandbox";
+    },
+});
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();

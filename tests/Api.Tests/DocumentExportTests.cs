@@ -128,6 +128,13 @@ public class DocumentExportTests(ApiFactory factory) : ExportTestsBase(factory),
             }
         }
 
+        // An uploaded SVG is served sandboxed, so no script inside it runs as this site.
+        var svg = new MultipartFormDataContent { { new StringContent("<svg xmlns=\"http://www.w3.org/2000/svg\"/>"), "files", "logo.svg" } };
+        string svgName = (await (await client.PostAsync("/api/cms/Upload/UploadImage", svg)).ReadEnvelope()).data.EnumerateArray().Single().GetString();
+        var served = await client.GetAsync($"/{config["Upload:UploadImage"]}/{svgName}");
+        File.Delete(Path.Combine(env.WebRootPath, config["Upload:UploadImage"], svgName));
+        Assert.Equal("sandbox", Assert.Single(served.Headers.GetValues("Content-Security-Policy")));
+
         // A batch with a file of the wrong kind is not reported as a success.
         var rejected = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1 }), "files", "notes.txt" } };
         Assert.Equal(600, (await (await client.PostAsync("/api/cms/Upload/UploadTemplate", rejected)).ReadEnvelope()).code);
