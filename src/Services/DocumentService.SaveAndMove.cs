@@ -497,6 +497,7 @@ namespace ALSAVAN.Ocr.Api.Services
             }catch (Exception ex)
             {
                 Console.WriteLine("Move failed: " + ex.Message);
+                throw;
             }
         }
 

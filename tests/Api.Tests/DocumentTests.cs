@@ -174,6 +174,11 @@ public class DocumentTests : IClassFixture<ApiFactory>
         Assert.Equal(to, read.GetProperty("folderId").GetInt32());
         Assert.Equal("move me", await Object("Move to/m.pdf", Bucket2));
         Assert.False(await Exists("Move from/m.pdf", Bucket2));
+        // Moving into its own folder leaves it as it is; a move whose object is gone fails and the document stays.
+        Assert.Equal(200, (await (await client.PostAsJsonAsync($"/api/cms/Document/MoveData/{to}", new[] { read })).ReadEnvelope()).code);
+        await _s3.DeleteObjectAsync(Bucket2, "Move to/m.pdf");
+        Assert.NotEqual(200, (await (await client.PostAsJsonAsync($"/api/cms/Document/MoveData/{from}", new[] { read })).ReadEnvelope()).code);
+        Assert.Equal(to, (await Read(client, moved)).GetProperty("folderId").GetInt32());
 
         (code, _, body) = await (await client.DeleteAsync($"/api/cms/Document/{deleted}")).ReadEnvelope();
         Assert.True(code == 200, body.ToString());
