@@ -47,7 +47,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 List<Document> folders;
                 if (rootFolder != null)
                 {
-                    folders = rootFolders.Where(folder => folder.ArticleType == (int)EFolderType.File).ToList();
+                    folders = rootFolders.Where(folder => folder.ArticleType == (int)EFolderType.File && folder.FolderId == idf).ToList();
                 }
                 else
                 {
