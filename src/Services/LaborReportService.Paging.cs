@@ -46,9 +46,10 @@ public partial class LaborReportService : ILaborReportService
             })
             .ToList();
 
-        // The filter runs in the database and the mapping in memory; TotalCount is the size of
-        // this whole list.
-        var result = _adminContext.LaborReport.Where(expression).Select(_mapper.Map<LaborReportModel>).ToList();
+        // The filter and the page run in the database and the mapping in memory; TotalCount counts
+        // every report that matches.
+        var filtered = _adminContext.LaborReport.Where(expression);
+        var result = (paging.PageSize > 0 ? filtered.Skip((paging.PageIndex - 1) * paging.PageSize).Take(paging.PageSize) : filtered).Select(_mapper.Map<LaborReportModel>).ToList();
         // These totals cover all reports and ignore the paging filters.
         var thanhToanRepo = _adminContext.LaborReport.Where(e => e.Type == LaborReportType.Payment);
         var thanhToan = thanhToanRepo.Sum(e => e.Quantity);
@@ -65,7 +66,7 @@ public partial class LaborReportService : ILaborReportService
 
         return new DefaultResponse
         {
-            TotalCount = result.Count,
+            TotalCount = filtered.Count(),
             Message = "Get data successfully.",
             Data = result,
             AdditionalData = new
