@@ -216,7 +216,9 @@ namespace ALSAVAN.Ocr.Api.Services
                     continue;
                 }
 
-                string key = $"{fileName}|{archiveLookup[prefix].TempId}|{userClaims.companyId}";
+                // Stored documents are keyed by their folder's Id (SynchronizeDataFromS3); a new folder has only its TempId.
+                var folderEntry = archiveLookup[prefix];
+                string key = $"{fileName}|{(folderEntry.IsExisting ? folderEntry.Archive.Id.ToString() : folderEntry.TempId.ToString())}|{userClaims.companyId}";
                 if (!documentLookup.ContainsKey(key))
                 {
                     // Tạo TempDocumentEntry -> push vào ConcurrentBag
