@@ -288,9 +288,10 @@ namespace ALSAVAN.Ocr.Api.Services
         }
 
 
+        // The archive may not exist yet (the sync passes null for a folder it has still to create):
+        // the permission's ArchiveId is set once the archive is saved.
         private ArchivesPermission CreateArchivePermission(Archive archive, UserClaims userClaims, List<long> permissionTypeId)
         {
-            if (archive == null) throw new ArgumentNullException(nameof(archive));
             var archivePermission = new ArchivesPermission
             {
                 Id = Guid.NewGuid(),
