@@ -467,6 +467,8 @@ namespace ALSAVAN.Ocr.Api.Services
 
         public async Task MoveFileInS3Async(UserClaims userClaims, string oldKey, string newKey, int folderId)
         {
+            // An object already at the new key stays where it is: the store refuses a copy onto itself.
+            if (oldKey == newKey) return;
             try
             {
                 var s3Config = GetS3ConfigOfFolder(userClaims, folderId);

@@ -449,9 +449,7 @@ namespace ALSAVAN.Ocr.Api.Services
                     item.UpdatedAt = DateTime.Now;
                     item.UpdatedBy = user.fullName;
                     _entityRepo.Update(item);
-                    // A document already in the target folder keeps its object where it is.
-                    if (oldPath != newPath)
-                        await MoveFileInS3Async(user, oldPath, newPath, id);
+                    await MoveFileInS3Async(user, oldPath, newPath, id);
                 }
 
                 await _unitOfWork.CommitChangesAsync();
