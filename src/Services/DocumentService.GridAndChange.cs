@@ -164,16 +164,19 @@ public partial class DocumentService : IDocumentService
                                 {
                                     foreach (var cit in it.Children)
                                     {
-                                        rowData[type == 2 ? cit.Code : cit.Name] = cit.Value;
+                                        var ckey = type == 2 ? cit.Code : cit.Name;
+                                        if (!string.IsNullOrEmpty(ckey)) rowData[ckey] = cit.Value;
                                     }
                                 }
 
-                                rowData[type == 2 ? it.Code : it.Name] = it.Value;
+                                var key = type == 2 ? it.Code : it.Name;
+                                if (!string.IsNullOrEmpty(key)) rowData[key] = it.Value;
                             }
-
-                            rowData[ "Path"] = document.Path;
-                            response.Rows.Add(rowData);
                         }
+
+                        // A document whose form is not filled in yet still has its row.
+                        rowData[ "Path"] = document.Path;
+                        response.Rows.Add(rowData);
                     }
                 }
             }

@@ -110,14 +110,15 @@ public class DocumentTests : IClassFixture<ApiFactory>
         int root = await client.CreateFolder("Grid root");
         int left = await client.CreateFolder("Grid left", root);
         int right = await client.CreateFolder("Grid right", root);
-        int l = (await Upload(client, left, 0, ("l.pdf", "l")))[0].GetProperty("id").GetInt32();
+        var uploaded = await Upload(client, left, 0, ("l.pdf", "l"), ("n.pdf", "n"));
+        int l = uploaded[0].GetProperty("id").GetInt32(), unfilled = uploaded[1].GetProperty("id").GetInt32();
         int r = (await Upload(client, right, 0, ("r.pdf", "r")))[0].GetProperty("id").GetInt32();
         using (var scope = _factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ALSAVANDbContext>();
             foreach (var (id, value) in new[] { (l, "left value"), (r, "right value") })
                 await db.Documents.Where(d => d.Id == id).ExecuteUpdateAsync(s => s
-                    .SetProperty(d => d.JsonContent, $"[{{\"Code\":\"SoHieu\",\"Name\":\"Số hiệu\",\"Value\":\"{value}\"}}]")
+                    .SetProperty(d => d.JsonContent, $"[{{\"Code\":\"SoHieu\",\"Name\":\"Số hiệu\",\"Value\":\"{value}\"}},{{\"Name\":\"Ghi chú\",\"Value\":\"-\"}}]")
                     .SetProperty(d => d.JsonGeneralData, "[{\"Code\":\"STT\",\"Name\":\"STT\",\"Value\":\"7\"}]"));
         }
 
@@ -128,7 +129,9 @@ public class DocumentTests : IClassFixture<ApiFactory>
         var (code, grid, body) = await (await client.PostAsJsonAsync("/api/cms/Document/GetValue/2", new { archiveId = root })).ReadEnvelope();
         Assert.True(code == 200, body.ToString());
         var rows = grid.GetProperty("rows").EnumerateArray().ToList();
-        Assert.Equal(2, rows.Count);
+        // A document whose form is not filled in yet keeps its row; a field without a code has no column.
+        Assert.Equal(3, rows.Count);
+        Assert.Equal("Grid root/Grid left/n.pdf", Assert.Single(rows, row => row.GetProperty("Id").GetInt32() == unfilled).GetProperty("Path").GetString());
         var left_ = Assert.Single(rows, row => row.GetProperty("Id").GetInt32() == l);
         Assert.Equal("left value", left_.GetProperty("SoHieu").GetString());
         Assert.Equal("7", left_.GetProperty("STT").GetString());
