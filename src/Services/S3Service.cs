@@ -93,6 +93,14 @@ public class S3Service : IS3Service
 
             var items = new List<AWS3Data>();
             var response = await client.ListObjectsV2Async(request);
+            // The store answers at most a thousand keys at a time; the further pages are added.
+            var next = response;
+            while (next.IsTruncated)
+            {
+                request.ContinuationToken = next.NextContinuationToken;
+                next = await client.ListObjectsV2Async(request);
+                response.S3Objects.AddRange(next.S3Objects);
+            }
 
             
             foreach (var s3Object in response.S3Objects)

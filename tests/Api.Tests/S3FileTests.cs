@@ -63,6 +63,17 @@ public class S3FileTests : IClassFixture<ApiFactory>
         Assert.Equal(stored.Select(s => s.path).OrderBy(p => p), (await ListNames(client, bucket)).OrderBy(p => p));
     }
 
+    [Fact]
+    public async Task A_listing_holds_the_keys_past_the_first_thousand()
+    {
+        var (client, bucket) = await NewBucket();
+        var s3 = new Amazon.S3.AmazonS3Client("test", "test", new Amazon.S3.AmazonS3Config { ServiceURL = ApiFactory.S3Url, ForcePathStyle = true });
+        foreach (var keys in Enumerable.Range(0, 1000).Select(i => $"a/{i:D4}.txt").Append("z/last.txt").Chunk(50))
+            await Task.WhenAll(keys.Select(key => s3.PutObjectAsync(new Amazon.S3.Model.PutObjectRequest { BucketName = bucket, Key = key, ContentBody = "x" })));
+
+        Assert.Equal(new[] { "a", "z" }, await ListNames(client, bucket));
+    }
+
     [Theory]
     [InlineData("note.txt", "text/plain")]
     [InlineData("note.hs1", "application/octet-stream")]
