@@ -603,6 +603,7 @@ public class S3Service : IS3Service
                 int port = uri.Port;
                 var minio = new MinioClient()
                                 .WithEndpoint(host, port)
+                                .WithSSL(uri.Scheme == Uri.UriSchemeHttps)
                                 .WithCredentials(accessKey, secretKey)
                                 .Build();
                 var expiryInSeconds = 180; // 3 minutes
@@ -656,6 +657,7 @@ public class S3Service : IS3Service
                 int port = uri.Port;
                 var minio = new MinioClient()
                                 .WithEndpoint(host, port)
+                                .WithSSL(uri.Scheme == Uri.UriSchemeHttps)
                                 .WithCredentials(accessKey, secretKey)
                                 .Build();
                 var expiryInSeconds = 180; // 3 minutes
