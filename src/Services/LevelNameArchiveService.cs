@@ -94,7 +94,7 @@ namespace ALSAVAN.Ocr.Api.Services
             }
             catch (Exception ex)
             {
-                def.meta = new Meta(500, ex.Message);
+                def.meta = ex is CommonException common ? new Meta(common.StatusCode, common.Message) : new Meta(500, ex.Message);
             }
 
             return def;
@@ -157,7 +157,7 @@ namespace ALSAVAN.Ocr.Api.Services
             }
             catch (Exception ex)
             {
-                def.meta = new Meta(500, ex.Message);
+                def.meta = ex is CommonException common ? new Meta(common.StatusCode, common.Message) : new Meta(500, ex.Message);
             }
 
             return def;
@@ -186,7 +186,7 @@ namespace ALSAVAN.Ocr.Api.Services
             }
             catch (Exception ex)
             {
-                def.meta = new Meta(500, ex.Message);
+                def.meta = ex is CommonException common ? new Meta(common.StatusCode, common.Message) : new Meta(500, ex.Message);
                 Log.Error("DELETE: ", ex);
             }
 

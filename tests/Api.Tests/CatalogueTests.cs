@@ -46,8 +46,9 @@ public class CatalogueTests : IClassFixture<ApiFactory>
         (code, _, _) = await Post(client, "LevelNameArchive", new { code = "L2", headerName = "Hộp", level = 2 });
         Assert.Equal(200, code);
         var (duplicate, _, body) = await Post(client, "LevelNameArchive", new { code = "X", headerName = "Lặp", level = 2 });
-        Assert.Equal(500, duplicate);
+        Assert.Equal(211, duplicate);
         Assert.Contains("Cấp đã tồn tại", body.GetProperty("meta").GetProperty("error_message").GetString());
+        Assert.Equal(404, (await Delete(client, "LevelNameArchive/" + Guid.NewGuid())).code);
 
         string id = first.GetProperty("id").GetString();
         (code, _, _) = await Post(client, "LevelNameArchive", new { id, code = "L1", headerName = "Phông lưu trữ", level = 1 });
