@@ -267,9 +267,9 @@ namespace ALSAVAN.Ocr.Api.Services
                 // when the file is opened.
                 sheet.ForceFormulaRecalculation = true;
                 var ms = new MemoryStream();
-                // The stream is returned positioned at its end. Callers must rewind it before
-                // reading.
-                workbook.Write(ms, false);
+                // The stream is left open and returned positioned at its end. Callers must rewind
+                // it before reading.
+                workbook.Write(ms, true);
                 return ms;
             }
             catch (Exception)
@@ -358,7 +358,7 @@ namespace ALSAVAN.Ocr.Api.Services
 
                 sheet.ForceFormulaRecalculation = true;
                 var ms = new MemoryStream();
-                workbook.Write(ms, false);
+                workbook.Write(ms, true);
                 return ms;
             }
             catch (Exception)

@@ -462,7 +462,7 @@ namespace ALSAVAN.Ocr.Api.Services
                 MemoryStream ms = new MemoryStream();
                 // The stream is left open, with its position at the end, so a reader must seek
                 // back to 0 first.
-                workbook.Write(ms, false);
+                workbook.Write(ms, true);
                 return ms;
             }
             catch (Exception ex)
