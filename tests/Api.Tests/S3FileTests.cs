@@ -67,7 +67,7 @@ public class S3FileTests : IClassFixture<ApiFactory>
     public async Task A_listing_holds_the_keys_past_the_first_thousand()
     {
         var (client, bucket) = await NewBucket();
-        var s3 = new Amazon.S3.AmazonS3Client("test", "test", new Amazon.S3.AmazonS3Config { ServiceURL = ApiFactory.S3Url, ForcePathStyle = true });
+        using var s3 = new Amazon.S3.AmazonS3Client("test", "test", new Amazon.S3.AmazonS3Config { ServiceURL = ApiFactory.S3Url, ForcePathStyle = true });
         foreach (var keys in Enumerable.Range(0, 1000).Select(i => $"a/{i:D4}.txt").Append("z/last.txt").Chunk(50))
             await Task.WhenAll(keys.Select(key => s3.PutObjectAsync(new Amazon.S3.Model.PutObjectRequest { BucketName = bucket, Key = key, ContentBody = "x" })));
 
